@@ -1,0 +1,10 @@
+/*
+ * Server capability identifiers; SecureRemoteAccessV2 is the only member and has the value zero.
+ */
+namespace CA.Core.ApplicationSettings
+{
+    public enum ServerCapabilityId
+    {
+        SecureRemoteAccessV2,
+    }
+}

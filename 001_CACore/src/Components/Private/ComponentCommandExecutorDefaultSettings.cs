@@ -1,0 +1,9 @@
+namespace CA.Core.Components.Private
+{
+    /// <summary>
+    /// Default implementation of <see cref="IComponentCommandExecutorDefaultSettings"/>.
+    /// </summary>
+    internal sealed class ComponentCommandExecutorDefaultSettings : ComponentCommandExecutorBaseSettings, IComponentCommandExecutorDefaultSettings
+    {
+    }
+}

@@ -1,0 +1,10 @@
+/*
+ * A single parameterless operation that migrates registry views.
+ */
+namespace CA.Core.RegistryUpgrade
+{
+    public interface IRegistryViewMigrator
+    {
+        void Migrate();
+    }
+}

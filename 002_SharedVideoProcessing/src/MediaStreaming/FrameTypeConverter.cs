@@ -1,0 +1,13 @@
+using Axis.MediaStreaming;
+
+namespace Shared.VideoProcessing.MediaStreaming
+{
+	internal static class FrameTypeConverter
+	{
+		public static FrameType GetFrameType(bool keyFrame)
+		{
+			// Every frame that is not a key frame is reported as a P-frame.
+			return keyFrame ? FrameType.IFrame : FrameType.PFrame;
+		}
+	}
+}
