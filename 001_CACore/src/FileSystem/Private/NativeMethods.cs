@@ -60,6 +60,13 @@ namespace CA.Core.FileSystem.Private
             return result == 0 ? null : NativeError.GetMessageForCode(result);
         }
 
+        [DllImport("kernel32.dll")]
+        public static extern IntPtr GetCurrentThread();
+
+        [DllImport("kernel32.dll")]
+        [return: MarshalAs(UnmanagedType.Bool)]
+        public static extern bool SetThreadPriority(IntPtr hThread, int nPriority);
+
         [DllImport("Mpr.dll", CharSet = CharSet.Unicode)]
         private static extern int WNetUseConnection(
             IntPtr hwndOwner,

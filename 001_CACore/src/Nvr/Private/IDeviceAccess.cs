@@ -1,0 +1,7 @@
+namespace CA.Core.Nvr.Private
+{
+    internal interface IDeviceAccess
+    {
+        ComputerSystemProductInfo ReadDeviceInformation();
+    }
+}

@@ -1,0 +1,34 @@
+// Stand-in for the vendor contracts library Axis.Core.Contracts (not served by any registry).
+// Each check throws when its condition does not hold.
+using System.Runtime.CompilerServices;
+
+namespace Axis.Core.Contracts
+{
+    public static class Parameter
+    {
+        public static void Requires(bool condition, string message = null, [CallerArgumentExpression(nameof(condition))] string expression = "")
+        {
+            if (!condition)
+            {
+                throw new ArgumentException(message ?? $"Precondition failed: {expression}");
+            }
+        }
+
+        public static void RequiresNotNull<T>(T value, string parameterName = null, [CallerArgumentExpression(nameof(value))] string expression = "")
+        {
+            if (value is null)
+            {
+                throw new ArgumentNullException(parameterName ?? expression);
+            }
+        }
+
+        public static void RequiresNotNullOrWhiteSpace(string value, string parameterName = null, [CallerArgumentExpression(nameof(value))] string expression = "")
+        {
+            RequiresNotNull(value, parameterName ?? expression);
+            if (string.IsNullOrWhiteSpace(value))
+            {
+                throw new ArgumentException("Value must not be empty or white space.", parameterName ?? expression);
+            }
+        }
+    }
+}
