@@ -32,3 +32,13 @@ namespace Axis.Core.Contracts
         }
     }
 }
+
+namespace Axis.Core.Contracts
+{
+    public static class Asserter
+    {
+        /// <summary>Returns, for the caller to throw, the exception for a state that must not occur.</summary>
+        public static Exception FailException(string format, params object[] args) =>
+            new InvalidOperationException(args.Length == 0 ? format : string.Format(System.Globalization.CultureInfo.InvariantCulture, format, args));
+    }
+}

@@ -1,0 +1,10 @@
+/*
+ * Tells which environment this deployment runs in.
+ */
+namespace CA.Core.Environments
+{
+    public interface IDeploymentEnvironmentProvider
+    {
+        DeploymentEnvironment GetDeploymentEnvironment();
+    }
+}

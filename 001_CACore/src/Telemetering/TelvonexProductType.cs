@@ -1,0 +1,12 @@
+/*
+ * The product whose telemetry values are kept.
+ */
+namespace CA.Core.Telemetering
+{
+    public enum TelvonexProductType
+    {
+        Unknown,
+        Server,
+        Client
+    }
+}
