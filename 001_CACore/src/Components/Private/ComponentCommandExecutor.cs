@@ -8,6 +8,7 @@
  * anything else throws ComponentCommandException, and every run that enters the try block ends
  * with a telemetry report.
  */
+using Axis.Core.Logging;
 using CA.Core.Processes;
 using System;
 using System.Collections.Generic;

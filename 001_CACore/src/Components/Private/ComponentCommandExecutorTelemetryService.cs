@@ -7,6 +7,7 @@
  * reduced to an allow list gathered once at construction from attributed fields of
  * ComponentEnvironmentVariables.
  */
+using Axis.Core.DependencyInjection;
 using CA.Core.Environments;
 using CA.Core.Telemetering;
 using Newtonsoft.Json;

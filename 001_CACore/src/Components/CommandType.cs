@@ -1,0 +1,8 @@
+namespace CA.Core.Components;
+
+public enum CommandType
+{
+    Install,
+    Uninstall,
+    GetStatus,
+}

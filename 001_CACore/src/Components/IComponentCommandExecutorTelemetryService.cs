@@ -1,0 +1,6 @@
+namespace CA.Core.Components;
+
+public interface IComponentCommandExecutorTelemetryService
+{
+    void SendToTelemetry(ComponentCommandExecutionResult executionResult);
+}

@@ -1,0 +1,105 @@
+using CA.Core.ApplicationSettings;
+using CA.Core.Certificates.Private;
+using CA.Core.Components;
+using CA.Core.Components.Private;
+using CA.Core.Environments;
+using CA.Core.Processes;
+using CA.Core.Telemetering;
+using Tests.Helpers;
+using Xunit;
+
+namespace Tests.CACore;
+
+public class ComponentTests
+{
+    private static readonly ComponentContext Context = new("acs.sample", "Sample", new Version(1, 2));
+    private readonly string folder = Directory.CreateTempSubdirectory().FullName;
+
+    static ComponentTests()
+    {
+        // Component commands run through "cmd /C"; on Linux the stand-in in stubs/Shell serves it.
+        var directory = new DirectoryInfo(AppContext.BaseDirectory);
+        while (!Directory.Exists(Path.Combine(directory.FullName, "stubs", "Shell")))
+        {
+            directory = directory.Parent;
+        }
+
+        Environment.SetEnvironmentVariable("PATH", Path.Combine(directory.FullName, "stubs", "Shell") + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"));
+    }
+
+    private ComponentEnvironmentVariableService CreateEnvironmentService(DeploymentEnvironment environment)
+    {
+        var locations = Fake<ILocations>.Create(
+            ("UnversionedServerApplicationPath", folder), ("ComponentDataPath", "/data"), ("ComponentInstallationPath", "/components"), ("ServerInstallationPath", "/server"));
+        return new ComponentEnvironmentVariableService(
+            Fake<IDeploymentEnvironmentProvider>.Create(("GetDeploymentEnvironment", environment)),
+            new SharedComponentPaths(locations),
+            new CertificateLocations(locations),
+            Fake<IIncomingPortsSettings>.Create(("MainHttpPort", 29200)),
+            Fake<IServerAdminSettings>.Create(("GetReverseProxyPort", 443)),
+            Fake<IServerDefaultValues>.Create(("IsFirewallConfigured", true), ("DefaultDatabaseBackupDir", "/backup")),
+            Fake<IProductInformation>.Create(("ProductVersion", "6.1")),
+            locations);
+    }
+
+    private ComponentCommandExecutor CreateExecutor(DeploymentEnvironment environment) => new(
+        new ProcessService(),
+        new ComponentCommandExecutorDefaultSettings(),
+        CreateEnvironmentService(environment),
+        new ComponentCommandExecutorTelemetryService(Fake<IDeploymentEnvironmentProvider>.Create(("GetDeploymentEnvironment", environment))));
+
+    [Fact]
+    public async Task CommandRunsWithComponentEnvironmentAndIsReportedToTelemetry()
+    {
+        Telemetry.TakePendingRecords();
+        var command = new ComponentCommand(CommandType.Install, "echo", "$ACS_PRODUCT_VERSION $ACS_COMPONENT_INSTALLATION_PATH $ACS_REVERSE_PROXY > out.txt", folder);
+
+        await CreateExecutor(DeploymentEnvironment.Production).ExecuteCommandAsync(command, Context, CancellationToken.None);
+
+        Assert.Equal("6.1 /components/acs.sample/1.2 443", File.ReadAllText(Path.Combine(folder, "out.txt")).Trim());
+        var record = Assert.Single(Telemetry.TakePendingRecords());
+        Assert.Equal("AcsComponentCommandExecution", record.Name);
+        Assert.Equal("0", record.Properties[TelemetryProperty.ExitCode]);
+        Assert.Contains("ACS_PRODUCT_VERSION", (string)record.Properties[TelemetryProperty.EnvironmentVariables]);
+        Assert.DoesNotContain("ACS_COMPONENT_DATA_PATH", (string)record.Properties[TelemetryProperty.EnvironmentVariables]);
+    }
+
+    [Fact]
+    public async Task FailedCommandThrowsWithStandardErrorAndGetStatusIsReportedOnlyOutsideProduction()
+    {
+        Telemetry.TakePendingRecords();
+        var command = new ComponentCommand(CommandType.GetStatus, "sh", "-c 'echo broken >&2; exit 3'", folder);
+
+        var exception = await Assert.ThrowsAsync<ComponentCommandException>(
+            () => CreateExecutor(DeploymentEnvironment.Production).ExecuteCommandAsync(command, Context, CancellationToken.None));
+        Assert.Equal(3, exception.ExitCode);
+        Assert.Equal("broken", exception.StandardError);
+        Assert.Empty(Telemetry.TakePendingRecords());
+
+        await Assert.ThrowsAsync<ComponentCommandException>(
+            () => CreateExecutor(DeploymentEnvironment.Test).ExecuteCommandAsync(command, Context, CancellationToken.None));
+        Assert.Equal("broken", Assert.Single(Telemetry.TakePendingRecords()).Properties[TelemetryProperty.StandardError]);
+    }
+
+    [Fact]
+    public async Task CommandThatCannotStartIsReportedAsException()
+    {
+        Telemetry.TakePendingRecords();
+        var command = new ComponentCommand(CommandType.Install, "echo", "x", Path.Combine(folder, "missing"));
+
+        await Assert.ThrowsAsync<FaultedComponentInstallationException>(
+            () => CreateExecutor(DeploymentEnvironment.Production).ExecuteCommandAsync(command, Context, CancellationToken.None));
+
+        var record = Assert.Single(Telemetry.TakePendingRecords());
+        Assert.Equal(nameof(FaultedComponentInstallationException), record.Name);
+        Assert.Equal("unknown", record.Properties[TelemetryProperty.ExitCode]);
+    }
+
+    [Fact]
+    public void ExpandStringReplacesComponentVariables()
+    {
+        string expanded = CreateEnvironmentService(DeploymentEnvironment.Development).ExpandString("%ACS_COMPONENT_DATA_PATH%/%ACS_DEPLOYMENT_ENVIRONMENT%/%acs_product_version%", Context);
+
+        Assert.Equal("/data/acs.sample/Development/%acs_product_version%", expanded);
+    }
+}
