@@ -40,5 +40,14 @@ namespace Axis.Core.Contracts
         /// <summary>Returns, for the caller to throw, the exception for a state that must not occur.</summary>
         public static Exception FailException(string format, params object[] args) =>
             new InvalidOperationException(args.Length == 0 ? format : string.Format(System.Globalization.CultureInfo.InvariantCulture, format, args));
+
+        /// <summary>Throws when a condition that must hold does not.</summary>
+        public static void Requires(bool condition, [System.Runtime.CompilerServices.CallerArgumentExpression(nameof(condition))] string expression = null)
+        {
+            if (!condition)
+            {
+                throw new InvalidOperationException("Assertion failed: " + expression);
+            }
+        }
     }
 }

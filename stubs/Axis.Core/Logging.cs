@@ -2,6 +2,8 @@
 // Log entries at or above Log.MinimumLevel are written as lines to Log.Output, standard error by default.
 namespace Axis.Core.Logging
 {
+    using Axis.Core.Logging.Private;
+
     public enum LogLevel
     {
         Trace,
@@ -67,46 +69,49 @@ namespace Axis.Core.Logging
         public static void Error(object message) => Shared.Error(message);
 
         public static void Error(string format, params object[] args) => Shared.Error(format, args);
+    }
+}
 
-        private sealed class Logger(string name) : ILog
+namespace Axis.Core.Logging.Private
+{
+    internal sealed class Logger(string name) : ILog
+    {
+        public void Trace(object message) => Write(LogLevel.Trace, message);
+
+        public void Trace(string format, params object[] args) => Write(LogLevel.Trace, format, args);
+
+        public void Debug(object message) => Write(LogLevel.Debug, message);
+
+        public void Debug(string format, params object[] args) => Write(LogLevel.Debug, format, args);
+
+        public void Debug(Func<string> message)
         {
-            public void Trace(object message) => Write(LogLevel.Trace, message);
-
-            public void Trace(string format, params object[] args) => Write(LogLevel.Trace, format, args);
-
-            public void Debug(object message) => Write(LogLevel.Debug, message);
-
-            public void Debug(string format, params object[] args) => Write(LogLevel.Debug, format, args);
-
-            public void Debug(Func<string> message)
+            if (Log.MinimumLevel <= LogLevel.Debug)
             {
-                if (MinimumLevel <= LogLevel.Debug)
-                {
-                    Write(LogLevel.Debug, message());
-                }
+                Write(LogLevel.Debug, message());
             }
+        }
 
-            public void Info(object message) => Write(LogLevel.Info, message);
+        public void Info(object message) => Write(LogLevel.Info, message);
 
-            public void Info(string format, params object[] args) => Write(LogLevel.Info, format, args);
+        public void Info(string format, params object[] args) => Write(LogLevel.Info, format, args);
 
-            public void Warn(object message) => Write(LogLevel.Warn, message);
+        public void Warn(object message) => Write(LogLevel.Warn, message);
 
-            public void Warn(string format, params object[] args) => Write(LogLevel.Warn, format, args);
+        public void Warn(string format, params object[] args) => Write(LogLevel.Warn, format, args);
 
-            public void Error(object message) => Write(LogLevel.Error, message);
+        public void Error(object message) => Write(LogLevel.Error, message);
 
-            public void Error(string format, params object[] args) => Write(LogLevel.Error, format, args);
+        public void Error(string format, params object[] args) => Write(LogLevel.Error, format, args);
 
-            private void Write(LogLevel level, string format, object[] args) =>
-                Write(level, args is { Length: > 0 } ? string.Format(System.Globalization.CultureInfo.InvariantCulture, format, args) : format);
+        private void Write(LogLevel level, string format, object[] args) =>
+            Write(level, args is { Length: > 0 } ? string.Format(System.Globalization.CultureInfo.InvariantCulture, format, args) : format);
 
-            private void Write(LogLevel level, object message)
+        private void Write(LogLevel level, object message)
+        {
+            if (level >= Log.MinimumLevel)
             {
-                if (level >= MinimumLevel)
-                {
-                    Output.WriteLine($"{DateTime.Now:O} {level} {name}: {message}");
-                }
+                Log.Output.WriteLine($"{DateTime.Now:O} {level} {name}: {message}");
             }
         }
     }

@@ -283,7 +283,7 @@ namespace Shared.VideoProcessing.MediaFileFormat
 				Time = mediaFrame.StartTime,
 				MajorFormat = mediaFrame.MajorFormat,
 				IsSyncPoint = mediaFrame.IsSyncPoint,
-				MediaSize = mediaFrame.Data.Length,
+				MediaSize = (uint)mediaFrame.Data.Length,
 				Index = writtenAtFilePosition
 			};
 			indexFormatWriter.AddFrame(indexFrameHeader);

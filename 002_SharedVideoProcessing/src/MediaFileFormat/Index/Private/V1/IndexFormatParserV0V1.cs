@@ -203,7 +203,7 @@ namespace Shared.VideoProcessing.MediaFileFormat.Index.Private.V1
                         // Applies to every included frame, sync point or not.
                         if (indexFrameHeader.Time >= time)
                         {
-                            if (startPosition == StartPosition.Before)
+                            if (startPosition == StartPosition.BeforeOrAtStartTime)
                             {
                                 // Rewinds to the last qualifying sync point at or before the time.
                                 // With none, it rewinds to the start of this frame.

@@ -1,0 +1,70 @@
+// Stand-in for the vendor media framework Axis.MediaStreaming (not served by any registry):
+// the filter interfaces frames are passed through, and the filter description.
+namespace Axis.MediaStreaming
+{
+    /// <summary>Describes a filter and the filters it passes frames to.</summary>
+    public class FilterInfo
+    {
+        public FilterInfo(string name, int hash, params FilterInfo[] children)
+        {
+            Name = name;
+            Hash = hash;
+            Children = children ?? Array.Empty<FilterInfo>();
+        }
+
+        public FilterInfo(string name, int hash, IReadOnlyDictionary<string, string> properties)
+            : this(name, hash)
+        {
+            Properties = properties;
+        }
+
+        public string Name { get; }
+
+        public int Hash { get; }
+
+        public IReadOnlyList<FilterInfo> Children { get; }
+
+        public IReadOnlyDictionary<string, string> Properties { get; } = new Dictionary<string, string>();
+
+        public override string ToString() =>
+            Children.Count == 0 ? $"{Name}#{Hash}" : $"{Name}#{Hash}({string.Join(", ", Children)})";
+    }
+
+    public interface IBaseFilter
+    {
+        FilterInfo GetFilterInfo();
+    }
+
+    public interface IWriteFilter<in T> : IBaseFilter
+    {
+        void Write(T item);
+
+        void Start();
+
+        void Stop();
+    }
+
+    public interface IFlushableMediaFrameWriteFilter : IWriteFilter<MediaFrame>
+    {
+        void Flush();
+    }
+
+    public interface IMediaFrameReadFilter : IBaseFilter
+    {
+        /// <summary>Returns the next frame, or null when there is none.</summary>
+        MediaFrame Read();
+
+        void Start();
+    }
+
+    public interface ISourceFilter
+    {
+        void EndStreaming();
+
+        void AbortStreaming();
+    }
+
+    public interface IMediaFrameReader : IMediaFrameReadFilter, ISourceFilter, IDisposable
+    {
+    }
+}

@@ -1,0 +1,163 @@
+// Stand-in for the vendor media framework Axis.MediaStreaming (not served by any registry):
+// media types, the information read from them, and the service that turns them into the data of a
+// MediaType frame and back. The byte layout is this stand-in's own: a count, then for each type its
+// major format, encoding, width, height, frame rate and sequence header.
+namespace Axis.MediaStreaming
+{
+    using System.Text;
+    using Axis.MediaStreaming.MediaExceptions;
+
+    public readonly record struct Resolution(uint Width, uint Height);
+
+    public sealed record AxisMediaType(
+        MajorFormat MajorFormat,
+        VideoEncoding VideoEncoding = VideoEncoding.None,
+        AudioEncoding AudioEncoding = AudioEncoding.None,
+        Resolution Resolution = default,
+        double? FrameRate = null,
+        byte[] SequenceHeader = null);
+
+    public class VideoInformation
+    {
+        public VideoEncoding VideoEncoding { get; init; }
+
+        public Resolution Resolution { get; init; }
+
+        public double? FrameRate { get; init; }
+    }
+
+    public class AudioInformation
+    {
+        public AudioEncoding AudioEncoding { get; init; }
+    }
+
+    public class MediaInformation
+    {
+        public VideoInformation Video { get; init; }
+
+        public AudioInformation Audio { get; init; }
+    }
+
+    public interface IAxisMediaTypeService
+    {
+        IReadOnlyList<AxisMediaType> GetMediaTypes(IReadOnlyList<byte> data);
+
+        IReadOnlyList<AxisMediaType> GetMediaTypes(MediaFrame mediaTypeFrame);
+
+        MediaFrame CreateMediaTypeFrame(IReadOnlyList<AxisMediaType> mediaTypes);
+
+        AxisMediaType GetVideoTypeWithRepairedSequenceHeader(AxisMediaType videoType);
+
+        MediaInformation GetMediaInformation(MediaFrame mediaTypeFrame);
+
+        VideoInformation TryGetVideoInformation(IReadOnlyList<AxisMediaType> mediaTypes);
+
+        AudioInformation TryGetAudioInformation(IReadOnlyList<AxisMediaType> mediaTypes);
+    }
+
+    public class AxisMediaTypeService : IAxisMediaTypeService
+    {
+        private static readonly byte[] StartCode = { 0, 0, 0, 1 };
+
+        public IReadOnlyList<AxisMediaType> GetMediaTypes(IReadOnlyList<byte> data)
+        {
+            var bytes = data as byte[] ?? data.ToArray();
+            try
+            {
+                using var reader = new BinaryReader(new MemoryStream(bytes), Encoding.UTF8);
+                var count = reader.ReadInt32();
+                var types = new List<AxisMediaType>();
+                for (var i = 0; i < count; i++)
+                {
+                    var majorFormat = (MajorFormat)reader.ReadUInt32();
+                    var encoding = reader.ReadInt32();
+                    var resolution = new Resolution(reader.ReadUInt32(), reader.ReadUInt32());
+                    var frameRate = reader.ReadDouble();
+                    var header = reader.ReadBytes(reader.ReadInt32());
+                    types.Add(new AxisMediaType(
+                        majorFormat,
+                        majorFormat == MajorFormat.Video ? (VideoEncoding)encoding : VideoEncoding.None,
+                        majorFormat == MajorFormat.Audio ? (AudioEncoding)encoding : AudioEncoding.None,
+                        resolution,
+                        double.IsNaN(frameRate) ? null : frameRate,
+                        header));
+                }
+                return types;
+            }
+            catch (Exception e) when (e is IOException or ArgumentException)
+            {
+                throw new ParseMediaException("Could not parse media types.", e);
+            }
+        }
+
+        public IReadOnlyList<AxisMediaType> GetMediaTypes(MediaFrame mediaTypeFrame) => GetMediaTypes(mediaTypeFrame.GetData());
+
+        public MediaFrame CreateMediaTypeFrame(IReadOnlyList<AxisMediaType> mediaTypes)
+        {
+            using var stream = new MemoryStream();
+            using (var writer = new BinaryWriter(stream, Encoding.UTF8, true))
+            {
+                writer.Write(mediaTypes.Count);
+                foreach (var type in mediaTypes)
+                {
+                    writer.Write((uint)type.MajorFormat);
+                    writer.Write(type.MajorFormat == MajorFormat.Audio ? (int)type.AudioEncoding : (int)type.VideoEncoding);
+                    writer.Write(type.Resolution.Width);
+                    writer.Write(type.Resolution.Height);
+                    writer.Write(type.FrameRate ?? double.NaN);
+                    var header = type.SequenceHeader ?? Array.Empty<byte>();
+                    writer.Write(header.Length);
+                    writer.Write(header);
+                }
+            }
+            return new MediaFrame(MajorFormat.MediaType, FrameType.Unknown, false, DateTime.MinValue, stream.ToArray());
+        }
+
+        /// <summary>A sequence header without a leading start code gets one.</summary>
+        public AxisMediaType GetVideoTypeWithRepairedSequenceHeader(AxisMediaType videoType)
+        {
+            var header = videoType.SequenceHeader ?? Array.Empty<byte>();
+            if (header.Length == 0 || header.AsSpan().StartsWith(StartCode))
+            {
+                return videoType;
+            }
+            return videoType with { SequenceHeader = StartCode.Concat(header).ToArray() };
+        }
+
+        public MediaInformation GetMediaInformation(MediaFrame mediaTypeFrame)
+        {
+            var types = GetMediaTypes(mediaTypeFrame);
+            return new MediaInformation { Video = TryGetVideoInformation(types), Audio = TryGetAudioInformation(types) };
+        }
+
+        public VideoInformation TryGetVideoInformation(IReadOnlyList<AxisMediaType> mediaTypes) =>
+            mediaTypes.FirstOrDefault(t => t.MajorFormat == MajorFormat.Video) is { } video
+                ? new VideoInformation { VideoEncoding = video.VideoEncoding, Resolution = video.Resolution, FrameRate = video.FrameRate }
+                : null;
+
+        public AudioInformation TryGetAudioInformation(IReadOnlyList<AxisMediaType> mediaTypes) =>
+            mediaTypes.FirstOrDefault(t => t.MajorFormat == MajorFormat.Audio) is { } audio
+                ? new AudioInformation { AudioEncoding = audio.AudioEncoding }
+                : null;
+    }
+
+    /// <summary>An affine transformation: x' = M11 x + M21 y + OffsetX, y' = M12 x + M22 y + OffsetY.</summary>
+    public sealed record TransformationMatrix(double M11, double M12, double M21, double M22, double OffsetX, double OffsetY);
+
+    /// <summary>Video information carried by a VideoInfo frame: the six values of the metadata-to-video transformation.</summary>
+    public class VideoInfo
+    {
+        public TransformationMatrix TransformMetadataToVideo { get; init; }
+
+        public static VideoInfo FromMediaFrame(MediaFrame frame)
+        {
+            var data = frame.GetData();
+            if (data.Length < 6 * sizeof(double))
+            {
+                throw new ParseMediaException($"VideoInfo frame holds {data.Length} bytes, expected {6 * sizeof(double)}.");
+            }
+            double At(int i) => BitConverter.ToDouble(data, i * sizeof(double));
+            return new VideoInfo { TransformMetadataToVideo = new TransformationMatrix(At(0), At(1), At(2), At(3), At(4), At(5)) };
+        }
+    }
+}
