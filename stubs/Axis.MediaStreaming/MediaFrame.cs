@@ -136,6 +136,13 @@ namespace Axis.MediaStreaming
 
         public byte[] GetData() => Data.ToByteArray();
 
+        /// <summary>Frames are equal when their format, type, flags, time and data are.</summary>
+        public override bool Equals(object obj) =>
+            obj is MediaFrame other && MajorFormat == other.MajorFormat && FrameType == other.FrameType && PreRoll == other.PreRoll &&
+            StartTime == other.StartTime && GetData().AsSpan().SequenceEqual(other.GetData());
+
+        public override int GetHashCode() => HashCode.Combine(MajorFormat, FrameType, StartTime, Data.Length);
+
         public override string ToString() => $"{MajorFormat} {FrameType} {StartTime:O} ({Data.Length} bytes)";
     }
 }

@@ -3,6 +3,7 @@ using Axis.MediaStreaming.MediaExceptions;
 using Shared.VideoProcessing.MediaFileFormat;
 using Shared.VideoProcessing.MediaFileFormat.Index;
 using Shared.VideoProcessing.MediaFileFormat.Private;
+using Tests.Helpers;
 using Xunit;
 
 namespace Tests.VideoProcessing;
@@ -40,7 +41,7 @@ public class MediaFileFormatTests
         return frames;
     }
 
-    private (MemoryStream Media, MemoryStream Index) WriteRecording(int videoFrames)
+    internal (MemoryStream Media, MemoryStream Index) WriteRecording(int videoFrames)
     {
         var media = new MemoryStream();
         var index = new MemoryStream();
@@ -71,5 +72,35 @@ public class MediaFileFormatTests
         Assert.Equal(Video(3).StartTime, frames[7].StartTime);
         Assert.Equal(103, frames[7].Data.Length);
         Assert.Equal(FrameType.NonKeyFrame, frames[7].FrameType);
+    }
+
+    [Fact]
+    public void MultipleFileWriterSplitsFilesThatMultipleFileReaderReadsInOrder()
+    {
+        var store = new RecordingStore();
+        var writer = new MultipleFileWriter(store, new FileSizeSplittingStrategy(1000, 100000), types, handler);
+        var started = new List<FileWritingStartedEventArgs>();
+        writer.FileWritingStarted += (_, e) => started.Add(e);
+        writer.Start();
+        writer.Write(MediaTypeFrame());
+        for (int i = 0; i < 30; i++)
+        {
+            writer.Write(Video(i));
+        }
+        writer.Stop();
+
+        Assert.True(store.FileCount > 1);
+        Assert.Equal(store.FileCount, started.Count);
+        Assert.True(started[0].IsFirstFile);
+        Assert.Equal((640, 480, VideoEncoding.H264), (started[1].VideoWidth, started[1].VideoHeight, started[1].VideoEncoding));
+
+        var reader = new MultipleFileReader(store, types, handler);
+        reader.SetTimeInterval(T0, null);
+        reader.Start();
+        var frames = ReadAll(reader);
+
+        Assert.Equal(MajorFormat.MediaType, frames[0].MajorFormat);
+        var video = frames.Where(f => f.MajorFormat == MajorFormat.Video && !f.PreRoll).Select(f => f.StartTime).ToList();
+        Assert.Equal(Enumerable.Range(0, 30).Select(i => Video(i).StartTime), video);
     }
 }

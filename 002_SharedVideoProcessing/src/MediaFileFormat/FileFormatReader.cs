@@ -23,6 +23,8 @@ public class FileFormatReader : IMediaFrameReadFilter
     private readonly IndexNavigator indexNavigator;
     private readonly IAxisMediaTypeService axisMediaTypeService;
     private readonly IMediaFileFormatHandler mediaFileFormatHandler;
+    private readonly MediaFrameDataRateLimiter videoDataRateLimiter;
+    private readonly MediaFrameRateLimiter videoFrameRateLimiter;
 
     private State state;
     private VideoEncoding videoEncoding;
@@ -71,6 +73,8 @@ public class FileFormatReader : IMediaFrameReadFilter
         this.mediaFormatReader = mediaFormatReader;
         this.axisMediaTypeService = axisMediaTypeService;
         this.mediaFileFormatHandler = mediaFileFormatHandler;
+        this.videoDataRateLimiter = videoDataRateLimiter;
+        this.videoFrameRateLimiter = videoFrameRateLimiter;
 
         // Navigation over the index decides which frame positions are read. The requested audio
         // and video flags live there.
@@ -229,6 +233,12 @@ public class FileFormatReader : IMediaFrameReadFilter
         // This reads a file frame, which ReadMediaFrame(long) converts to media type frames where
         // needed.
         var mediaFrame = ReadMediaFrame(framePosition);
+
+        // Drop video that the data rate or frame rate limiter excludes
+        if (mediaFrame.MajorFormat == MajorFormat.Video && !IsIncludedByLimiters(mediaFrame))
+        {
+            return ReadMediaFrame();
+        }
         
         // Drop region of interest
         if (mediaFrame.MajorFormat == MajorFormat.ROI)
@@ -270,6 +280,24 @@ public class FileFormatReader : IMediaFrameReadFilter
             mediaFrame = GetMediaTypeFrame(mediaFrame);
         }
         return mediaFrame;
+    }
+
+    private bool IsIncludedByLimiters(MediaFrame frame)
+    {
+        var size = frame.Data.Length;
+        var include = (videoDataRateLimiter?.ShouldInclude(frame.StartTime, frame.IsSyncPoint, size) ?? true)
+            && (videoFrameRateLimiter?.ShouldInclude(frame.StartTime, frame.IsSyncPoint) ?? true);
+        if (include)
+        {
+            videoDataRateLimiter?.Include(frame.StartTime, frame.IsSyncPoint, size);
+            videoFrameRateLimiter?.Include(frame.StartTime, frame.IsSyncPoint);
+        }
+        else
+        {
+            videoDataRateLimiter?.Exclude(frame.StartTime, frame.IsSyncPoint, size);
+            videoFrameRateLimiter?.Exclude(frame.StartTime, frame.IsSyncPoint);
+        }
+        return include;
     }
 
     private MediaFrame GetMediaTypeFrame(MediaFrame mediaFrame)

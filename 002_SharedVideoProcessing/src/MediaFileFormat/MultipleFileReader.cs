@@ -435,7 +435,7 @@ namespace Shared.VideoProcessing.MediaFileFormat
                 return MediaFrame.CreateEndOfStreamFrame(EndOfStreamDescription.Finalized);
             }
 
-            if (mediaFrame.MajorFormat == MajorFormat.ClientMetadata)
+            if (mediaFrame.MajorFormat == MajorFormat.MediaType)
             {
                 currentMediaType = mediaFrame;
             }
@@ -489,8 +489,7 @@ namespace Shared.VideoProcessing.MediaFileFormat
                 // from the first file, otherwise the stream ends, so the caller never gets a
                 // format change in the middle of a stream.
                 var metadata = fileFormatReader.Read();
-                // currentMediaType is set only when a ClientMetadata frame is read, so this
-                // depends on the first file having produced one before its end of stream.
+                // currentMediaType is the media type frame read first from the first file.
                 if (!currentMediaType.Equals(metadata))
                 {
                     log.Debug("Ending stream because media type {0} has different content than {1}", metadata, currentMediaType);

@@ -1,0 +1,180 @@
+// Runs each job of Shared.VideoProcessing on frames made here and prints the results.
+using Axis.MediaStreaming;
+using Shared.VideoProcessing.MediaFileFormat;
+using Shared.VideoProcessing.MediaFileFormat.Index;
+using Shared.VideoProcessing.MediaFileFormat.Metadata;
+using Shared.VideoProcessing.MediaFileFormat.Private;
+
+Axis.Core.Logging.Log.MinimumLevel = Axis.Core.Logging.LogLevel.Error;
+var store = new FolderRecordingStore(Directory.CreateTempSubdirectory("video-processing-example").FullName);
+var t0 = new DateTime(2026, 12, 25, 10, 0, 0, DateTimeKind.Utc);
+var types = new AxisMediaTypeService();
+var handler = new MediaFileFormatHandler(new StoredFrameConversionService(types));
+var mediaType = types.CreateMediaTypeFrame(new[]
+{
+    new AxisMediaType(MajorFormat.Video, VideoEncoding.H264, Resolution: new Resolution(1280, 720), FrameRate: 25),
+    new AxisMediaType(MajorFormat.Audio, AudioEncoding: AudioEncoding.Aac),
+});
+MediaFrame Video(int i) => new(MajorFormat.Video, i % 25 == 0 ? FrameType.KeyFrame : FrameType.NonKeyFrame, false, t0.AddMilliseconds(40 * i), new byte[2000 + i]);
+MediaFrame Audio(int i) => new(MajorFormat.Audio, FrameType.KeyFrame, false, t0.AddMilliseconds(40 * i + 5), new byte[64]);
+
+// Recording: frames written across files split by size, then read back in order.
+var writer = new MultipleFileWriter(store, new FileSizeSplittingStrategy(100_000, 1_000_000), types, handler);
+writer.FileWritingStarted += (_, e) => Console.WriteLine($"File {e.FileWriterId} started at {e.StartTime:HH:mm:ss.fff}: {e.VideoEncoding} {e.VideoWidth}x{e.VideoHeight}, {e.AudioEncoding}");
+writer.Start();
+writer.Write(mediaType);
+for (int i = 0; i < 150; i++)
+{
+    writer.Write(Video(i));
+    writer.Write(Audio(i));
+}
+writer.Stop();
+writer.Dispose();
+
+var reader = new MultipleFileReader(store, types, handler);
+reader.SetTimeInterval(t0.AddSeconds(2.5), null);
+reader.Start();
+var counts = new Dictionary<MajorFormat, int>();
+MediaFrame frame, first = null;
+while ((frame = reader.Read()).MajorFormat != MajorFormat.EndOfStream)
+{
+    first ??= frame.MajorFormat == MajorFormat.Video ? frame : null;
+    counts[frame.MajorFormat] = counts.GetValueOrDefault(frame.MajorFormat) + 1;
+}
+Console.WriteLine($"Read from 10:00:02.500: first video {first.StartTime:HH:mm:ss.fff} (sync point {first.IsSyncPoint}), {string.Join(", ", counts.Select(c => $"{c.Value} {c.Key}"))}, then {(EndOfStreamDescription)frame.Data[0]}");
+
+// Limiting: the same recording read at no more than 5 frames per second and 20 kB/s.
+var frameRateLimiter = new MediaFrameRateLimiter { Limit = 5 };
+var dataRateLimiter = new MediaFrameDataRateLimiter { Limit = 20_000 };
+var limited = new MultipleFileReader(store, types, handler, dataRateLimiter, frameRateLimiter) { IsAudioRequested = false };
+limited.SetTimeInterval(t0, null);
+limited.Start();
+int video = 0;
+while ((frame = limited.Read()).MajorFormat != MajorFormat.EndOfStream)
+{
+    video += frame.MajorFormat == MajorFormat.Video ? 1 : 0;
+}
+Console.WriteLine($"Limited read: {video} of 150 video frames (frame rate limited {frameRateLimiter.IsFrameRateLimited}, data rate limited {dataRateLimiter.IsDataRateLimited})");
+
+// Index: generated again from the first media file, then searched for sync points.
+var (mediaFile, indexFile) = store.Files[0];
+var generated = Path.ChangeExtension(indexFile, ".generated.idx");
+using (var indexWriter = new BinaryWriter(File.Create(generated)))
+using (var mediaReader = new BinaryReader(File.OpenRead(mediaFile)))
+{
+    new IndexGenerator(handler).CreateIndex(indexWriter, mediaReader);
+}
+using (var indexReader = new BinaryReader(File.OpenRead(generated)))
+{
+    var index = new IndexFormatReader(indexReader);
+    Console.WriteLine($"Index of {Path.GetFileName(mediaFile)}: {index.StartTime:HH:mm:ss.fff} - {index.StopTime:HH:mm:ss.fff}");
+    foreach (var header in new IndexSearcher(index).GetMultipleSyncPointFrame(MajorFormat.Video, new[] { t0.AddSeconds(0.5), t0.AddSeconds(1.7) }))
+    {
+        Console.WriteLine($"  sync point: {header}");
+    }
+}
+
+// Metadata: application data split off into a metadata file and read back; the media goes to a counter.
+var mediaCounter = new FrameCounter();
+var splitter = new MetadataSplitter(mediaCounter, new MetadataFileWriter(store));
+splitter.Start();
+splitter.Write(new MediaFrame(MajorFormat.StartOfStream, FrameType.Unknown, false, t0, Array.Empty<byte>()));
+for (int i = 0; i < 3; i++)
+{
+    splitter.Write(Video(i));
+    splitter.Write(new MediaFrame(MajorFormat.ApplicationData, FrameType.KeyFrame, false, t0.AddSeconds(i), System.Text.Encoding.UTF8.GetBytes($"<event id=\"{i}\"/>")));
+}
+splitter.Write(MediaFrame.CreateEndOfStreamFrame(EndOfStreamDescription.EndOfStream));
+splitter.Stop();
+Console.WriteLine($"Media sink got {mediaCounter.Count} frames");
+var metadataReader = new MetadataFileReader(store);
+metadataReader.SetTimeInterval(t0, t0.AddMinutes(1));
+metadataReader.Start();
+while ((frame = metadataReader.Read()).MajorFormat != MajorFormat.EndOfStream)
+{
+    Console.WriteLine($"Metadata {frame.StartTime:HH:mm:ss}: {System.Text.Encoding.UTF8.GetString(frame.GetData())}");
+}
+
+// Digital signature: the simple checksum of a frame, checked against its data and a changed copy.
+var signed = Video(3);
+uint signature = SimpleChecksumDigitalSignature.CalculateDigitalSignature(signed);
+Console.WriteLine($"Checksum {signature:X8}: as stored {SimpleChecksumDigitalSignature.VerifyDigitalSignature(signed.GetData(), signed.StartTime, signature)}, " +
+    $"shortened {SimpleChecksumDigitalSignature.VerifyDigitalSignature(new byte[10], signed.StartTime, signature)}");
+
+/// <summary>
+/// Keeps recording, index and metadata files in one folder, as the host application does, and
+/// finds a file pair by the start time in its index.
+/// </summary>
+internal sealed class FolderRecordingStore(string folder) : IRecordingStreamProvider, IRecordingStreamSearcher, IMetadataStreamSearcher
+{
+    private int metadataFilesRead;
+
+    public event EventHandler<EventArgs> RenewalRequested;
+
+    public List<(string Media, string Index)> Files { get; } = new();
+
+    public List<string> MetadataFiles { get; } = new();
+
+    public FileWriterId CurrentFileWriterId => new(Files.Count);
+
+    public Stream ProvideMediaStream(long preallocationSize = 0)
+    {
+        string name = Path.Combine(folder, $"recording{Files.Count}");
+        Files.Add((name + ".med", name + ".idx"));
+        return File.Create(Files[^1].Media);
+    }
+
+    public Stream ProvideIndexStream() => File.Create(Files[^1].Index);
+
+    public Stream ProvideMetadataStream()
+    {
+        MetadataFiles.Add(Path.Combine(folder, $"metadata{MetadataFiles.Count}{MetadataFileFormatHandler.DefaultFileNameSuffix}"));
+        return File.Create(MetadataFiles[^1]);
+    }
+
+    public void RequestRenewal() => RenewalRequested?.Invoke(this, EventArgs.Empty);
+
+    public void ResetStreams()
+    {
+    }
+
+    public RecordingStreamPair TryGetRecordingStreamPair(DateTime timestamp) =>
+        Open(Files.LastOrDefault(f => StartTime(f.Index) <= timestamp));
+
+    public RecordingStreamPair TryGetContinuedRecordingStreamPair(DateTime timestamp, DateTime stopTime) =>
+        Open(Files.FirstOrDefault(f => StartTime(f.Index) > timestamp && StartTime(f.Index) <= stopTime));
+
+    public Stream GetMetadataStream(DateTime timestamp) =>
+        metadataFilesRead < MetadataFiles.Count ? File.OpenRead(MetadataFiles[metadataFilesRead++]) : null;
+
+    private static DateTime StartTime(string indexFile)
+    {
+        using var reader = new BinaryReader(File.OpenRead(indexFile));
+        return new IndexFormatReader(reader).StartTime;
+    }
+
+    private static RecordingStreamPair Open((string Media, string Index) file) =>
+        file.Media == null ? null : new RecordingStreamPair(File.OpenRead(file.Media), File.OpenRead(file.Index));
+}
+
+/// <summary>Counts the frames written to it.</summary>
+internal sealed class FrameCounter : IFlushableMediaFrameWriteFilter
+{
+    public int Count { get; private set; }
+
+    public void Write(MediaFrame item) => Count++;
+
+    public void Start()
+    {
+    }
+
+    public void Stop()
+    {
+    }
+
+    public void Flush()
+    {
+    }
+
+    public FilterInfo GetFilterInfo() => new(nameof(FrameCounter), GetHashCode());
+}

@@ -1,0 +1,56 @@
+using Shared.VideoProcessing.MediaFileFormat;
+using Shared.VideoProcessing.MediaFileFormat.Index;
+using Shared.VideoProcessing.MediaFileFormat.Metadata;
+
+namespace Tests.Helpers;
+
+/// <summary>
+/// Keeps recording files in memory, as the host application keeps them on disk: hands out new
+/// streams to the writers and finds a file pair by the times in its index.
+/// </summary>
+internal sealed class RecordingStore : IRecordingStreamProvider, IRecordingStreamSearcher, IMetadataStreamSearcher
+{
+    private readonly List<(MemoryStream Media, MemoryStream Index)> files = new();
+    private readonly List<MemoryStream> metadataFiles = new();
+    private int metadataFilesRead;
+
+    public event EventHandler<EventArgs> RenewalRequested;
+
+    public int FileCount => files.Count;
+
+    public FileWriterId CurrentFileWriterId => new(files.Count);
+
+    public Stream ProvideMediaStream(long preallocationSize = 0)
+    {
+        files.Add((new MemoryStream(), new MemoryStream()));
+        return files[^1].Media;
+    }
+
+    public Stream ProvideIndexStream() => files[^1].Index;
+
+    public Stream ProvideMetadataStream()
+    {
+        metadataFiles.Add(new MemoryStream());
+        return metadataFiles[^1];
+    }
+
+    public void RequestRenewal() => RenewalRequested?.Invoke(this, EventArgs.Empty);
+
+    public void ResetStreams()
+    {
+    }
+
+    public RecordingStreamPair TryGetRecordingStreamPair(DateTime timestamp) =>
+        Pairs().LastOrDefault(p => p.Start <= timestamp).Pair;
+
+    public RecordingStreamPair TryGetContinuedRecordingStreamPair(DateTime timestamp, DateTime stopTime) =>
+        Pairs().FirstOrDefault(p => p.Start > timestamp && p.Start <= stopTime).Pair;
+
+    /// <summary>Hands out the metadata files one after the other.</summary>
+    public Stream GetMetadataStream(DateTime timestamp) =>
+        metadataFilesRead < metadataFiles.Count ? new MemoryStream(metadataFiles[metadataFilesRead++].ToArray()) : null;
+
+    private IEnumerable<(DateTime Start, RecordingStreamPair Pair)> Pairs() =>
+        files.Select(f => (new IndexFormatReader(new BinaryReader(new MemoryStream(f.Index.ToArray()))).StartTime,
+            new RecordingStreamPair(new MemoryStream(f.Media.ToArray()), new MemoryStream(f.Index.ToArray()))));
+}

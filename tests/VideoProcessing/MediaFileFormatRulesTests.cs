@@ -1,0 +1,169 @@
+using Axis.MediaStreaming;
+using Axis.MediaStreaming.MediaExceptions;
+using Shared.VideoProcessing.MediaFileFormat;
+using Shared.VideoProcessing.MediaFileFormat.Index;
+using Shared.VideoProcessing.MediaFileFormat.Metadata;
+using Shared.VideoProcessing.MediaFileFormat.Private;
+using Tests.Helpers;
+using Xunit;
+
+namespace Tests.VideoProcessing;
+
+public class MediaFileFormatRulesTests
+{
+    private static readonly DateTime T0 = new(2026, 12, 25, 10, 0, 0, DateTimeKind.Utc);
+    private readonly MediaFileFormatTests recording = new();
+    private readonly MediaFileFormatHandler handler = new(new StoredFrameConversionService(new AxisMediaTypeService()));
+
+    [Fact]
+    public void IndexGeneratedFromAMediaFileFindsTheSyncPointBeforeATime()
+    {
+        var (media, _) = recording.WriteRecording(12);
+        var index = new MemoryStream();
+        new IndexGenerator(handler).CreateIndex(new BinaryWriter(index), new BinaryReader(media));
+
+        var reader = new IndexFormatReader(new BinaryReader(new MemoryStream(index.ToArray())));
+        var searcher = new IndexSearcher(reader);
+        var found = searcher.GetMultipleSyncPointFrame(MajorFormat.Video, new[] { MediaFileFormatTests.Video(7).StartTime, MediaFileFormatTests.Video(11).StartTime });
+
+        Assert.Equal(MediaFileFormatTests.Video(0).StartTime, reader.StartTime);
+        Assert.Equal(new[] { MediaFileFormatTests.Video(5).StartTime, MediaFileFormatTests.Video(10).StartTime }, found.Select(h => h.Time));
+        Assert.All(found, h => Assert.True(h.IsSyncPoint));
+    }
+
+    [Fact]
+    public void MetadataSplitterWritesApplicationDataToAMetadataFileThatIsReadBack()
+    {
+        var store = new RecordingStore();
+        var media = new FrameList();
+        var mediaSink = media;
+        var splitter = new MetadataSplitter(mediaSink, new MetadataFileWriter(store));
+        splitter.Start();
+        splitter.Write(new MediaFrame(MajorFormat.StartOfStream, FrameType.Unknown, false, T0, Array.Empty<byte>()));
+        for (int i = 0; i < 3; i++)
+        {
+            splitter.Write(MediaFileFormatTests.Video(i));
+            splitter.Write(new MediaFrame(MajorFormat.ApplicationData, FrameType.KeyFrame, false, T0.AddSeconds(i), new[] { (byte)i }));
+        }
+        splitter.Write(MediaFrame.CreateEndOfStreamFrame(EndOfStreamDescription.EndOfStream));
+        splitter.Stop();
+
+        var reader = new MetadataFileReader(store);
+        reader.SetTimeInterval(T0, T0.AddHours(1));
+        reader.Start();
+        var metadata = new List<MediaFrame>();
+        for (var frame = reader.Read(); frame.MajorFormat != MajorFormat.EndOfStream; frame = reader.Read())
+        {
+            metadata.Add(frame);
+        }
+
+        Assert.Equal(3, media.Count(f => f.MajorFormat == MajorFormat.Video));
+        Assert.Equal(new byte[] { 0, 1, 2 }, metadata.Select(f => f.Data[0]));
+        Assert.Equal(T0.AddSeconds(2), metadata[2].StartTime);
+        Assert.All(metadata, f => Assert.Equal(MajorFormat.MetadataInfo, f.MajorFormat));
+    }
+
+    [Fact]
+    public void FrameRateLimiterThinsTheVideoThatARecordingReaderReturns()
+    {
+        var (media, index) = recording.WriteRecording(50);
+        var limiter = new MediaFrameRateLimiter { Limit = 5 };
+        var reader = new FileFormatReader(new MediaFormatReader(handler, new BinaryReader(media)), new IndexFormatReader(new BinaryReader(index)),
+            new AxisMediaTypeService(), handler, videoFrameRateLimiter: limiter);
+        reader.IsAudioRequested = false;
+        reader.Start();
+
+        var video = new List<MediaFrame>();
+        for (var frame = reader.Read(); frame.MajorFormat != MajorFormat.EndOfStream; frame = reader.Read())
+        {
+            if (frame.MajorFormat == MajorFormat.Video)
+            {
+                video.Add(frame);
+            }
+        }
+
+        Assert.True(limiter.IsFrameRateLimited);
+        Assert.InRange(video.Count, 5, 25);
+        Assert.True(video[0].IsSyncPoint);
+    }
+
+    [Fact]
+    public void DataRateLimiterDropsFramesUntilTheNextSyncPoint()
+    {
+        var limiter = new MediaFrameDataRateLimiter { Limit = 10000 };
+        limiter.Include(T0, true, 1000);
+        limiter.Include(T0.AddSeconds(1), false, 1000);
+
+        Assert.False(limiter.ShouldInclude(T0.AddSeconds(2), false, 1000000));
+        limiter.Exclude(T0.AddSeconds(2), false, 1000000);
+        Assert.False(limiter.ShouldInclude(T0.AddSeconds(3), false, 10));
+        Assert.Throws<GeneralMediaException>(() => limiter.Include(T0.AddSeconds(3), false, 10));
+        Assert.True(limiter.ShouldInclude(T0.AddSeconds(4), true, 1000));
+        limiter.Include(T0.AddSeconds(4), true, 1000);
+        Assert.Throws<GeneralMediaException>(() => limiter.Include(T0.AddSeconds(4), true, 1000));
+        Assert.True(limiter.IsDataRateLimited);
+    }
+
+    [Fact]
+    public void DataRateCalculatorSmoothsSizeAndInterval()
+    {
+        var calculator = new DataRateCalculator(0.5);
+        calculator.Append(T0, 500);
+        calculator.Append(T0.AddSeconds(1), 1000);
+        calculator.Append(T0.AddSeconds(4), 3000);
+
+        Assert.Equal(875.0, calculator.CurrentDataRate);
+    }
+
+    [Fact]
+    public void SimpleChecksumTellsUnchangedModifiedAndMissingSignatures()
+    {
+        var frame = MediaFileFormatTests.Video(1);
+        var signature = SimpleChecksumDigitalSignature.CalculateDigitalSignature(frame);
+
+        Assert.Equal(DigitalSignatureResult.Ok, SimpleChecksumDigitalSignature.VerifyDigitalSignature(frame.GetData(), frame.StartTime, signature));
+        Assert.Equal(DigitalSignatureResult.Modified, SimpleChecksumDigitalSignature.VerifyDigitalSignature(new byte[5], frame.StartTime, signature));
+        Assert.Equal(DigitalSignatureResult.NotFound, SimpleChecksumDigitalSignature.VerifyDigitalSignature(frame.GetData(), frame.StartTime, 0));
+    }
+
+    [Fact]
+    public void ReadersRejectBadHeadersAndUnsupportedVersions()
+    {
+        static BinaryReader File(params uint[] values)
+        {
+            var stream = new MemoryStream();
+            var writer = new BinaryWriter(stream);
+            Array.ForEach(values, writer.Write);
+            stream.Position = 0;
+            return new BinaryReader(stream);
+        }
+
+        Assert.Throws<GeneralMediaException>(() => new MediaFormatReader(handler, File()).GetFrame());
+        Assert.Throws<UnsupportedVersionMediaException>(() => new MediaFormatReader(handler, File(1, 0)).GetFrame());
+        Assert.Throws<GeneralMediaException>(() => new MediaFormatReader(handler, File(5, 99, 0)).GetFrame());
+        Assert.Throws<UnsupportedVersionMediaException>(() => new IndexFormatReader(File(7)).Read());
+        Assert.Throws<UnsupportedVersionMediaException>(() => new MetadataFormatReader(File(3, 0)).GetFrame());
+        var writer = new FileFormatWriter(new MediaFormatWriter(handler, new BinaryWriter(new MemoryStream())), new IndexFormatWriter(new BinaryWriter(new MemoryStream())));
+        writer.Start();
+        Assert.Throws<ArgumentException>(() => writer.Write(MediaFileFormatTests.Video(0)));
+    }
+
+    private sealed class FrameList : List<MediaFrame>, IFlushableMediaFrameWriteFilter
+    {
+        public void Write(MediaFrame item) => Add(item);
+
+        public void Start()
+        {
+        }
+
+        public void Stop()
+        {
+        }
+
+        public void Flush()
+        {
+        }
+
+        public FilterInfo GetFilterInfo() => new(nameof(FrameList), GetHashCode());
+    }
+}
