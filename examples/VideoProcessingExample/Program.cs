@@ -142,7 +142,7 @@ internal sealed class FolderRecordingStore(string folder) : IRecordingStreamProv
         Open(Files.LastOrDefault(f => StartTime(f.Index) <= timestamp));
 
     public RecordingStreamPair TryGetContinuedRecordingStreamPair(DateTime timestamp, DateTime stopTime) =>
-        Open(Files.FirstOrDefault(f => StartTime(f.Index) > timestamp && StartTime(f.Index) <= stopTime));
+        Open(Files.FirstOrDefault(f => StartTime(f.Index) is var start && start > timestamp && start <= stopTime));
 
     public Stream GetMetadataStream(DateTime timestamp) =>
         metadataFilesRead < MetadataFiles.Count ? File.OpenRead(MetadataFiles[metadataFilesRead++]) : null;

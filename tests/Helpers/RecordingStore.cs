@@ -41,16 +41,18 @@ internal sealed class RecordingStore : IRecordingStreamProvider, IRecordingStrea
     }
 
     public RecordingStreamPair TryGetRecordingStreamPair(DateTime timestamp) =>
-        Pairs().LastOrDefault(p => p.Start <= timestamp).Pair;
+        Open(files.LastOrDefault(f => StartTime(f.Index) <= timestamp));
 
     public RecordingStreamPair TryGetContinuedRecordingStreamPair(DateTime timestamp, DateTime stopTime) =>
-        Pairs().FirstOrDefault(p => p.Start > timestamp && p.Start <= stopTime).Pair;
+        Open(files.FirstOrDefault(f => StartTime(f.Index) is var start && start > timestamp && start <= stopTime));
 
     /// <summary>Hands out the metadata files one after the other.</summary>
     public Stream GetMetadataStream(DateTime timestamp) =>
         metadataFilesRead < metadataFiles.Count ? new MemoryStream(metadataFiles[metadataFilesRead++].ToArray()) : null;
 
-    private IEnumerable<(DateTime Start, RecordingStreamPair Pair)> Pairs() =>
-        files.Select(f => (new IndexFormatReader(new BinaryReader(new MemoryStream(f.Index.ToArray()))).StartTime,
-            new RecordingStreamPair(new MemoryStream(f.Media.ToArray()), new MemoryStream(f.Index.ToArray()))));
+    private static DateTime StartTime(MemoryStream index) =>
+        new IndexFormatReader(new BinaryReader(new MemoryStream(index.ToArray()))).StartTime;
+
+    private static RecordingStreamPair Open((MemoryStream Media, MemoryStream Index) file) =>
+        file.Media == null ? null : new RecordingStreamPair(new MemoryStream(file.Media.ToArray()), new MemoryStream(file.Index.ToArray()));
 }
