@@ -49,5 +49,14 @@ namespace Axis.Core.Contracts
                 throw new InvalidOperationException("Assertion failed: " + expression);
             }
         }
+
+        /// <summary>Throws, with the message and the name of the member concerned, when a condition does not hold.</summary>
+        public static void Requires(bool condition, string message, string memberName)
+        {
+            if (!condition)
+            {
+                throw new InvalidOperationException($"{message} ({memberName})");
+            }
+        }
     }
 }

@@ -6,5 +6,7 @@ namespace System.Linq
         public static bool IsEmpty<T>(this IEnumerable<T> source) => !source.Any();
 
         public static bool Contains<T>(this IEnumerable<T> source, Func<T, bool> predicate) => source.Any(predicate);
+
+        public static IEnumerable<T> Flatten<T>(this IEnumerable<IEnumerable<T>> source) => source.SelectMany(items => items);
     }
 }

@@ -12,8 +12,8 @@ namespace Axis.MediaStreaming
             Children = children ?? Array.Empty<FilterInfo>();
         }
 
-        public FilterInfo(string name, int hash, IReadOnlyDictionary<string, string> properties)
-            : this(name, hash)
+        public FilterInfo(string name, int hash, IReadOnlyDictionary<string, string> properties, params FilterInfo[] children)
+            : this(name, hash, children)
         {
             Properties = properties;
         }
@@ -57,8 +57,28 @@ namespace Axis.MediaStreaming
         void Start();
     }
 
+    /// <summary>Reads bytes: into a buffer, or the next array, null at the end.</summary>
+    public interface IByteReadFilter : IBaseFilter
+    {
+        int Read(byte[] buffer, int offset, int count);
+
+        byte[] Read();
+
+        void Start();
+    }
+
+    public interface IDataSpanReadFilter : IBaseFilter
+    {
+        /// <summary>Returns up to <paramref name="length"/> bytes; fewer at the end of the data.</summary>
+        DataSpan Read(uint length);
+
+        void Start();
+    }
+
     public interface ISourceFilter
     {
+        void Start();
+
         void EndStreaming();
 
         void AbortStreaming();

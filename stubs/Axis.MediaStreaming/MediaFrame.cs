@@ -84,6 +84,11 @@ namespace Axis.MediaStreaming
         LinearPcm,
     }
 
+    public static class MajorFormatDescription
+    {
+        public static string GetDescription(MajorFormat majorFormat) => majorFormat.ToString();
+    }
+
     /// <summary>A read-only view of a byte array.</summary>
     public readonly struct DataSpan
     {
@@ -101,6 +106,24 @@ namespace Axis.MediaStreaming
         public byte[] ToByteArray() => (byte[])(array ?? Array.Empty<byte>()).Clone();
 
         public static implicit operator DataSpan(byte[] array) => new(array);
+
+        public ByteArraySpan ToByteArraySpan() => new(array ?? Array.Empty<byte>(), 0, (uint)Length);
+
+        /// <summary>Hands the data, as byte array spans, to the writer.</summary>
+        public void WriteTo(Action<ByteArraySpan> writer) => writer(ToByteArraySpan());
+    }
+
+    /// <summary>Receives one segment of a span: its array, the segment's start in it and its length.</summary>
+    public delegate void WriteByteArraySegment(IReadOnlyList<byte> data, uint index, uint length);
+
+    /// <summary>A part of a byte array, handed on without copying.</summary>
+    public readonly struct ByteArraySpan(byte[] array, uint index, uint length)
+    {
+        public uint Length => length;
+
+        public void WriteTo(WriteByteArraySegment writer) => writer(array, index, length);
+
+        public static implicit operator ByteArraySpan(byte[] array) => new(array, 0, (uint)array.Length);
     }
 
     public class MediaFrame

@@ -17,7 +17,7 @@ namespace Axis.MediaStreaming
         double? FrameRate = null,
         byte[] SequenceHeader = null);
 
-    public class VideoInformation
+    public record VideoInformation
     {
         public VideoEncoding VideoEncoding { get; init; }
 
@@ -26,9 +26,14 @@ namespace Axis.MediaStreaming
         public double? FrameRate { get; init; }
     }
 
-    public class AudioInformation
+    public record AudioInformation
     {
         public AudioEncoding AudioEncoding { get; init; }
+    }
+
+    public record ApplicationDataInformation
+    {
+        public int StreamCount { get; init; }
     }
 
     public class MediaInformation
@@ -53,6 +58,8 @@ namespace Axis.MediaStreaming
         VideoInformation TryGetVideoInformation(IReadOnlyList<AxisMediaType> mediaTypes);
 
         AudioInformation TryGetAudioInformation(IReadOnlyList<AxisMediaType> mediaTypes);
+
+        ApplicationDataInformation TryGetApplicationDataInformation(IReadOnlyList<AxisMediaType> mediaTypes);
     }
 
     public class AxisMediaTypeService : IAxisMediaTypeService
@@ -138,6 +145,11 @@ namespace Axis.MediaStreaming
         public AudioInformation TryGetAudioInformation(IReadOnlyList<AxisMediaType> mediaTypes) =>
             mediaTypes.FirstOrDefault(t => t.MajorFormat == MajorFormat.Audio) is { } audio
                 ? new AudioInformation { AudioEncoding = audio.AudioEncoding }
+                : null;
+
+        public ApplicationDataInformation TryGetApplicationDataInformation(IReadOnlyList<AxisMediaType> mediaTypes) =>
+            mediaTypes.Count(t => t.MajorFormat == MajorFormat.ApplicationData) is var count and > 0
+                ? new ApplicationDataInformation { StreamCount = count }
                 : null;
     }
 

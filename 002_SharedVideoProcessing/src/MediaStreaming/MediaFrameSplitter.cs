@@ -1,6 +1,7 @@
 using Axis.Core.Contracts;
 using Axis.Core.Logging;
 using Axis.MediaStreaming;
+using MediaExceptions = Axis.MediaStreaming.MediaExceptions;
 using System;
 using System.Collections.Generic;
 using System.Linq;

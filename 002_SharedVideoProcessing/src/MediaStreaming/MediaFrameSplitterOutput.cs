@@ -1,5 +1,6 @@
 using Axis.Core.Logging;
 using Axis.MediaStreaming;
+using MediaExceptions = Axis.MediaStreaming.MediaExceptions;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;

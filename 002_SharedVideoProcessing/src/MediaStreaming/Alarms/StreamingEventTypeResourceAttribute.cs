@@ -9,10 +9,10 @@ public sealed class StreamingEventTypeResourceAttribute : Attribute
     /// <summary>
     ///  Constructs an StreamingEventTypeResourceAttribute.
     /// </summary>
-    /// <param name="resourceName">The name of the resource string to use.</param>
-    public StreamingEventTypeResourceAttribute(string resourceName)
+    /// <param name="resourceTextId">The name of the resource string to use.</param>
+    public StreamingEventTypeResourceAttribute(string resourceTextId)
     {
-        ResourceName = resourceName;
+        ResourceName = resourceTextId;
     }
 
     /// <summary>
