@@ -4,6 +4,8 @@ using Shared.VideoProcessing.MediaFileFormat;
 using Shared.VideoProcessing.MediaFileFormat.Index;
 using Shared.VideoProcessing.MediaFileFormat.Metadata;
 using Shared.VideoProcessing.MediaFileFormat.Private;
+using Shared.VideoProcessing.MediaStreaming;
+using Shared.VideoProcessing.MediaStreaming.Alarms;
 
 Axis.Core.Logging.Log.MinimumLevel = Axis.Core.Logging.LogLevel.Error;
 var store = new FolderRecordingStore(Directory.CreateTempSubdirectory("video-processing-example").FullName);
@@ -101,6 +103,53 @@ uint signature = SimpleChecksumDigitalSignature.CalculateDigitalSignature(signed
 Console.WriteLine($"Checksum {signature:X8}: as stored {SimpleChecksumDigitalSignature.VerifyDigitalSignature(signed.GetData(), signed.StartTime, signature)}, " +
     $"shortened {SimpleChecksumDigitalSignature.VerifyDigitalSignature(new byte[10], signed.StartTime, signature)}");
 
+
+// Streaming: the recording looped as a live stream at its own pace, audio dropped, frames encrypted and decrypted
+// through CA.Core's AES service across an asynchronous buffer, with diagnostics at the end.
+var aes = new CA.Core.Security.Cryptography.AesEncryptionService();
+var key = aes.GenerateEncryptionKey();
+var received = new FrameCounter();
+var diagnostics = new DiagnosticFilter(new SystemClock(), types) { Output = received, UpdateInterval = TimeSpan.FromSeconds(1) };
+diagnostics.DiagnosticUpdate += (_, e) => Console.WriteLine($"Diagnostics: {e.Information.ToString().ReplaceLineEndings(" ")}");
+var firstVideo = new OnFirstVideoFrameWriteFilter { Output = new StreamMetricsFilter { Output = diagnostics }, OnFirstVideoFrame = f => Console.WriteLine($"First live video frame at {f.StartTime:HH:mm:ss.fff}") };
+var buffer = new AsynchronousFrameBuffer(10, doFlushOnStop: true) { Output = new MediaFrameDecryptionFilter(aes, key) { Output = firstVideo } };
+var discarder = new MediaFrameDiscarder(types, discardAudio: true, discardApplicationData: false) { Output = new MediaFrameEncryptionFilter(aes, key) { Output = buffer } };
+var live = new LiveTimeAdjustmentFilter { Output = new MediaFrameStartTimeWaitFilter { Output = discarder } };
+var looping = new FileLoopingFilter(() =>
+{
+    var file = new FileSource(store.Files[0]);
+    return new FileLoopingFilters { SourceFilter = file, ReadFilter = new FileFormatReader(new MediaFormatReader(handler, file.Media), new IndexFormatReader(file.Index), types, handler) };
+});
+looping.Start();
+live.Start();
+for (int i = 0; i < 130; i++)
+{
+    live.Write(looping.Read());
+}
+looping.EndStreaming();
+live.Stop();
+Console.WriteLine($"Live stream: {received.Count} of 130 frames passed on in real time without audio");
+
+// Splitting: one stream fanned out to a reader that joins late and starts from the pre-roll.
+var fanOut = new MediaFrameSplitter(types, new PreRollBuffer());
+fanOut.Start();
+fanOut.Write(new MediaFrame(MajorFormat.Metadata, FrameType.Unknown, false, t0, mediaType.Data));
+for (int i = 0; i < 30; i++)
+{
+    fanOut.Write(Video(i));
+}
+using (var lateReader = fanOut.GetSplitterOutput(true, TimeSpan.FromSeconds(1), (frames, bytes) => frames > 100))
+{
+    fanOut.Write(Video(30));
+    fanOut.Stop();
+    var preRoll = 0;
+    while ((frame = lateReader.Read()).MajorFormat != MajorFormat.EndOfStream)
+    {
+        preRoll += frame.PreRoll ? 1 : 0;
+    }
+    Console.WriteLine($"Late reader got {preRoll} pre-roll frames; a lost connection is reported as '{new Axis.MediaStreaming.MediaExceptions.NetworkMediaException("lost").GetStreamingEventType().GetEventTypeExtendedMessage()}'");
+}
+
 /// <summary>
 /// Keeps recording, index and metadata files in one folder, as the host application does, and
 /// finds a file pair by the start time in its index.
@@ -177,4 +226,36 @@ internal sealed class FrameCounter : IFlushableMediaFrameWriteFilter
     }
 
     public FilterInfo GetFilterInfo() => new(nameof(FrameCounter), GetHashCode());
+}
+
+/// <summary>The wall clock, as the host hands it to the filters.</summary>
+internal sealed class SystemClock : CA.Core.Time.ITimeSource
+{
+    public TimeZoneInfo LocalTimeZoneInfo => TimeZoneInfo.Local;
+
+    public DateTime Now => DateTime.Now;
+
+    public DateTime UtcNow => DateTime.UtcNow;
+
+    public Task DelayAsync(TimeSpan dueTime, CancellationToken ct) => Task.Delay(dueTime, ct);
+}
+
+/// <summary>Opens a recorded file pair as the source of a looped stream.</summary>
+internal sealed class FileSource((string Media, string Index) file) : ISourceFilter
+{
+    public BinaryReader Media { get; } = new(File.OpenRead(file.Media));
+
+    public BinaryReader Index { get; } = new(File.OpenRead(file.Index));
+
+    public void Start()
+    {
+    }
+
+    public void EndStreaming()
+    {
+        Media.Dispose();
+        Index.Dispose();
+    }
+
+    public void AbortStreaming() => EndStreaming();
 }

@@ -24,16 +24,22 @@ namespace Axis.MediaStreaming
         public Resolution Resolution { get; init; }
 
         public double? FrameRate { get; init; }
+
+        public override string ToString() => $"Video: {VideoEncoding} {Resolution.Width}x{Resolution.Height} {FrameRate} fps";
     }
 
     public record AudioInformation
     {
         public AudioEncoding AudioEncoding { get; init; }
+
+        public override string ToString() => $"Audio: {AudioEncoding}";
     }
 
     public record ApplicationDataInformation
     {
         public int StreamCount { get; init; }
+
+        public override string ToString() => $"Application data: {StreamCount} streams";
     }
 
     public class MediaInformation

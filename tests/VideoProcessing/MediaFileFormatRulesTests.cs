@@ -147,23 +147,4 @@ public class MediaFileFormatRulesTests
         writer.Start();
         Assert.Throws<ArgumentException>(() => writer.Write(MediaFileFormatTests.Video(0)));
     }
-
-    private sealed class FrameList : List<MediaFrame>, IFlushableMediaFrameWriteFilter
-    {
-        public void Write(MediaFrame item) => Add(item);
-
-        public void Start()
-        {
-        }
-
-        public void Stop()
-        {
-        }
-
-        public void Flush()
-        {
-        }
-
-        public FilterInfo GetFilterInfo() => new(nameof(FrameList), GetHashCode());
-    }
 }
