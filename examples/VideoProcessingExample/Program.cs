@@ -150,6 +150,26 @@ using (var lateReader = fanOut.GetSplitterOutput(true, TimeSpan.FromSeconds(1), 
     Console.WriteLine($"Late reader got {preRoll} pre-roll frames; a lost connection is reported as '{new Axis.MediaStreaming.MediaExceptions.NetworkMediaException("lost").GetStreamingEventType().GetEventTypeExtendedMessage()}'");
 }
 
+// Transcoding: the recording re-encoded from 10:00:01 on, with one redacted box; the outside codecs are stand-ins.
+var transcoded = new List<MediaFrame>();
+var redaction = new Shared.VideoProcessing.FrameProcessing.VideoRedactionConfiguration();
+redaction.BoundingBoxStates.Add(new() { KeyFrameStates = { new() { TimeStamp = t0, PositionX = 0.1, PositionY = 0.1, SizeX = 0.2, SizeY = 0.3 } } });
+var transcoder = new Shared.VideoProcessing.Transcoding.MediaFrameTranscodingFilter(types, new Axis.MediaStreaming.Codecs.Av1.Obu.ObuService(), t0.AddSeconds(1),
+    new Shared.VideoProcessing.Transcoding.TranscodingConfiguration { VideoEncodingFormat = Shared.VideoProcessing.Transcoding.TranscodingVideoEncodingFormat.H264, VideoRedactionConfiguration = redaction })
+{ Output = new FrameSink(transcoded) };
+var source = new MultipleFileReader(store, types, handler);
+source.SetTimeInterval(t0, t0.AddSeconds(2));
+source.Start();
+transcoder.Start();
+while ((frame = source.Read()).MajorFormat != MajorFormat.EndOfStream)
+{
+    transcoder.Write(frame);
+}
+transcoder.Stop();
+var transcodedTypes = types.GetMediaTypes(transcoded[0]);
+Console.WriteLine($"Transcoded: {string.Join(", ", transcodedTypes.Select(t => $"{t.MajorFormat} {(t.MajorFormat == MajorFormat.Video ? t.VideoEncoding : t.AudioEncoding)}"))}; " +
+    $"{transcoded.Count(f => f.MajorFormat == MajorFormat.Video)} video frames from {transcoded[1].StartTime:HH:mm:ss.fff}, {transcoded.Count(f => f.IsSyncPoint && f.MajorFormat == MajorFormat.Video)} key frames");
+
 /// <summary>
 /// Keeps recording, index and metadata files in one folder, as the host application does, and
 /// finds a file pair by the start time in its index.
@@ -204,6 +224,22 @@ internal sealed class FolderRecordingStore(string folder) : IRecordingStreamProv
 
     private static RecordingStreamPair Open((string Media, string Index) file) =>
         file.Media == null ? null : new RecordingStreamPair(File.OpenRead(file.Media), File.OpenRead(file.Index));
+}
+
+/// <summary>Keeps the frames written to it.</summary>
+internal sealed class FrameSink(List<MediaFrame> frames) : IWriteFilter<MediaFrame>
+{
+    public void Write(MediaFrame item) => frames.Add(item);
+
+    public void Start()
+    {
+    }
+
+    public void Stop()
+    {
+    }
+
+    public FilterInfo GetFilterInfo() => new(nameof(FrameSink), GetHashCode());
 }
 
 /// <summary>Counts the frames written to it.</summary>

@@ -1,7 +1,7 @@
 // Stand-in for the vendor media framework Axis.MediaStreaming (not served by any registry):
 // media types, the information read from them, and the service that turns them into the data of a
 // MediaType frame and back. The byte layout is this stand-in's own: a count, then for each type its
-// major format, encoding, width, height, frame rate and sequence header.
+// major format, encoding, width, height, frame rate, sequence header and picture aspect ratio.
 namespace Axis.MediaStreaming
 {
     using System.Text;
@@ -15,7 +15,20 @@ namespace Axis.MediaStreaming
         AudioEncoding AudioEncoding = AudioEncoding.None,
         Resolution Resolution = default,
         double? FrameRate = null,
-        byte[] SequenceHeader = null);
+        byte[] SequenceHeader = null,
+        AspectRatio PictureAspectRatio = default);
+
+    /// <summary>The shape of a picture as shown, such as 16:9.</summary>
+    public readonly record struct AspectRatio(uint Width, uint Height);
+
+    public enum DirectShowMediaSubtype
+    {
+        Unknown,
+        H264,
+        Mjpg,
+        NV12,
+        Yuy2,
+    }
 
     public record VideoInformation
     {
@@ -24,6 +37,10 @@ namespace Axis.MediaStreaming
         public Resolution Resolution { get; init; }
 
         public double? FrameRate { get; init; }
+
+        public DirectShowMediaSubtype DirectShowMediaSubtype { get; init; }
+
+        public AspectRatio PictureAspectRatio { get; init; }
 
         public override string ToString() => $"Video: {VideoEncoding} {Resolution.Width}x{Resolution.Height} {FrameRate} fps";
     }
@@ -66,6 +83,19 @@ namespace Axis.MediaStreaming
         AudioInformation TryGetAudioInformation(IReadOnlyList<AxisMediaType> mediaTypes);
 
         ApplicationDataInformation TryGetApplicationDataInformation(IReadOnlyList<AxisMediaType> mediaTypes);
+
+        AxisMediaType TryGetVideoType(IReadOnlyList<AxisMediaType> mediaTypes);
+
+        AxisMediaType TryGetAudioType(IReadOnlyList<AxisMediaType> mediaTypes);
+
+        VideoInformation GetVideoInformation(AxisMediaType videoType);
+
+        MediaFrame CreateMediaTypeFrame(AxisMediaType mediaType);
+
+        AxisMediaType CreateMjpegVideoTypeWithPictureAspectRatio(Resolution resolution, AspectRatio pictureAspectRatio, double? frameRate);
+
+        /// <summary>An H.264 type whose sequence header holds the given parameter sets, each after a start code.</summary>
+        AxisMediaType CreateH264VideoType(DataSpan[] parameterSets, double? frameRate, DirectShowMediaSubtype subtype, AspectRatio pictureAspectRatio);
     }
 
     public class AxisMediaTypeService : IAxisMediaTypeService
@@ -87,13 +117,15 @@ namespace Axis.MediaStreaming
                     var resolution = new Resolution(reader.ReadUInt32(), reader.ReadUInt32());
                     var frameRate = reader.ReadDouble();
                     var header = reader.ReadBytes(reader.ReadInt32());
+                    var aspectRatio = new AspectRatio(reader.ReadUInt32(), reader.ReadUInt32());
                     types.Add(new AxisMediaType(
                         majorFormat,
                         majorFormat == MajorFormat.Video ? (VideoEncoding)encoding : VideoEncoding.None,
                         majorFormat == MajorFormat.Audio ? (AudioEncoding)encoding : AudioEncoding.None,
                         resolution,
                         double.IsNaN(frameRate) ? null : frameRate,
-                        header));
+                        header,
+                        aspectRatio));
                 }
                 return types;
             }
@@ -121,6 +153,8 @@ namespace Axis.MediaStreaming
                     var header = type.SequenceHeader ?? Array.Empty<byte>();
                     writer.Write(header.Length);
                     writer.Write(header);
+                    writer.Write(type.PictureAspectRatio.Width);
+                    writer.Write(type.PictureAspectRatio.Height);
                 }
             }
             return new MediaFrame(MajorFormat.MediaType, FrameType.Unknown, false, DateTime.MinValue, stream.ToArray());
@@ -144,9 +178,45 @@ namespace Axis.MediaStreaming
         }
 
         public VideoInformation TryGetVideoInformation(IReadOnlyList<AxisMediaType> mediaTypes) =>
-            mediaTypes.FirstOrDefault(t => t.MajorFormat == MajorFormat.Video) is { } video
-                ? new VideoInformation { VideoEncoding = video.VideoEncoding, Resolution = video.Resolution, FrameRate = video.FrameRate }
-                : null;
+            TryGetVideoType(mediaTypes) is { } video ? GetVideoInformation(video) : null;
+
+        public AxisMediaType TryGetVideoType(IReadOnlyList<AxisMediaType> mediaTypes) => mediaTypes.FirstOrDefault(t => t.MajorFormat == MajorFormat.Video);
+
+        public AxisMediaType TryGetAudioType(IReadOnlyList<AxisMediaType> mediaTypes) => mediaTypes.FirstOrDefault(t => t.MajorFormat == MajorFormat.Audio);
+
+        /// <summary>Without a stored aspect ratio, the picture is taken to have square pixels.</summary>
+        public VideoInformation GetVideoInformation(AxisMediaType videoType) => new()
+        {
+            VideoEncoding = videoType.VideoEncoding,
+            Resolution = videoType.Resolution,
+            FrameRate = videoType.FrameRate,
+            DirectShowMediaSubtype = videoType.VideoEncoding switch
+            {
+                VideoEncoding.H264 => DirectShowMediaSubtype.H264,
+                VideoEncoding.Jpeg or VideoEncoding.MJpeg => DirectShowMediaSubtype.Mjpg,
+                _ => DirectShowMediaSubtype.Unknown,
+            },
+            PictureAspectRatio = videoType.PictureAspectRatio != default ? videoType.PictureAspectRatio : Reduce(videoType.Resolution),
+        };
+
+        public MediaFrame CreateMediaTypeFrame(AxisMediaType mediaType) => CreateMediaTypeFrame(new[] { mediaType });
+
+        public AxisMediaType CreateMjpegVideoTypeWithPictureAspectRatio(Resolution resolution, AspectRatio pictureAspectRatio, double? frameRate) =>
+            new(MajorFormat.Video, VideoEncoding.MJpeg, Resolution: resolution, FrameRate: frameRate, PictureAspectRatio: pictureAspectRatio);
+
+        public AxisMediaType CreateH264VideoType(DataSpan[] parameterSets, double? frameRate, DirectShowMediaSubtype subtype, AspectRatio pictureAspectRatio) =>
+            new(MajorFormat.Video, VideoEncoding.H264, FrameRate: frameRate,
+                SequenceHeader: parameterSets.SelectMany(set => StartCode.Concat(set.ToByteArray())).ToArray(), PictureAspectRatio: pictureAspectRatio);
+
+        private static AspectRatio Reduce(Resolution resolution)
+        {
+            uint a = resolution.Width, b = resolution.Height;
+            while (b != 0)
+            {
+                (a, b) = (b, a % b);
+            }
+            return a == 0 ? default : new AspectRatio(resolution.Width / a, resolution.Height / a);
+        }
 
         public AudioInformation TryGetAudioInformation(IReadOnlyList<AxisMediaType> mediaTypes) =>
             mediaTypes.FirstOrDefault(t => t.MajorFormat == MajorFormat.Audio) is { } audio

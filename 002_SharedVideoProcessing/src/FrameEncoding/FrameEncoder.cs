@@ -25,6 +25,26 @@ namespace Shared.VideoProcessing.FrameEncoding
         private MediaBuffer outputBuffer;
 
         /// <summary>
+        /// Sets up an encoder from the given input type to the first output type with the given
+        /// subtype.
+        /// </summary>
+        public FrameEncoder(AmMediaType inputMediaType, Guid outputMediaSubType)
+        {
+            Parameter.RequiresNotNull(inputMediaType);
+
+            this.log = Log.Create();
+            this.axisVideoEncoder = new VideoEncoder();
+            FrameDecoding.Utility.ThrowExceptionForHResult(this.axisVideoEncoder.SetInputType(0, inputMediaType, 0), "Failed to set encoder input type");
+
+            using (AmMediaType outputMediaType = MediaObjectUtility.GetMatchingOutputMediaType(this.axisVideoEncoder, outputMediaSubType))
+            {
+                FrameDecoding.Utility.ThrowExceptionForHResult(this.axisVideoEncoder.SetOutputType(0, outputMediaType, 0), "Failed to set encoder output type");
+            }
+
+            InitializeOutputBuffer();
+        }
+
+        /// <summary>
         /// Returns the same buffer every call. The next Encode overwrites it, so consume the result
         /// first.
         /// </summary>
@@ -101,7 +121,10 @@ namespace Shared.VideoProcessing.FrameEncoding
             // A failing FreeStreamingResources throws before the COM release and before isDisposed
             // is set. A later Dispose then attempts both again.
             FrameDecoding.Utility.ThrowExceptionForHResult(this.axisVideoEncoder.FreeStreamingResources(), "Failed to free streaming resources");
-            Marshal.ReleaseComObject(this.axisVideoEncoder);
+            if (Marshal.IsComObject(this.axisVideoEncoder))
+            {
+                Marshal.ReleaseComObject(this.axisVideoEncoder);
+            }
         }
 
         #endregion

@@ -167,7 +167,10 @@ namespace Shared.VideoProcessing.FrameProcessing
 
         private void DisposeUnmanagedResources()
         {
-            Marshal.ReleaseComObject(this.axisImageProcessor);
+            if (Marshal.IsComObject(this.axisImageProcessor))
+            {
+                Marshal.ReleaseComObject(this.axisImageProcessor);
+            }
         }
 
         #endregion

@@ -107,6 +107,7 @@ public class MediaFrameTranscodingFilter : IWriteFilter<MediaFrame>
                     else
                     {
                         this.output.Write(mediaFrame);
+                        this.isMediaTypeSent = true;
                     }
 
                     break;
