@@ -173,6 +173,29 @@ public class MediaStreamingTests
     }
 
     [Fact]
+    public void StreamMetricsFilterLogsTheVideoFramesAndDurationOnStop()
+    {
+        var sink = new FrameList();
+        var metrics = new StreamMetricsFilter { Output = sink };
+        var log = new StringWriter();
+        var (output, level) = (Axis.Core.Logging.Log.Output, Axis.Core.Logging.Log.MinimumLevel);
+        (Axis.Core.Logging.Log.Output, Axis.Core.Logging.Log.MinimumLevel) = (log, Axis.Core.Logging.LogLevel.Debug);
+        try
+        {
+            metrics.Start();
+            new[] { Video(0), Frame(MajorFormat.Audio, 1), Video(1), Video(2) }.ToList().ForEach(metrics.Write);
+            metrics.Stop();
+        }
+        finally
+        {
+            (Axis.Core.Logging.Log.Output, Axis.Core.Logging.Log.MinimumLevel) = (output, level);
+        }
+
+        Assert.Contains("written 3 video frames with a duration of 00:00:00.0800000", log.ToString());
+        Assert.Equal(4, sink.Count);
+    }
+
+    [Fact]
     public void FirstVideoFrameCallbackRunsOnce()
     {
         var seen = new List<MediaFrame>();
