@@ -1,5 +1,6 @@
 // Runs each job of Shared.VideoProcessing on frames made here and prints the results.
 using Axis.MediaStreaming;
+using Shared.VideoProcessing.Export;
 using Shared.VideoProcessing.MediaFileFormat;
 using Shared.VideoProcessing.MediaFileFormat.Index;
 using Shared.VideoProcessing.MediaFileFormat.Metadata;
@@ -169,6 +170,30 @@ transcoder.Stop();
 var transcodedTypes = types.GetMediaTypes(transcoded[0]);
 Console.WriteLine($"Transcoded: {string.Join(", ", transcodedTypes.Select(t => $"{t.MajorFormat} {(t.MajorFormat == MajorFormat.Video ? t.VideoEncoding : t.AudioEncoding)}"))}; " +
     $"{transcoded.Count(f => f.MajorFormat == MajorFormat.Video)} video frames from {transcoded[1].StartTime:HH:mm:ss.fff}, {transcoded.Count(f => f.IsSyncPoint && f.MajorFormat == MajorFormat.Video)} key frames");
+
+// Export: the first two seconds of the recording to a container file (a stand-in layout), with a playlist and event metadata.
+var exportFolder = Path.GetDirectoryName(store.Files[0].Media);
+var exportFile = Path.Combine(exportFolder, "export.asf");
+var exportAttributes = new AxisExportAttributes("1", "camera-1", "Entrance", FilePlayerTiltOrientation.Wall, "Motion", t0, t0.AddSeconds(2), null, null, "Example export", true, false, FilePlayerQuality.High);
+await new AsfContainerWriter(types, exportAttributes).WriteContainerAsync(exportFile, (filter, ct) =>
+{
+    var exportReader = new MultipleFileReader(store, types, handler);
+    exportReader.SetTimeInterval(t0, t0.AddSeconds(2));
+    exportReader.Start();
+    filter.Start();
+    while ((frame = exportReader.Read()).MajorFormat != MajorFormat.EndOfStream)
+    {
+        filter.Write(frame);
+    }
+    filter.Stop();
+    return Task.CompletedTask;
+}, CancellationToken.None);
+using (var playlist = File.Create(Path.Combine(exportFolder, "export.asx")))
+{
+    AsxPlaylist.CreatePlaylist(playlist, "Entrance export", new[] { exportFile }, stripFilePath: true);
+}
+var exportMetadata = new ExportMetadata { DurationEvents = new() { new() { Name = "Motion", StartTime = t0, StopTime = t0.AddSeconds(1.5) } } };
+Console.WriteLine($"Exported {File.ReadLines(exportFile).Count(l => l.StartsWith("Sample ", StringComparison.Ordinal))} samples; metadata {Newtonsoft.Json.JsonConvert.SerializeObject(exportMetadata)}");
 
 /// <summary>
 /// Keeps recording, index and metadata files in one folder, as the host application does, and

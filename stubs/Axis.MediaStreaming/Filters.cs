@@ -75,6 +75,24 @@ namespace Axis.MediaStreaming
         void Start();
     }
 
+    /// <summary>
+    /// Converts raw video of one subtype into another. The stand-in media types hold no raw video,
+    /// so frames go through unchanged.
+    /// </summary>
+    public class MediaTypeConversionFilter(DirectShowMediaSubtype inputFormat, DirectShowMediaSubtype outputFormat) : IWriteFilter<MediaFrame>
+    {
+        public IWriteFilter<MediaFrame> Output { get; set; }
+
+        public void Write(MediaFrame item) => Output.Write(item);
+
+        public void Start() => Output.Start();
+
+        public void Stop() => Output.Stop();
+
+        public FilterInfo GetFilterInfo() =>
+            new(nameof(MediaTypeConversionFilter), GetHashCode(), new Dictionary<string, string> { ["input"] = $"{inputFormat}", ["output"] = $"{outputFormat}" }, Output.GetFilterInfo());
+    }
+
     public interface ISourceFilter
     {
         void Start();

@@ -97,7 +97,10 @@ public class AsfWriter : IWriteFilter<MediaFrame>
         // COM reference stays alive.
         var axisFileWriter = new AxisFileWriterClass();
         var returnValue = axisFileWriter.CheckRecordingCapability();
-        Marshal.FinalReleaseComObject(axisFileWriter);
+        if (Marshal.IsComObject(axisFileWriter))
+        {
+            Marshal.FinalReleaseComObject(axisFileWriter);
+        }
         return returnValue;
     }
 
@@ -162,7 +165,10 @@ public class AsfWriter : IWriteFilter<MediaFrame>
             this.log.Warn("Error when finalizing file. {0}", e);
         }
 
-        Marshal.FinalReleaseComObject(this.axisFileWriter);
+        if (Marshal.IsComObject(this.axisFileWriter))
+        {
+            Marshal.FinalReleaseComObject(this.axisFileWriter);
+        }
     }
 
     /// <inheritdoc/>
