@@ -7,6 +7,7 @@ using Shared.VideoProcessing.MediaFileFormat.Metadata;
 using Shared.VideoProcessing.MediaFileFormat.Private;
 using Shared.VideoProcessing.MediaStreaming;
 using Shared.VideoProcessing.MediaStreaming.Alarms;
+using Shared.VideoProcessing.VapixMediaStreaming;
 
 Axis.Core.Logging.Log.MinimumLevel = Axis.Core.Logging.LogLevel.Error;
 var store = new FolderRecordingStore(Directory.CreateTempSubdirectory("video-processing-example").FullName);
@@ -194,6 +195,25 @@ using (var playlist = File.Create(Path.Combine(exportFolder, "export.asx")))
 }
 var exportMetadata = new ExportMetadata { DurationEvents = new() { new() { Name = "Motion", StartTime = t0, StopTime = t0.AddSeconds(1.5) } } };
 Console.WriteLine($"Exported {File.ReadLines(exportFile).Count(l => l.StartsWith("Sample ", StringComparison.Ordinal))} samples; metadata {Newtonsoft.Json.JsonConvert.SerializeObject(exportMetadata)}");
+
+// VAPIX streaming: stream URLs for a camera, and half a second of live H.264 and M-JPEG from it (the camera is a stand-in).
+var camera = new AxisCamera("camera.example", 0, 80, 443, 5, "viewer", "password", null, SchemaMode.Http);
+var h264 = new VapixMediaStreamConfiguration(new VideoConfiguration(new VideoView(0), new VideoEncodingConfiguration(VideoEncoding.H264, "1280x720", keyFrameInterval: 25), 25), AudioRequest.NoAudio, false);
+var mjpeg = new VideoConfiguration(new VideoView(0), new VideoEncodingConfiguration(VideoEncoding.MJpeg, "640x360"), 10);
+Console.WriteLine($"RTSP: {VapixRtspUrlBuilder.GetLiveUrl(h264, camera)}");
+Console.WriteLine($"M-JPEG: {VapixMjpegUrlBuilder.GetUrl(camera, mjpeg)}");
+var creator = new VapixFilterThreadCreator(new Axis.MediaStreaming.RtspClient.HttpConnection.HttpRtspClientInitializerService(), "VideoProcessingExample",
+    TimeSpan.FromSeconds(10), TimeSpan.FromSeconds(30), new Axis.MediaStreaming.TimeMapping.ClockDriftSettings(TimeSpan.FromSeconds(1)), 100, 100);
+foreach (var configuration in new[] { h264, new VapixMediaStreamConfiguration(mjpeg, AudioRequest.NoAudio, false) })
+{
+    var liveFrames = new List<MediaFrame>();
+    using (var filterThread = creator.Create(new FrameSink(liveFrames), camera, configuration))
+    {
+        filterThread.Start();
+        Thread.Sleep(500);
+    }
+    Console.WriteLine($"Live {types.GetMediaTypes(liveFrames[0])[0].VideoEncoding}: {liveFrames.Count - 1} frames in 0.5 s");
+}
 
 /// <summary>
 /// Keeps recording, index and metadata files in one folder, as the host application does, and

@@ -71,6 +71,8 @@ namespace Axis.MediaStreaming
         H264,
         H265,
         Av1,
+        H264_SVC,
+        H265_SVC,
     }
 
     public enum AudioEncoding

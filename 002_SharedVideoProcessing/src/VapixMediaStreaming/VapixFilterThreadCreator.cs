@@ -2,8 +2,6 @@ namespace Shared.VideoProcessing.VapixMediaStreaming;
 
 using Axis.Core.Contracts;
 
-using Axis.Core.Contracts.Private;
-using Axis.Core.Exceptions;
 using Axis.Core.Logging;
 using Axis.MediaStreaming;
 using Axis.MediaStreaming.HttpMjpegClient;
