@@ -78,9 +78,9 @@ using (var indexReader = new BinaryReader(File.OpenRead(generated)))
     }
 }
 
-// Metadata: application data split off into a metadata file and read back; the media goes to a counter.
-var mediaCounter = new FrameCounter();
-var splitter = new MetadataSplitter(mediaCounter, new MetadataFileWriter(store));
+// Metadata: application data split off into a metadata file and read back; the media goes to a list.
+var mediaFrames = new List<MediaFrame>();
+var splitter = new MetadataSplitter(new FrameSink(mediaFrames), new MetadataFileWriter(store));
 splitter.Start();
 splitter.Write(new MediaFrame(MajorFormat.StartOfStream, FrameType.Unknown, false, t0, Array.Empty<byte>()));
 for (int i = 0; i < 3; i++)
@@ -90,7 +90,7 @@ for (int i = 0; i < 3; i++)
 }
 splitter.Write(MediaFrame.CreateEndOfStreamFrame(EndOfStreamDescription.EndOfStream));
 splitter.Stop();
-Console.WriteLine($"Media sink got {mediaCounter.Count} frames");
+Console.WriteLine($"Media sink got {mediaFrames.Count} frames");
 var metadataReader = new MetadataFileReader(store);
 metadataReader.SetTimeInterval(t0, t0.AddMinutes(1));
 metadataReader.Start();
@@ -110,8 +110,8 @@ Console.WriteLine($"Checksum {signature:X8}: as stored {SimpleChecksumDigitalSig
 // through CA.Core's AES service across an asynchronous buffer, with diagnostics at the end.
 var aes = new CA.Core.Security.Cryptography.AesEncryptionService();
 var key = aes.GenerateEncryptionKey();
-var received = new FrameCounter();
-var diagnostics = new DiagnosticFilter(new SystemClock(), types) { Output = received, UpdateInterval = TimeSpan.FromSeconds(1) };
+var receivedFrames = new List<MediaFrame>();
+var diagnostics = new DiagnosticFilter(new SystemClock(), types) { Output = new FrameSink(receivedFrames), UpdateInterval = TimeSpan.FromSeconds(1) };
 diagnostics.DiagnosticUpdate += (_, e) => Console.WriteLine($"Diagnostics: {e.Information.ToString().ReplaceLineEndings(" ")}");
 var firstVideo = new OnFirstVideoFrameWriteFilter { Output = new StreamMetricsFilter { Output = diagnostics }, OnFirstVideoFrame = f => Console.WriteLine($"First live video frame at {f.StartTime:HH:mm:ss.fff}") };
 var buffer = new AsynchronousFrameBuffer(10, doFlushOnStop: true) { Output = new MediaFrameDecryptionFilter(aes, key) { Output = firstVideo } };
@@ -130,7 +130,7 @@ for (int i = 0; i < 130; i++)
 }
 looping.EndStreaming();
 live.Stop();
-Console.WriteLine($"Live stream: {received.Count} of 130 frames passed on in real time without audio");
+Console.WriteLine($"Live stream: {receivedFrames.Count} of 130 frames passed on in real time without audio");
 
 // Splitting: one stream fanned out to a reader that joins late and starts from the pre-roll.
 var fanOut = new MediaFrameSplitter(types, new PreRollBuffer());
@@ -272,27 +272,9 @@ internal sealed class FolderRecordingStore(string folder) : IRecordingStreamProv
 }
 
 /// <summary>Keeps the frames written to it.</summary>
-internal sealed class FrameSink(List<MediaFrame> frames) : IWriteFilter<MediaFrame>
+internal sealed class FrameSink(List<MediaFrame> frames) : IFlushableMediaFrameWriteFilter
 {
     public void Write(MediaFrame item) => frames.Add(item);
-
-    public void Start()
-    {
-    }
-
-    public void Stop()
-    {
-    }
-
-    public FilterInfo GetFilterInfo() => new(nameof(FrameSink), GetHashCode());
-}
-
-/// <summary>Counts the frames written to it.</summary>
-internal sealed class FrameCounter : IFlushableMediaFrameWriteFilter
-{
-    public int Count { get; private set; }
-
-    public void Write(MediaFrame item) => Count++;
 
     public void Start()
     {
@@ -306,7 +288,7 @@ internal sealed class FrameCounter : IFlushableMediaFrameWriteFilter
     {
     }
 
-    public FilterInfo GetFilterInfo() => new(nameof(FrameCounter), GetHashCode());
+    public FilterInfo GetFilterInfo() => new(nameof(FrameSink), GetHashCode());
 }
 
 /// <summary>The wall clock, as the host hands it to the filters.</summary>
