@@ -130,7 +130,11 @@ namespace Axis.FrameDecoding
                 throw new GeneralMediaException("The video type has no resolution.");
             }
             resolution = videoType.Resolution;
-            outputBuffer = new MediaBuffer(resolution.Width * resolution.Height * 4);
+            var picture = Enumerable.Repeat((byte)0x80, (int)(resolution.Width * resolution.Height * 4)).ToArray();
+            outputBuffer = new MediaBuffer((uint)picture.Length);
+            outputBuffer.GetBufferAndLength(out var pointer, out _);
+            Marshal.Copy(picture, 0, pointer, picture.Length);
+            outputBuffer.SetLength((uint)picture.Length);
         }
 
         /// <summary>The stand-in has one speed.</summary>
@@ -167,10 +171,6 @@ namespace Axis.FrameDecoding
                 return false;
             }
             pendingTime = null;
-            outputBuffer.GetMaxLength(out var length);
-            outputBuffer.GetBufferAndLength(out var pointer, out _);
-            Marshal.Copy(Enumerable.Repeat((byte)0x80, (int)length).ToArray(), 0, pointer, (int)length);
-            outputBuffer.SetLength(length);
             return true;
         }
 

@@ -232,12 +232,12 @@ namespace Axis.MediaStreaming.RtspClient.HttpConnection
             return packet.Length;
         }
 
-        public void Write(ByteArraySpan item) => item.WriteTo((data, index, length) =>
+        public void Write(ByteArraySpan item)
         {
-            var packet = (byte[])data;
-            output.Write(new MediaFrame((MajorFormat)packet[index], (FrameType)packet[index + 1], false,
-                new DateTime(BitConverter.ToInt64(packet, (int)index + 2), DateTimeKind.Utc), packet[((int)index + 10)..(int)(index + length)]));
-        });
+            var packet = item.ToArray();
+            output.Write(new MediaFrame((MajorFormat)packet[0], (FrameType)packet[1], false,
+                new DateTime(BitConverter.ToInt64(packet, 2), DateTimeKind.Utc), packet[10..]));
+        }
 
         public FilterInfo GetFilterInfo() => new(nameof(StandInRtspSession), GetHashCode(), output.GetFilterInfo());
 
@@ -281,14 +281,9 @@ namespace Axis.MediaStreaming.HttpMjpegClient
 
         public byte[] Read()
         {
-            if (position == pending.Length)
+            if (!HasPending())
             {
-                if (!camera.WaitForNextFrame())
-                {
-                    return null;
-                }
-                var header = Encoding.ASCII.GetBytes($"{Boundary}\r\nContent-Type: image/jpeg\r\nContent-Length: {EmptyJpeg.Length}\r\n\r\n");
-                (pending, position) = (header.Concat(EmptyJpeg).Concat("\r\n"u8.ToArray()).ToArray(), 0);
+                return null;
             }
             var rest = pending[position..];
             position = pending.Length;
@@ -297,9 +292,9 @@ namespace Axis.MediaStreaming.HttpMjpegClient
 
         public int Read(byte[] buffer, int offset, int count)
         {
-            if (position == pending.Length && Read() is { } part)
+            if (!HasPending())
             {
-                (pending, position) = (part, 0);
+                return 0;
             }
             int read = Math.Min(count, pending.Length - position);
             Array.Copy(pending, position, buffer, offset, read);
@@ -308,6 +303,21 @@ namespace Axis.MediaStreaming.HttpMjpegClient
         }
 
         public FilterInfo GetFilterInfo() => new(nameof(MjpegCameraConnector), GetHashCode());
+
+        /// <summary>Makes the next part once the last is read; false when streaming has ended.</summary>
+        private bool HasPending()
+        {
+            if (position == pending.Length)
+            {
+                if (!camera.WaitForNextFrame())
+                {
+                    return false;
+                }
+                var header = Encoding.ASCII.GetBytes($"{Boundary}\r\nContent-Type: image/jpeg\r\nContent-Length: {EmptyJpeg.Length}\r\n\r\n");
+                (pending, position) = ([.. header, .. EmptyJpeg, .. "\r\n"u8], 0);
+            }
+            return true;
+        }
     }
 
     /// <summary>Splits a multipart stream into the bodies of its parts, by their Content-Length.</summary>
@@ -319,7 +329,7 @@ namespace Axis.MediaStreaming.HttpMjpegClient
 
         public void Write(ByteArraySpan item)
         {
-            item.WriteTo((data, index, length) => received.AddRange(data.Skip((int)index).Take((int)length)));
+            received.AddRange(item.ToArray());
             while (true)
             {
                 var text = Encoding.ASCII.GetString(received.ToArray());
@@ -355,9 +365,9 @@ namespace Axis.MediaStreaming.HttpMjpegClient
 
         public IWriteFilter<MediaFrame> Output { get; set; }
 
-        public void Write(ByteArraySpan item) => item.WriteTo((data, index, length) =>
+        public void Write(ByteArraySpan item)
         {
-            var jpeg = data.Skip((int)index).Take((int)length).ToArray();
+            var jpeg = item.ToArray();
             if (jpeg.Length < 2 || jpeg[0] != 0xFF || jpeg[1] != 0xD8)
             {
                 throw new ParseMediaException("The part is not a JPEG image.");
@@ -368,7 +378,7 @@ namespace Axis.MediaStreaming.HttpMjpegClient
                 mediaTypeSent = true;
             }
             Output.Write(new MediaFrame(MajorFormat.Video, FrameType.KeyFrame, false, DateTime.UtcNow, jpeg));
-        });
+        }
 
         public void Start() => Output.Start();
 

@@ -79,17 +79,11 @@ namespace Axis.MediaStreaming
     /// Converts raw video of one subtype into another. The stand-in media types hold no raw video,
     /// so frames go through unchanged.
     /// </summary>
-    public class MediaTypeConversionFilter(DirectShowMediaSubtype inputFormat, DirectShowMediaSubtype outputFormat) : IWriteFilter<MediaFrame>
+    public class MediaTypeConversionFilter(DirectShowMediaSubtype inputFormat, DirectShowMediaSubtype outputFormat) : PassingFrameFilter
     {
-        public IWriteFilter<MediaFrame> Output { get; set; }
+        public override void Write(MediaFrame item) => Output.Write(item);
 
-        public void Write(MediaFrame item) => Output.Write(item);
-
-        public void Start() => Output.Start();
-
-        public void Stop() => Output.Stop();
-
-        public FilterInfo GetFilterInfo() =>
+        public override FilterInfo GetFilterInfo() =>
             new(nameof(MediaTypeConversionFilter), GetHashCode(), new Dictionary<string, string> { ["input"] = $"{inputFormat}", ["output"] = $"{outputFormat}" }, Output.GetFilterInfo());
     }
 

@@ -125,6 +125,8 @@ namespace Axis.MediaStreaming
 
         public void WriteTo(WriteByteArraySegment writer) => writer(array, index, length);
 
+        internal byte[] ToArray() => array.AsSpan((int)index, (int)length).ToArray();
+
         public static implicit operator ByteArraySpan(byte[] array) => new(array, 0, (uint)array.Length);
     }
 

@@ -86,7 +86,7 @@ namespace Axis.MediaStreaming
 
         public void Stop() => Output.Stop();
 
-        public FilterInfo GetFilterInfo() => new(GetType().Name, GetHashCode(), Output.GetFilterInfo());
+        public virtual FilterInfo GetFilterInfo() => new(GetType().Name, GetHashCode(), Output.GetFilterInfo());
     }
 
     /// <summary>Checks the media type frame: the video encoding expected (none when Unknown) and an accepted audio encoding (Unknown for no audio).</summary>

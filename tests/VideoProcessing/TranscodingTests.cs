@@ -99,18 +99,11 @@ public class TranscodingTests
         var failure = Assert.Throws<GeneralMediaException>(() => Shared.VideoProcessing.FrameDecoding.Utility.ThrowExceptionForHResult(HResult.InvalidType, "failed"));
         Assert.IsType<COMException>(failure.InnerException);
 
-        using var rgb = new FrameDecoder(Types, null).GetMatchingOutputMediaTypeAfter(new Resolution(4, 2));
+        var decoder = new FrameDecoder(Types, null);
+        decoder.Initialize(new AxisMediaType(MajorFormat.Video, VideoEncoding.H264, Resolution: new Resolution(4, 2)), MatrixCoefficient.Unspecified);
+        using var rgb = decoder.GetMatchingOutputMediaType(MediaSubtypes.Rgb32);
         var encoder = new FrameEncoder(rgb, MediaSubtypes.H264);
         encoder.Dispose();
         Assert.Throws<ObjectDisposedException>(() => encoder.Encode(Video(0), null));
-    }
-}
-
-internal static class FrameDecoderTestExtensions
-{
-    public static AmMediaType GetMatchingOutputMediaTypeAfter(this FrameDecoder decoder, Resolution resolution)
-    {
-        decoder.Initialize(new AxisMediaType(MajorFormat.Video, VideoEncoding.H264, Resolution: resolution), MatrixCoefficient.Unspecified);
-        return decoder.GetMatchingOutputMediaType(MediaSubtypes.Rgb32);
     }
 }
