@@ -6,6 +6,7 @@ using System.Text;
 using CA.Core;
 using CA.Core.Acap.Private;
 using CA.Core.ApplicationSettings;
+using CA.Core.ApplicationSettings.Private;
 using CA.Core.Certificates;
 using CA.Core.Certificates.Private;
 using CA.Core.Components;
@@ -124,14 +125,19 @@ if (!OperatingSystem.IsWindows())
     Environment.SetEnvironmentVariable("PATH", Path.Combine(directory.FullName, "stubs", "Shell") + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"));
 }
 var environment = Settings<IDeploymentEnvironmentProvider>.Create(("GetDeploymentEnvironment", DeploymentEnvironment.Development));
+var adminSettings = Settings<IServerAdminSettings>.Create(("GetPortNumberBase", 50000));
+var defaultValues = Settings<IServerDefaultValues>.Create(("DefaultDatabaseBackupDir", Path.Combine(folder, "backup")));
+SettingsService.Init();
+SettingsService.Register(adminSettings);
+SettingsService.Register(defaultValues);
+var ports = new IncomingPortsSettings();
+Console.WriteLine($"Ports: {string.Join(", ", ports.GetPorts())}");
 var environmentVariables = new ComponentEnvironmentVariableService(environment, new SharedComponentPaths(locations), certificateLocations,
-    Settings<IIncomingPortsSettings>.Create(("MainHttpPort", 29200)), Settings<IServerAdminSettings>.Create(),
-    Settings<IServerDefaultValues>.Create(("DefaultDatabaseBackupDir", Path.Combine(folder, "backup"))),
-    Settings<IProductInformation>.Create(("ProductVersion", "6.1")), locations);
+    ports, adminSettings, defaultValues, Settings<IProductInformation>.Create(("ProductVersion", "6.1")), locations);
 var executor = new ComponentCommandExecutor(new ProcessService(), new ComponentCommandExecutorDefaultSettings(), environmentVariables,
     new ComponentCommandExecutorTelemetryService(environment));
 var context = new ComponentContext("example.component", "Example", new Version(1, 0));
-await executor.ExecuteCommandAsync(new ComponentCommand(CommandType.Install, "echo", "$ACS_PRODUCT_VERSION > version.txt", folder), context, CancellationToken.None);
+await executor.ExecuteCommandAsync(new ComponentCommand(CommandType.Install, "echo", "$ACS_PRODUCT_VERSION $ACS_PORT_NUMBER_BASE > version.txt", folder), context, CancellationToken.None);
 Console.WriteLine($"Expanded: {environmentVariables.ExpandString("%ACS_COMPONENT_INSTALLATION_PATH%", context)}");
 Console.WriteLine($"Component command wrote: {File.ReadAllText(Path.Combine(folder, "version.txt")).Trim()}");
 foreach (var record in Telemetry.TakePendingRecords())

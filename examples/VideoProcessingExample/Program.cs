@@ -1,5 +1,6 @@
 // Runs each job of Shared.VideoProcessing on frames made here and prints the results.
 using Axis.MediaStreaming;
+using CA.Core.Time.Private;
 using Shared.VideoProcessing.Export;
 using Shared.VideoProcessing.MediaFileFormat;
 using Shared.VideoProcessing.MediaFileFormat.Index;
@@ -111,7 +112,7 @@ Console.WriteLine($"Checksum {signature:X8}: as stored {SimpleChecksumDigitalSig
 var aes = new CA.Core.Security.Cryptography.AesEncryptionService();
 var key = aes.GenerateEncryptionKey();
 var receivedFrames = new List<MediaFrame>();
-var diagnostics = new DiagnosticFilter(new SystemClock(), types) { Output = new FrameSink(receivedFrames), UpdateInterval = TimeSpan.FromSeconds(1) };
+var diagnostics = new DiagnosticFilter(new TimeSource(), types) { Output = new FrameSink(receivedFrames), UpdateInterval = TimeSpan.FromSeconds(1) };
 diagnostics.DiagnosticUpdate += (_, e) => Console.WriteLine($"Diagnostics: {e.Information.ToString().ReplaceLineEndings(" ")}");
 var firstVideo = new OnFirstVideoFrameWriteFilter { Output = new StreamMetricsFilter { Output = diagnostics }, OnFirstVideoFrame = f => Console.WriteLine($"First live video frame at {f.StartTime:HH:mm:ss.fff}") };
 var buffer = new AsynchronousFrameBuffer(10, doFlushOnStop: true) { Output = new MediaFrameDecryptionFilter(aes, key) { Output = firstVideo } };
@@ -289,18 +290,6 @@ internal sealed class FrameSink(List<MediaFrame> frames) : IFlushableMediaFrameW
     }
 
     public FilterInfo GetFilterInfo() => new(nameof(FrameSink), GetHashCode());
-}
-
-/// <summary>The wall clock, as the host hands it to the filters.</summary>
-internal sealed class SystemClock : CA.Core.Time.ITimeSource
-{
-    public TimeZoneInfo LocalTimeZoneInfo => TimeZoneInfo.Local;
-
-    public DateTime Now => DateTime.Now;
-
-    public DateTime UtcNow => DateTime.UtcNow;
-
-    public Task DelayAsync(TimeSpan dueTime, CancellationToken ct) => Task.Delay(dueTime, ct);
 }
 
 /// <summary>Opens a recorded file pair as the source of a looped stream.</summary>

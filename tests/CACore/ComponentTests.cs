@@ -35,9 +35,9 @@ public class ComponentTests
             Fake<IDeploymentEnvironmentProvider>.Create(("GetDeploymentEnvironment", environment)),
             new SharedComponentPaths(locations),
             new CertificateLocations(locations),
-            Fake<IIncomingPortsSettings>.Create(("MainHttpPort", 29200)),
-            Fake<IServerAdminSettings>.Create(("GetReverseProxyPort", 443)),
-            Fake<IServerDefaultValues>.Create(("IsFirewallConfigured", true), ("DefaultDatabaseBackupDir", "/backup")),
+            HostSettings.Ports,
+            HostSettings.Admin,
+            HostSettings.Defaults,
             Fake<IProductInformation>.Create(("ProductVersion", "6.1")),
             locations);
     }
@@ -52,16 +52,29 @@ public class ComponentTests
     public async Task CommandRunsWithComponentEnvironmentAndIsReportedToTelemetry()
     {
         Telemetry.TakePendingRecords();
-        var command = new ComponentCommand(CommandType.Install, "echo", "$ACS_PRODUCT_VERSION $ACS_COMPONENT_INSTALLATION_PATH $ACS_REVERSE_PROXY > out.txt", folder);
+        var command = new ComponentCommand(CommandType.Install, "echo", "$ACS_PRODUCT_VERSION $ACS_COMPONENT_INSTALLATION_PATH $ACS_REVERSE_PROXY $ACS_PORT_NUMBER_BASE > out.txt", folder);
 
         await CreateExecutor(DeploymentEnvironment.Production).ExecuteCommandAsync(command, Context, CancellationToken.None);
 
-        Assert.Equal("6.1 /components/acs.sample/1.2 443", File.ReadAllText(Path.Combine(folder, "out.txt")).Trim());
+        Assert.Equal("6.1 /components/acs.sample/1.2 443 50000", File.ReadAllText(Path.Combine(folder, "out.txt")).Trim());
         var record = Assert.Single(Telemetry.TakePendingRecords());
         Assert.Equal("AcsComponentCommandExecution", record.Name);
         Assert.Equal("0", record.Properties[TelemetryProperty.ExitCode]);
         Assert.Contains("ACS_PRODUCT_VERSION", (string)record.Properties[TelemetryProperty.EnvironmentVariables]);
         Assert.DoesNotContain("ACS_COMPONENT_DATA_PATH", (string)record.Properties[TelemetryProperty.EnvironmentVariables]);
+    }
+
+    [Fact]
+    public async Task ExecutableInAFolderWithASpaceRuns()
+    {
+        string tools = Directory.CreateDirectory(Path.Combine(folder, "My Tools")).FullName;
+        File.WriteAllText(Path.Combine(tools, "run tool.sh"), "#!/bin/sh\necho \"ran $1\" > out.txt\n");
+        File.SetUnixFileMode(Path.Combine(tools, "run tool.sh"), UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+
+        await CreateExecutor(DeploymentEnvironment.Development).ExecuteCommandAsync(
+            new ComponentCommand(CommandType.Install, Path.Combine(tools, "run tool.sh"), "alpha", folder), Context, CancellationToken.None);
+
+        Assert.Equal("ran alpha", File.ReadAllText(Path.Combine(folder, "out.txt")).Trim());
     }
 
     [Fact]

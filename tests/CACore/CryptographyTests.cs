@@ -40,4 +40,16 @@ public class CryptographyTests
         var none = new PasswordOptions { UpperCase = CharacterOption.Prohibit, LowerCase = CharacterOption.Prohibit, Digits = CharacterOption.Prohibit, Symbols = CharacterOption.Prohibit };
         Assert.Throws<ArgumentException>(() => new PasswordGenerationService().GeneratePasswordWithSetLength(8, none));
     }
+
+    [Fact]
+    public void MinimumLengthGrowsToTheUniqueCharactersAskedFor()
+    {
+        var service = new PasswordGenerationService();
+        var digitsOnly = new PasswordOptions { UpperCase = CharacterOption.Prohibit, LowerCase = CharacterOption.Prohibit, Symbols = CharacterOption.Prohibit };
+
+        string password = service.GeneratePasswordWithMinimumLength(4, 5);
+
+        Assert.True(password.Length >= 5 && password.Distinct().Count() >= 5);
+        Assert.Throws<ArgumentException>(() => service.GeneratePasswordWithMinimumLength(4, 11, digitsOnly));
+    }
 }

@@ -3,6 +3,7 @@ using CA.Core.ApplicationSettings;
 using CA.Core.FeatureToggling;
 using CA.Core.FileSystem.Private;
 using CA.Core.Net;
+using CA.Core.OS.Private;
 using Xunit;
 
 namespace Tests.CACore;
@@ -30,6 +31,17 @@ public class UtilityTests
         files.Delete(path, maxRetryAttempts: 2);
 
         Assert.False(files.Exists(path));
+    }
+
+    [Fact]
+    public void EmptyValueDeletesTheEnvironmentVariable()
+    {
+        var service = new EnvironmentVariableService();
+        service.SetEnvironmentVariable("CA_CORE_TEST_VARIABLE", "set", EnvironmentVariableTarget.Process);
+
+        service.SetEnvironmentVariable("CA_CORE_TEST_VARIABLE", "", EnvironmentVariableTarget.Process);
+
+        Assert.Null(Environment.GetEnvironmentVariable("CA_CORE_TEST_VARIABLE"));
     }
 
     [Fact]

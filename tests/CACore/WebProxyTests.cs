@@ -42,10 +42,8 @@ public class WebProxyTests
         Assert.Equal(4, length);
         message.AddHeader("Host", "proxy", overwrite: true);
         message.RemoveHeader("Content-Length");
+        message.AddHeader("Via", "acs");
 
-        string rebuilt = Encoding.ASCII.GetString(message.GetByteArray());
-        Assert.Contains("Host: proxy", rebuilt);
-        Assert.DoesNotContain("Content-Length", rebuilt);
-        Assert.EndsWith("body", rebuilt);
+        Assert.Equal("POST /x HTTP/1.1\r\nHost: proxy\r\nVia: acs\r\n\r\nbody", Encoding.ASCII.GetString(message.GetByteArray()));
     }
 }

@@ -191,13 +191,13 @@ public class WebProxyMessage : IWebProxyMessage
         var result = new StringBuilder();
         // Rebuilds the start line, then one "Key: Value" line per header in list order, then the
         // empty line that ends the header block.
-        result.AppendLine(firstRow);
+        result.Append(firstRow).Append("\r\n");
         foreach (var header in headers)
         {
-            result.AppendLine(string.Format(CultureInfo.InvariantCulture, "{0}: {1}", header.Key, header.Value));
+            result.Append(string.Format(CultureInfo.InvariantCulture, "{0}: {1}", header.Key, header.Value)).Append("\r\n");
         }
 
-        result.AppendLine();
+        result.Append("\r\n");
         var headerBytes = Encoding.ASCII.GetBytes(result.ToString());
 
         if (Body == null || Body.Length == 0)

@@ -42,7 +42,7 @@ namespace CA.Core.OS.Private
                 // A null or empty value deletes the variable, the same effect as
                 // UnsetEnvironmentVariable. A denied write is only logged, so the caller gets no
                 // sign that nothing changed.
-                Environment.SetEnvironmentVariable(varName, value, target);
+                Environment.SetEnvironmentVariable(varName, string.IsNullOrEmpty(value) ? null : value, target);
             }
             catch (SecurityException se)
             {

@@ -18,10 +18,16 @@ namespace CA.Core.Security.Cryptography
 
         public string GeneratePasswordWithMinimumLength(int minimumRequiredLength = 32, int minimumRequiredUniqueChars = 5, PasswordOptions options = null)
         {
+            // The length is a minimum: it grows to the number of unique characters asked for.
+            if (Allowed(options ?? new PasswordOptions()).Distinct().Count() < minimumRequiredUniqueChars)
+            {
+                throw new ArgumentException("The allowed characters cannot give that many unique ones.", nameof(minimumRequiredUniqueChars));
+            }
+
             string password;
             do
             {
-                password = GeneratePasswordWithSetLength(minimumRequiredLength, options);
+                password = GeneratePasswordWithSetLength(Math.Max(minimumRequiredLength, minimumRequiredUniqueChars), options);
             }
             while (password.Distinct().Count() < minimumRequiredUniqueChars);
 
@@ -31,12 +37,8 @@ namespace CA.Core.Security.Cryptography
         public string GeneratePasswordWithSetLength(int length = 8, PasswordOptions options = null)
         {
             options ??= new PasswordOptions();
-            var kinds = new[]
-            {
-                (UpperCase, options.UpperCase), (LowerCase, options.LowerCase), (Digits, options.Digits), (Symbols, options.Symbols)
-            };
-            string allowed = string.Concat(kinds.Where(k => k.Item2 != CharacterOption.Prohibit).Select(k => k.Item1));
-            var required = kinds.Where(k => k.Item2 == CharacterOption.Require).Select(k => k.Item1).ToList();
+            string allowed = Allowed(options);
+            var required = Kinds(options).Where(k => k.Item2 == CharacterOption.Require).Select(k => k.Item1).ToList();
             if (allowed.Length == 0 || required.Count > length)
             {
                 throw new ArgumentException("No password can be made with these options and length.", nameof(options));
@@ -58,5 +60,11 @@ namespace CA.Core.Security.Cryptography
             RandomNumberGenerator.Shuffle(chars.AsSpan());
             return new string(chars);
         }
+
+        private static (string, CharacterOption)[] Kinds(PasswordOptions options) =>
+            new[] { (UpperCase, options.UpperCase), (LowerCase, options.LowerCase), (Digits, options.Digits), (Symbols, options.Symbols) };
+
+        private static string Allowed(PasswordOptions options) =>
+            string.Concat(Kinds(options).Where(k => k.Item2 != CharacterOption.Prohibit).Select(k => k.Item1));
     }
 }
