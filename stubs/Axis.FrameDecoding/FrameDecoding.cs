@@ -1,7 +1,8 @@
 // Stand-in for the vendor video codec library Axis.FrameDecoding (not served by any registry). A
 // codec is not rebuilt: the decoder gives a plain grey RGB32 picture of the stream's resolution for
 // each frame from the first key frame on, and the encoder gives a minimal H.264 access unit (NAL
-// headers for SPS, PPS and slice, no picture data; a key frame every 30 frames) or an empty JPEG.
+// headers for SPS, PPS and slice; a key frame every 30 frames) or a JPEG between its start and end
+// markers, each carrying the run lengths of the picture's pixels instead of compressed data.
 using System.Runtime.InteropServices;
 using Axis.FrameDecoding.DirectXMediaObject;
 using Axis.FrameDecoding.DirectXMediaObject.Flags;
@@ -188,12 +189,33 @@ namespace Axis.FrameDecoding
         {
             if (OutputSubtype == MediaSubtypes.MJPEG)
             {
-                return new byte[] { 0xFF, 0xD8, 0xFF, 0xD9 };
+                return new byte[] { 0xFF, 0xD8 }.Concat(RunLengths(input)).Concat(new byte[] { 0xFF, 0xD9 }).ToArray();
             }
             bool key = frameCount++ % 30 == 0;
-            return key
+            var header = key
                 ? new byte[] { 0, 0, 0, 1, 0x67, 0x42, 0, 0x1F, 0, 0, 0, 1, 0x68, 0xCE, 0, 0, 1, 0x65, 0x88 }
                 : new byte[] { 0, 0, 1, 0x41, 0x9A };
+            return header.Concat(RunLengths(input)).ToArray();
+        }
+
+        /// <summary>
+        /// The picture in short form: the run lengths of its RGB32 pixels as ASCII text
+        /// ("count*pixel," in hexadecimal), which holds no start code and no JPEG marker.
+        /// </summary>
+        private static byte[] RunLengths(byte[] picture)
+        {
+            var text = new System.Text.StringBuilder();
+            for (int i = 0; i + 4 <= picture.Length;)
+            {
+                uint pixel = BitConverter.ToUInt32(picture, i);
+                int count = 0;
+                for (; i + 4 <= picture.Length && BitConverter.ToUInt32(picture, i) == pixel; i += 4)
+                {
+                    count++;
+                }
+                text.Append(count).Append('*').Append(pixel.ToString("X", System.Globalization.CultureInfo.InvariantCulture)).Append(',');
+            }
+            return System.Text.Encoding.ASCII.GetBytes(text.ToString());
         }
     }
 }

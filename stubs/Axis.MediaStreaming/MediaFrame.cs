@@ -12,7 +12,8 @@ namespace Axis.MediaStreaming
         MetadataInfo,
         AccessUnit,
         VideoInformation,
-        VideoInfo,
+        // One format under two names: the writers test for either.
+        VideoInfo = VideoInformation,
         Text,
         StartOfStream,
         SectionEnd,

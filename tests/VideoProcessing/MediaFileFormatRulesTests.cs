@@ -31,6 +31,61 @@ public class MediaFileFormatRulesTests
         Assert.All(found, h => Assert.True(h.IsSyncPoint));
     }
 
+    /// <summary>Section one: video 0 to 10 with audio 0 to 9, ending on key frame 10; section two: video and audio 20 to 29, ending on audio.</summary>
+    private (MemoryStream Media, MemoryStream Index) TwoSectionRecording()
+    {
+        var media = new MemoryStream();
+        var index = new MemoryStream();
+        var mediaWriter = new MediaFormatWriter(handler, new BinaryWriter(media));
+        var indexWriter = new IndexFormatWriter(new BinaryWriter(index));
+        foreach (var section in new[] { Enumerable.Range(0, 10).Append(10), Enumerable.Range(20, 10) })
+        {
+            indexWriter.StartSection();
+            var frames = section.SelectMany(i => i == 10 ? new[] { MediaFileFormatTests.Video(i) } : new[] { MediaFileFormatTests.Video(i), MediaFileFormatTests.Audio(i) });
+            foreach (var frame in frames.Prepend(recording.MediaTypeFrame()))
+            {
+                indexWriter.AddFrame(new IndexFrameHeader
+                {
+                    Time = frame.StartTime, MajorFormat = frame.MajorFormat, IsSyncPoint = frame.IsSyncPoint, MediaSize = (uint)frame.Data.Length, Index = mediaWriter.AddMediaFrame(frame),
+                });
+            }
+            indexWriter.CloseSection();
+        }
+        return (new MemoryStream(media.ToArray()), new MemoryStream(index.ToArray()));
+    }
+
+    [Fact]
+    public void IndexSearchFindsSyncPointsInEachSectionAndAfterTheEnd()
+    {
+        var (_, index) = TwoSectionRecording();
+        var searcher = new IndexSearcher(new IndexFormatReader(new BinaryReader(index)));
+
+        var found = searcher.GetMultipleSyncPointFrame(MajorFormat.Video, new[] { 7, 10, 27, 7 }.Select(i => MediaFileFormatTests.Video(i).StartTime).Append(T0.AddHours(1)).ToList());
+
+        Assert.Equal(new[] { 5, 10, 25, 5, 25 }.Select(i => (DateTime?)MediaFileFormatTests.Video(i).StartTime), found.Select(h => h?.Time));
+        Assert.All(found, h => Assert.Equal(MajorFormat.Video, h.MajorFormat));
+    }
+
+    [Fact]
+    public void RecordingReaderStartedAtTheEndOfASectionGoesOnIntoTheNext()
+    {
+        var (media, index) = TwoSectionRecording();
+        var reader = new FileFormatReader(new MediaFormatReader(handler, new BinaryReader(media)), new IndexFormatReader(new BinaryReader(index)), new AxisMediaTypeService(), handler);
+        reader.Start();
+        reader.SetStartTime(MediaFileFormatTests.Video(10).StartTime);
+
+        var video = new List<DateTime>();
+        for (var frame = reader.Read(); frame.MajorFormat != MajorFormat.EndOfStream; frame = reader.Read())
+        {
+            if (frame.MajorFormat == MajorFormat.Video)
+            {
+                video.Add(frame.StartTime);
+            }
+        }
+
+        Assert.Equal(new[] { 10 }.Concat(Enumerable.Range(20, 10)).Select(i => MediaFileFormatTests.Video(i).StartTime), video);
+    }
+
     [Fact]
     public void MetadataSplitterWritesApplicationDataToAMetadataFileThatIsReadBack()
     {
@@ -124,6 +179,49 @@ public class MediaFileFormatRulesTests
         Assert.Equal(DigitalSignatureResult.Ok, SimpleChecksumDigitalSignature.VerifyDigitalSignature(frame.GetData(), frame.StartTime, signature));
         Assert.Equal(DigitalSignatureResult.Modified, SimpleChecksumDigitalSignature.VerifyDigitalSignature(new byte[5], frame.StartTime, signature));
         Assert.Equal(DigitalSignatureResult.NotFound, SimpleChecksumDigitalSignature.VerifyDigitalSignature(frame.GetData(), frame.StartTime, 0));
+    }
+
+    [Fact]
+    public void Version2AacHbrAudioIsReadWithoutItsAuHeader()
+    {
+        var media = new MemoryStream();
+        var writer = new BinaryWriter(media);
+        writer.Write((uint)MediaFileFormatVersion.Version2);
+        void Frame(MajorFormat format, bool syncPoint, int i, byte[] data)
+        {
+            writer.Write((uint)format);
+            writer.Write(syncPoint);
+            writer.Write(T0.AddMilliseconds(40 * i).ToBinary());
+            writer.Write(0u);
+            writer.Write((uint)data.Length);
+            writer.Write(data);
+        }
+        Frame(MajorFormat.MediaType, true, 0, new AxisMediaTypeService().CreateMediaTypeFrame(new[]
+        {
+            new AxisMediaType(MajorFormat.Video, VideoEncoding.H264), new AxisMediaType(MajorFormat.Audio, AudioEncoding: AudioEncoding.AacHbr),
+        }).GetData());
+        for (int i = 0; i < 3; i++)
+        {
+            Frame(MajorFormat.Video, i == 0, i, new byte[100]);
+            Frame(MajorFormat.Audio, true, i, new byte[64]);
+        }
+        var index = new MemoryStream();
+        new IndexGenerator(handler).CreateIndex(new BinaryWriter(index), new BinaryReader(new MemoryStream(media.ToArray())));
+
+        var reader = new FileFormatReader(new MediaFormatReader(handler, new BinaryReader(new MemoryStream(media.ToArray()))),
+            new IndexFormatReader(new BinaryReader(new MemoryStream(index.ToArray()))), new AxisMediaTypeService(), handler);
+        reader.Start();
+        var audio = new List<MediaFrame>();
+        for (var frame = reader.Read(); frame.MajorFormat != MajorFormat.EndOfStream; frame = reader.Read())
+        {
+            if (frame.MajorFormat == MajorFormat.Audio)
+            {
+                audio.Add(frame);
+            }
+        }
+
+        Assert.Equal(3, audio.Count);
+        Assert.All(audio, frame => Assert.Equal(60, frame.Data.Length));
     }
 
     [Fact]

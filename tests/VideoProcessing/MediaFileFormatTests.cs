@@ -103,4 +103,26 @@ public class MediaFileFormatTests
         var video = frames.Where(f => f.MajorFormat == MajorFormat.Video && !f.PreRoll).Select(f => f.StartTime).ToList();
         Assert.Equal(Enumerable.Range(0, 30).Select(i => Video(i).StartTime), video);
     }
+
+    [Fact]
+    public void EachRecordingFileCarriesTheVideoTransformation()
+    {
+        var store = new RecordingStore();
+        var writer = new MultipleFileWriter(store, new FileSizeSplittingStrategy(1000, 100000), types, handler);
+        var matrices = new List<TransformationMatrix>();
+        writer.FileWritingStarted += (_, e) => matrices.Add(e.TransformationMatrix);
+        double[] values = { 2, 0, 0, 2, 10, 20 };
+        writer.Start();
+        writer.Write(MediaTypeFrame());
+        writer.Write(new MediaFrame(MajorFormat.VideoInfo, FrameType.Unknown, false, T0, values.SelectMany(BitConverter.GetBytes).ToArray()));
+        for (int i = 0; i < 30; i++)
+        {
+            writer.Write(Video(i));
+        }
+        writer.Stop();
+
+        Assert.Equal(3, store.FileCount);
+        Assert.All(matrices, m => Assert.Equal(new TransformationMatrix(2, 0, 0, 2, 10, 20), m));
+        Assert.Equal(3, matrices.Count);
+    }
 }

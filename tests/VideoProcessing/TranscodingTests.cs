@@ -48,6 +48,20 @@ public class TranscodingTests
     }
 
     [Fact]
+    public void RedactionReachesTheTranscodedOutputFromTheBoxKeyFrameOn()
+    {
+        var box = new BoundingBoxState { KeyFrameStates = { new KeyFrameState { TimeStamp = Video(4).StartTime, PositionX = 0.25, PositionY = 0.25, SizeX = 0.5, SizeY = 0.5 } } };
+        FrameList Output(VideoRedactionConfiguration redaction) => Transcode(
+            new TranscodingConfiguration { VideoEncodingFormat = TranscodingVideoEncodingFormat.H264, VideoRedactionConfiguration = redaction },
+            MediaType(withAudio: false), Video(0), Video(2), Video(3), Video(4), Video(5));
+
+        var plain = Output(new VideoRedactionConfiguration());
+        var redacted = Output(new VideoRedactionConfiguration { BoundingBoxStates = { box } });
+
+        Assert.Equal(new[] { true, true, false, false }, plain.Skip(1).Zip(redacted.Skip(1), (a, b) => a.GetData().SequenceEqual(b.GetData())));
+    }
+
+    [Fact]
     public void TranscodingConfigurationFromJsonChoosesMjpegWithTheSourcePictureShape()
     {
         var configuration = JsonConvert.DeserializeObject<TranscodingConfiguration>("{\"VideoEncodingFormat\":\"Mjpeg\",\"VideoRedactionConfiguration\":{\"BackgroundMaskingEffect\":1}}");

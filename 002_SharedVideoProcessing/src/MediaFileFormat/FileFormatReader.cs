@@ -162,11 +162,11 @@ public class FileFormatReader : IMediaFrameReadFilter
 
         lock (syncRoot)
         {
-            // Both encodings are reset after this first read, so it decodes with the encodings
-            // left over from any earlier read. The next media-type frame read sets them again.
-            mediaTypeFrame = ReadMediaFrame(indexNavigator.GetMediaTypeFrameIndex());
+            // Both encodings are reset before the media-type frame is read, which sets them for
+            // the frames that follow.
             videoEncoding = VideoEncoding.Unknown;
             audioEncoding = AudioEncoding.Unknown;
+            mediaTypeFrame = ReadMediaFrame(indexNavigator.GetMediaTypeFrameIndex());
             state = State.Reading;
             returnMediaTypeFrame = true;
         }

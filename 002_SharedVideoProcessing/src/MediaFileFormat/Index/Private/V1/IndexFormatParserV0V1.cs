@@ -129,7 +129,7 @@ namespace Shared.VideoProcessing.MediaFileFormat.Index.Private.V1
                 if (sectionHeader == currentSectionHeader && TryGetLatestKnownGopFrameHeader(formatsToInclude, out var gopFrameHeader) && time > gopFrameHeader.Time)
                 {
                     // Start search from latest know GOP time, to speed up reading
-                    GoTo(gopFrameHeader.PreviousFrameOffset);
+                    GoToFrame(gopFrameHeader.PreviousFrameOffset);
                 }
                 else
                 {
@@ -157,6 +157,14 @@ namespace Shared.VideoProcessing.MediaFileFormat.Index.Private.V1
                 // the end of the stream.
                 while (true)
                 {
+                    // No frame of the asked kind lies at or after the time: land on the sync point
+                    // found before it instead of reading past the end.
+                    if (startPosition == StartPosition.BeforeOrAtStartTime && foundHeader != null && reader.BaseStream.Position >= reader.BaseStream.Length)
+                    {
+                        GoToFrame(foundHeader.PreviousFrameOffset);
+                        break;
+                    }
+
                     IndexFrameHeader indexFrameHeader = Read();
                     if (formatsToInclude.Contains(indexFrameHeader.MajorFormat))
                     {
@@ -169,7 +177,7 @@ namespace Shared.VideoProcessing.MediaFileFormat.Index.Private.V1
                             // point so Read returns it.
                             if (foundSyncPoint)
                             {
-                                GoTo(indexFrameHeader.PreviousFrameOffset);
+                                GoToFrame(indexFrameHeader.PreviousFrameOffset);
                                 break;
                             }
 
@@ -207,7 +215,7 @@ namespace Shared.VideoProcessing.MediaFileFormat.Index.Private.V1
                             {
                                 // Rewinds to the last qualifying sync point at or before the time.
                                 // With none, it rewinds to the start of this frame.
-                                GoTo(foundHeader?.PreviousFrameOffset ?? indexFrameHeader.PreviousFrameOffset);
+                                GoToFrame(foundHeader?.PreviousFrameOffset ?? indexFrameHeader.PreviousFrameOffset);
                                 break;
                             }
 
@@ -284,14 +292,9 @@ namespace Shared.VideoProcessing.MediaFileFormat.Index.Private.V1
                     position += FrameHeaderSizeV0;
                 }
 
-                // A frame stamped with a closed section's stop time is that section's last frame.
-                // Jump to the next section so the following Read continues there.
-                if (time == currentSectionHeader.StopTime && !currentSectionHeader.IsDirty)
-                {
-                    MoveToNextSectionHeader();
-                }
-
-                return new IndexFrameHeader()
+                // The offsets are taken before any move to the next section, so they point at
+                // this frame.
+                var frameHeader = new IndexFrameHeader()
                 {
                     Index = index,
                     IsSyncPoint = isSyncPoint,
@@ -301,6 +304,15 @@ namespace Shared.VideoProcessing.MediaFileFormat.Index.Private.V1
                     PreviousFrameOffset = position - (FormatVersion == 1 ? FrameHeaderSizeV1 : FrameHeaderSizeV0),
                     Time = time
                 };
+
+                // A frame stamped with a closed section's stop time is that section's last frame.
+                // Jump to the next section so the following Read continues there.
+                if (time == currentSectionHeader.StopTime && !currentSectionHeader.IsDirty)
+                {
+                    MoveToNextSectionHeader();
+                }
+
+                return frameHeader;
             }
             catch (IOException ex)
             {
@@ -315,6 +327,17 @@ namespace Shared.VideoProcessing.MediaFileFormat.Index.Private.V1
         {
             reader.BaseStream.Position = position;
             this.position = position;
+        }
+
+        /// <summary>
+        /// Rewinds to a frame header and makes the section that holds it current; sections lie in
+        /// the file in chain order, so that is the last one whose frame headers start at or before
+        /// the offset.
+        /// </summary>
+        private void GoToFrame(long frameOffset)
+        {
+            GoTo(frameOffset);
+            currentSectionHeader = allSectionHeaders.Last(header => header.FrameHeadersOffset <= frameOffset);
         }
 
         /// <summary>
