@@ -60,4 +60,28 @@ public class AcapFileParserTests
         Assert.Throws<AcapFileParseException>(() => parser.GetApplicationFileInfo(Tar("other.txt", PackageConf, gzip: true)));
         Assert.Throws<AcapFileParseException>(() => parser.GetApplicationFileInfo(Tar("package.conf", "APPNAME=\"vmd\"", gzip: true)));
     }
+
+    [Fact]
+    public void BundledPackageGivesItsVersionAndATypeWithoutOneGivesFalse()
+    {
+        var parser = CreateParser();
+
+        Assert.True(parser.TryGetBundledFileVersion(AcapType.Watchdog, AcapArchitecture.Aarch64, out var version));
+        Assert.Equal(new Version(1, 0, 2), version);
+        Assert.False(parser.TryGetBundledFileVersion(AcapType.LocalFile, AcapArchitecture.Aarch64, out _));
+    }
+
+    [Fact]
+    public void AcapInfoGivesArchitecturesIdsNamesAndFileNames()
+    {
+        Assert.True(AcapInfoFactory.AcapSupportsArchitecture(AcapType.VideoMotionDetection4, AcapArchitecture.ArmV7HF));
+        Assert.False(AcapInfoFactory.AcapSupportsArchitecture(AcapType.VideoMotionDetection4, AcapArchitecture.Cris));
+        Assert.Equal(("143440", "vmd"), (AcapInfoFactory.GetAcapId(AcapType.VideoMotionDetection4), AcapInfoFactory.GetAcapName(AcapType.VideoMotionDetection4)));
+        Assert.EndsWith("_armv7hf.eap", AcapInfoFactory.GetFileName(AcapType.VideoMotionDetection4, AcapArchitecture.ArmV7HF));
+        Assert.True(AcapInfoFactory.AcapSupportsArchitecture(AcapType.Metadata, AcapArchitecture.Mips));
+        Assert.Equal(("22929", "Metadata"), (AcapInfoFactory.GetAcapId(AcapType.Metadata), AcapInfoFactory.GetAcapName(AcapType.Metadata)));
+        Assert.Equal(AcapInfoFactory.GetFileName(AcapType.Metadata, AcapArchitecture.Mips), AcapInfoFactory.GetFileName(AcapType.Metadata, AcapArchitecture.Aarch64));
+        Assert.Throws<InvalidOperationException>(() => AcapInfoFactory.GetAcapFileInfo((AcapType)99));
+        Assert.Throws<InvalidOperationException>(() => AcapInfoFactory.GetAcapName(AcapType.Watchdog));
+    }
 }

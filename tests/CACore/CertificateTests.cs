@@ -3,6 +3,8 @@ using System.Security.Cryptography.X509Certificates;
 using CA.Core.ApplicationSettings;
 using CA.Core.Certificates;
 using CA.Core.Certificates.Private;
+using CA.Core.Net;
+using CA.Core.OS;
 using Tests.Helpers;
 using WindowsClientApi.DeviceHandling.Certificates;
 using WindowsClientApi.DeviceHandling.Devices;
@@ -23,7 +25,7 @@ public class CertificateTests
             return request.CreateSelfSigned(start, start.AddYears(1));
         }
 
-        using var signed = request.Create(issuer, start, start.AddMonths(6), new byte[] { 1, 2, 3, 4 });
+        using var signed = request.Create(issuer, start, issuer.NotAfter.AddDays(-1), Guid.NewGuid().ToByteArray());
         return signed.CopyWithPrivateKey(rsa);
     }
 
@@ -132,5 +134,82 @@ public class CertificateTests
         Assert.False(CertificateFirmwareValidator.SupportsNewApi("1.20", ProductType.ACSDoorController));
         Assert.True(CertificateFirmwareValidator.SupportsHttps("1.30", ProductType.ACSDoorController));
         Assert.False(CertificateFirmwareValidator.SupportsHttps("9.0", ProductType.AXIS2N));
+    }
+
+    [Fact]
+    public void CertificateNameFieldsAndTheirFallbacks()
+    {
+        var full = CreateCertificate("CN=cam1, OU=Video, O=\"Example, Inc\", L=Lund, E=admin@example.com", isCa: false);
+        var organisationOnly = CreateCertificate("O=Example", isCa: false);
+
+        Assert.Equal(("cam1", "Example, Inc", "Video", "Lund", "admin@example.com"),
+            (CertificateStrings.GetSubjectDisplayName(full), CertificateStrings.GetOrganisation(full), CertificateStrings.GetOrganisationalUnit(full),
+                CertificateStrings.GetLocality(full), CertificateStrings.GetEmailAddress(full)));
+        Assert.Equal("Example", CertificateStrings.GetIssuerDisplayName(organisationOnly));
+        Assert.Equal(string.Empty, CertificateStrings.GetSubjectDisplayName(CreateCertificate("L=Lund", isCa: false)));
+        Assert.Null(CertificateStrings.GetLocality(organisationOnly));
+    }
+
+    [Fact]
+    public void CertificateStoreAddsFindsTheTrustedRootAndRemoves()
+    {
+        var store = new CertificateStore((name, _) => new X509StoreWrapper(name, StoreLocation.CurrentUser));
+        var root = CreateCertificate($"CN=Test root {Guid.NewGuid()}", isCa: true);
+        var intermediate = CreateCertificate($"CN=Test intermediate {Guid.NewGuid()}", isCa: true, root);
+        var leaf = CreateCertificate($"CN=Test leaf {Guid.NewGuid()}", isCa: false, intermediate);
+        try
+        {
+            Assert.True(store.TryAddCertificateAuthority(root, out _));
+            store.AddCertificates(new CertificateChain(new[] { intermediate }, leaf));
+
+            Assert.Equal(root.Thumbprint, store.FindTrustedRootForCertificate(leaf.Thumbprint).Thumbprint);
+            Assert.False(store.GetPublicCertificateByThumbprintOrDefault(StoreName.My, leaf.Thumbprint).HasPrivateKey);
+            Assert.Equal(intermediate.Thumbprint, store.GetCertificateBySubjectNameOrDefault(StoreName.CertificateAuthority, intermediate.Subject).Thumbprint);
+        }
+        finally
+        {
+            store.RemoveCertificates(StoreName.My, new[] { leaf.Thumbprint });
+            store.RemoveCertificates(StoreName.CertificateAuthority, new[] { intermediate.Thumbprint });
+            Assert.True(store.TryRemoveCertificate(StoreName.Root, root));
+        }
+
+        Assert.Null(store.GetPublicCertificateByThumbprintOrDefault(StoreName.My, leaf.Thumbprint));
+        Assert.Null(store.FindTrustedRootForCertificate(leaf.Thumbprint));
+    }
+
+    [Fact]
+    public void RemotingCertificateIsCreatedForTheHostNamesReusedWhenStoredAndRemoved()
+    {
+        var store = new CertificateStore((name, _) => new X509StoreWrapper(name, StoreLocation.CurrentUser));
+        var service = new RemotingCertificateService(store, Fake<ISystemInformationService>.Create(("MachineName", $"test-{Guid.NewGuid():N}")),
+            Fake<INetworkConfigurationInformationService>.Create(("Hostname", "server.example"), ("LocalHost", "localhost")));
+
+        var created = service.GetRemotingCertificate();
+        store.AddCertificates(new CertificateChain(Array.Empty<X509Certificate2>(), created));
+        var stored = service.GetRemotingCertificate();
+        service.RemoveRemotingCertificateFromCertificateStore();
+
+        Assert.Equal(service.GetDefaultRemotingSubjectName(), created.Subject);
+        Assert.Equal(new[] { "server.example", "localhost" }, created.Extensions.OfType<X509SubjectAlternativeNameExtension>().Single().EnumerateDnsNames());
+        Assert.Equal(created.Thumbprint, stored.Thumbprint);
+        Assert.Null(store.GetCertificateBySubjectNameOrDefault(StoreName.My, created.Subject));
+    }
+
+    [Fact]
+    public void ServerCertificateChainIsReadFromItsFilesOnce()
+    {
+        string folder = Directory.CreateTempSubdirectory().FullName;
+        var locations = new CertificateLocations(Fake<ILocations>.Create(("UnversionedServerApplicationPath", folder)));
+        Directory.CreateDirectory(locations.CertificateFolder);
+        var leaf = CreateCertificate("CN=server", isCa: false, CreateCertificate("CN=Test CA", isCa: true));
+        var files = new ServerCertificateFileSystemService(null, locations, new CertificateFileWriter());
+        files.WriteCertificateAndKeyToFile(new CertificateChain(Array.Empty<X509Certificate2>(), leaf));
+        var service = new ServerCertificateService(files);
+
+        var first = service.GetPublicServerCertificates();
+        File.Delete(locations.ServerCertificateFile);
+
+        Assert.Same(first, service.GetPublicServerCertificates());
+        Assert.Equal(leaf.Thumbprint, first.LeafCertificate.Thumbprint);
     }
 }

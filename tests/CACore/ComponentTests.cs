@@ -95,6 +95,22 @@ public class ComponentTests
     }
 
     [Fact]
+    public async Task CommandsRunOneAtATimeAndReportedErrorTextKeepsItsLast8192Characters()
+    {
+        var executor = CreateExecutor(DeploymentEnvironment.Test);
+        var step = new ComponentCommand(CommandType.Install, "sh", "-c 'echo start >> log; sleep 0.3; echo end >> log'", folder);
+        await Task.WhenAll(Enumerable.Range(0, 2).Select(_ => executor.ExecuteCommandAsync(step, Context, CancellationToken.None)));
+        Assert.Equal(new[] { "start", "end", "start", "end" }, File.ReadAllLines(Path.Combine(folder, "log")));
+
+        Telemetry.TakePendingRecords();
+        var failing = new ComponentCommand(CommandType.Install, "sh", "-c 'printf \"%09000d\" 7 >&2; exit 1'", folder);
+        var exception = await Assert.ThrowsAsync<ComponentCommandException>(() => executor.ExecuteCommandAsync(failing, Context, CancellationToken.None));
+
+        Assert.Equal(9000, exception.StandardError.Length);
+        Assert.Equal(new string('0', 8191) + "7", Assert.Single(Telemetry.TakePendingRecords()).Properties[TelemetryProperty.StandardError]);
+    }
+
+    [Fact]
     public async Task CommandThatCannotStartIsReportedAsException()
     {
         Telemetry.TakePendingRecords();

@@ -1,4 +1,6 @@
 using CA.Core.Nvr;
+using CA.Core.Nvr.Private;
+using Tests.Helpers;
 using Xunit;
 
 namespace Tests.CACore;
@@ -17,5 +19,20 @@ public class NvrTests
     public void NameThatIsNotBase64IsReturnedAsIs()
     {
         Assert.Equal("Camera", new NvrDecoder().DecodeNvrString("Camera"));
+    }
+
+    [Fact]
+    public void AxisOemStringsGiveTheNvrModelAndOtherVendorsFallBackToWmi()
+    {
+        NvrDetectionService Detection(params string[] oemStrings) => new(
+            Fake<IModelAccess>.Create(("ReadOemString", new OemStringsContainer(oemStrings))),
+            Fake<IDeviceAccess>.Create(("ReadDeviceInformation", new ComputerSystemProductInfo("Other Vendor", "SN-42", "Server 1"))),
+            new NvrDecoder());
+
+        var axis = Detection("8[Axis Communications]", "9[Recorder]", "12[" + new NvrDecoder().EncodeNvrString("S3008") + "]");
+        var other = Detection("8[Other Vendor]", "9[Box]");
+
+        Assert.Equal((true, "S3008", "SN-42", "Recorder", "Axis Communications"), (axis.IsAxisNvr, axis.Model, axis.Serial, axis.Name, axis.Vendor));
+        Assert.Equal((false, "", "SN-42", "Server 1", "Other Vendor"), (other.IsAxisNvr, other.Model, other.Serial, other.Name, other.Vendor));
     }
 }

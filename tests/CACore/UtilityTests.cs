@@ -4,6 +4,7 @@ using CA.Core.FeatureToggling;
 using CA.Core.FileSystem.Private;
 using CA.Core.Net;
 using CA.Core.OS.Private;
+using CA.Core.Text;
 using Xunit;
 
 namespace Tests.CACore;
@@ -56,6 +57,40 @@ public class UtilityTests
         Assert.False(DevelopmentFeatures.SingleInstance);
         Assert.True(DevelopmentFeatures.SraEnableLocal);
         Assert.False(DevelopmentFeatures.DiscoverAxisOnvifCameras);
+    }
+
+    [Fact]
+    public void DevelopmentFeaturesHelpListsTheFeaturesOfEachProduct()
+    {
+        var help = new StringWriter();
+        var console = Console.Out;
+        Console.SetOut(TextWriter.Synchronized(help));
+        try
+        {
+            DevelopmentFeaturesConfiguration.Usage(AxisProductType.Setup);
+            DevelopmentFeaturesConfiguration.Usage(AxisProductType.ServiceControl);
+        }
+        finally
+        {
+            Console.SetOut(console);
+        }
+
+        var sections = help.ToString().Split("Development Features");
+        Assert.Equal(new[] { "PostgreSql=?" }, DevelopmentFeaturesConfiguration.GetAcceptableCommandLineArgs(AxisProductType.Setup));
+        Assert.Matches(@"\n    --PostgreSql +\S", sections[1]);
+        Assert.DoesNotContain("--ForceOffline", sections[1]);
+        Assert.Contains("--ForceOffline", sections[2]);
+        Assert.Contains("--PostgreSql", sections[2]);
+        Assert.DoesNotContain("--SingleInstance", sections[2]);
+    }
+
+    [Fact]
+    public void DataSizeTextUsesTheLargestUnitItFills()
+    {
+        Assert.Equal("512 B", DataSizeToString.GetByteSizeText(512));
+        Assert.Equal("1.5 KB", DataSizeToString.GetByteSizeText(1536));
+        Assert.Equal("3 MB", DataSizeToString.GetByteSizeText(3 * DataSize.Megabyte));
+        Assert.Equal("-2 KB", DataSizeToString.GetByteSizeText(-2048));
     }
 
     [Fact]

@@ -1,5 +1,11 @@
+using System.ComponentModel;
+using System.Net;
+using System.Net.Sockets;
+using System.Reflection;
 using System.Text;
 using CA.Core.WebProxy;
+using CA.Core.WebProxy.TcpConnection;
+using Tests.Helpers;
 using Xunit;
 
 namespace Tests.CACore;
@@ -45,5 +51,56 @@ public class WebProxyTests
         message.AddHeader("Via", "acs");
 
         Assert.Equal("POST /x HTTP/1.1\r\nHost: proxy\r\nVia: acs\r\n\r\nbody", Encoding.ASCII.GetString(message.GetByteArray()));
+    }
+
+    [Fact]
+    public async Task ProxyRelaysARequestWithItsHostRewrittenAndAnswersAnOverLongOneWithItsErrorPage()
+    {
+        using var device = new LocalHttpServer("camera reply");
+        var proxyListener = new TcpListener(IPAddress.Loopback, 0);
+        proxyListener.Start();
+        using var browser = new TcpClient();
+        await browser.ConnectAsync(IPAddress.Loopback, ((IPEndPoint)proxyListener.LocalEndpoint).Port);
+        var client = new TcpConnection(null, new WebProxyConnectionId(Guid.NewGuid()));
+        client.Open(await proxyListener.AcceptTcpClientAsync(), false, null);
+        proxyListener.Stop();
+
+        async Task<string> Relay(string request)
+        {
+            await browser.GetStream().WriteAsync(Encoding.ASCII.GetBytes(request));
+            byte[] received = await client.ReadAsync();
+            try
+            {
+                new WebProxyRequestValidationService().ValidateRequest(received);
+            }
+            catch (InvalidWebProxyRequestException e)
+            {
+                string status = typeof(WebProxyRequestErrorCode).GetField(e.ErrorCode.ToString()).GetCustomAttribute<DescriptionAttribute>().Description;
+                client.Write(new WebErrorPageService().GenerateErrorResponse(status, "Refused", e.Message));
+                return Encoding.UTF8.GetString(await ReadAsync(browser));
+            }
+            var message = new WebProxyMessage(received, isRequest: true);
+            message.AddHeader("Host", $"127.0.0.1:{device.Port}", overwrite: true);
+            var remote = new RemoteHostConnection(null, new WebProxyConnectionId(Guid.NewGuid()));
+            remote.Open(new HostConnectionInfo { HostName = "127.0.0.1", Port = device.Port }, null);
+            remote.Write(message.GetByteArray());
+            await client.WriteAsync(await remote.ReadAsync());
+            remote.Close();
+            return Encoding.UTF8.GetString(await ReadAsync(browser));
+        }
+
+        string reply = await Relay("GET /axis-cgi/param.cgi HTTP/1.1\r\nHost: proxy.local\r\n\r\n");
+        string refused = await Relay("GET /" + new string('a', 9000));
+
+        Assert.Equal($"GET /axis-cgi/param.cgi HTTP/1.1\r\nHost: 127.0.0.1:{device.Port}\r\n\r\n", Assert.Single(device.Requests));
+        Assert.EndsWith("camera reply", reply);
+        Assert.StartsWith("HTTP/1.1 414 URI Too Long\r\n", refused);
+    }
+
+    private static async Task<byte[]> ReadAsync(TcpClient client)
+    {
+        var buffer = new byte[16384];
+        int read = await client.GetStream().ReadAsync(buffer);
+        return buffer[..read];
     }
 }
