@@ -18,6 +18,8 @@ internal sealed class RecordingStore : IRecordingStreamProvider, IRecordingStrea
 
     public int FileCount => files.Count;
 
+    public int MetadataFileCount => metadataFiles.Count;
+
     public FileWriterId CurrentFileWriterId => new(files.Count);
 
     public Stream ProvideMediaStream(long preallocationSize = 0)

@@ -64,14 +64,23 @@ public class ExportTests : IDisposable
     }
 
     [Fact]
-    public void ExportMetadataIsWrittenAsJsonWithoutEmptyLists()
+    public void ExportMetadataIsWrittenAsJsonWithoutEmptyListsAndReadBack()
     {
         var metadata = new ExportMetadata { PulseEvents = new() { new PulseEvent { Name = "Door", Time = T0 } } };
+        var both = new ExportMetadata
+        {
+            DurationEvents = new() { new DurationEvent { Name = "Motion", StartTime = T0, StopTime = T0.AddSeconds(2) } },
+            PulseEvents = metadata.PulseEvents,
+        };
 
         var json = JsonConvert.SerializeObject(metadata);
+        var read = JsonConvert.DeserializeObject<ExportMetadata>(JsonConvert.SerializeObject(both));
 
         Assert.Equal("{\"PulseEvents\":[{\"Name\":\"Door\",\"Time\":\"2026-12-25T10:00:00Z\"}]}", json);
-        Assert.Equal(T0, JsonConvert.DeserializeObject<ExportMetadata>(json).PulseEvents[0].Time);
+        Assert.Equal("{\"DurationEvents\":[{\"Name\":\"Motion\",\"StartTime\":\"2026-12-25T10:00:00Z\",\"StopTime\":\"2026-12-25T10:00:02Z\"}],\"PulseEvents\":[{\"Name\":\"Door\",\"Time\":\"2026-12-25T10:00:00Z\"}]}",
+            JsonConvert.SerializeObject(both));
+        Assert.Equal(("Motion", T0, T0.AddSeconds(2)), (read.DurationEvents[0].Name, read.DurationEvents[0].StartTime, read.DurationEvents[0].StopTime));
+        Assert.Equal(("Door", T0), (read.PulseEvents[0].Name, read.PulseEvents[0].Time));
     }
 
     [Fact]

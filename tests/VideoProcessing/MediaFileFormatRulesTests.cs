@@ -87,16 +87,19 @@ public class MediaFileFormatRulesTests
     }
 
     [Fact]
-    public void MetadataSplitterWritesApplicationDataToAMetadataFileThatIsReadBack()
+    public void MetadataSplitterWritesApplicationDataToRenewedMetadataFilesThatAreReadBackOverTheInterval()
     {
         var store = new RecordingStore();
         var media = new FrameList();
-        var mediaSink = media;
-        var splitter = new MetadataSplitter(mediaSink, new MetadataFileWriter(store));
+        var splitter = new MetadataSplitter(media, new MetadataFileWriter(store));
         splitter.Start();
         splitter.Write(new MediaFrame(MajorFormat.StartOfStream, FrameType.Unknown, false, T0, Array.Empty<byte>()));
-        for (int i = 0; i < 3; i++)
+        for (int i = 0; i < 4; i++)
         {
+            if (i == 2)
+            {
+                store.RequestRenewal();
+            }
             splitter.Write(MediaFileFormatTests.Video(i));
             splitter.Write(new MediaFrame(MajorFormat.ApplicationData, FrameType.KeyFrame, false, T0.AddSeconds(i), new[] { (byte)i }));
         }
@@ -104,18 +107,34 @@ public class MediaFileFormatRulesTests
         splitter.Stop();
 
         var reader = new MetadataFileReader(store);
-        reader.SetTimeInterval(T0, T0.AddHours(1));
+        reader.SetTimeInterval(T0, T0.AddSeconds(2.5));
         reader.Start();
-        var metadata = new List<MediaFrame>();
-        for (var frame = reader.Read(); frame.MajorFormat != MajorFormat.EndOfStream; frame = reader.Read())
+        var metadata = new List<MediaFrame> { reader.Read() };
+        while (metadata[^1].MajorFormat != MajorFormat.EndOfStream)
         {
-            metadata.Add(frame);
+            metadata.Add(reader.Read());
         }
 
-        Assert.Equal(3, media.Count(f => f.MajorFormat == MajorFormat.Video));
-        Assert.Equal(new byte[] { 0, 1, 2 }, metadata.Select(f => f.Data[0]));
+        Assert.Equal(2, store.MetadataFileCount);
+        Assert.Equal(4, media.Count(f => f.MajorFormat == MajorFormat.Video));
+        Assert.Equal(new byte[] { 0, 1, 2 }, metadata.SkipLast(1).Select(f => f.Data[0]));
         Assert.Equal(T0.AddSeconds(2), metadata[2].StartTime);
-        Assert.All(metadata, f => Assert.Equal(MajorFormat.MetadataInfo, f.MajorFormat));
+        Assert.All(metadata.SkipLast(1), f => Assert.Equal(MajorFormat.MetadataInfo, f.MajorFormat));
+        Assert.Equal(EndOfStreamDescription.EndOfTimeInterval, (EndOfStreamDescription)metadata[^1].Data[0]);
+    }
+
+    [Fact]
+    public void FilesShouldBeSplitAtTheDesiredSizeAndMustBeAtTheRequiredSize()
+    {
+        static IMediaFormatWriter At(long position) => Fake<IMediaFormatWriter>.Create(("CurrentPosition", position));
+        var strategy = new FileSizeSplittingStrategy(1000, 5000);
+        var extended = new FileSizeSplittingStrategyExtended(1000, 5000);
+
+        foreach (var (position, should, must) in new[] { (999L, false, false), (1000L, true, false), (5000L, true, true) })
+        {
+            Assert.Equal((should, must), (strategy.ShouldSplitFile(At(position)), strategy.MustSplitFile(At(position))));
+            Assert.Equal((should, must), (extended.ShouldSplitFile(At(position)), extended.MustSplitFile(At(position))));
+        }
     }
 
     [Fact]

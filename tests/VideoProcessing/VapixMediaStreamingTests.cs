@@ -20,10 +20,10 @@ public class VapixMediaStreamingTests
     private static VapixFilterThreadCreator Creator() =>
         new(new HttpRtspClientInitializerService(), "client", TimeSpan.FromSeconds(5), TimeSpan.FromSeconds(30), new ClockDriftSettings(TimeSpan.FromSeconds(1)), 50, 100);
 
-    private static List<MediaFrame> Stream(IFilterThread thread, FrameList sink)
+    private static List<MediaFrame> Stream(IFilterThread thread, FrameList sink, MajorFormat awaited = MajorFormat.Video)
     {
         thread.Start();
-        for (int i = 0; i < 100 && sink.Count(f => f.MajorFormat == MajorFormat.Video) < 3; i++)
+        for (int i = 0; i < 100 && sink.Count(f => f.MajorFormat == awaited) < 3; i++)
         {
             Thread.Sleep(20);
         }
@@ -74,6 +74,19 @@ public class VapixMediaStreamingTests
 
         Assert.Equal(VideoEncoding.MJpeg, Types.GetMediaTypes(frames[0])[0].VideoEncoding);
         Assert.All(frames.Skip(1), f => Assert.Equal(new byte[] { 0xFF, 0xD8, 0xFF, 0xD9 }, f.GetData()));
+    }
+
+    [Fact]
+    public void AudioOnlyStreamAsksForNoVideoAndGivesOnlyAudio()
+    {
+        var audioOnly = new VapixMediaStreamConfiguration(null, AudioRequest.AudioRequired, false);
+        var sink = new FrameList();
+        var frames = Stream(Creator().Create(sink, Camera(), audioOnly), sink, MajorFormat.Audio);
+
+        Assert.Contains("video=0", VapixRtspUrlBuilder.GetLiveUrl(audioOnly, Camera()).Query);
+        Assert.Equal(MajorFormat.Audio, Assert.Single(Types.GetMediaTypes(frames[0])).MajorFormat);
+        Assert.True(frames.Count >= 4);
+        Assert.All(frames.Skip(1), f => Assert.Equal(MajorFormat.Audio, f.MajorFormat));
     }
 
     [Fact]
