@@ -74,14 +74,7 @@ public class MediaFileFormatRulesTests
         reader.Start();
         reader.SetStartTime(MediaFileFormatTests.Video(10).StartTime);
 
-        var video = new List<DateTime>();
-        for (var frame = reader.Read(); frame.MajorFormat != MajorFormat.EndOfStream; frame = reader.Read())
-        {
-            if (frame.MajorFormat == MajorFormat.Video)
-            {
-                video.Add(frame.StartTime);
-            }
-        }
+        var video = MediaFileFormatTests.ReadAll(reader).Where(f => f.MajorFormat == MajorFormat.Video).Select(f => f.StartTime);
 
         Assert.Equal(new[] { 10 }.Concat(Enumerable.Range(20, 10)).Select(i => MediaFileFormatTests.Video(i).StartTime), video);
     }
@@ -109,11 +102,7 @@ public class MediaFileFormatRulesTests
         var reader = new MetadataFileReader(store);
         reader.SetTimeInterval(T0, T0.AddSeconds(2.5));
         reader.Start();
-        var metadata = new List<MediaFrame> { reader.Read() };
-        while (metadata[^1].MajorFormat != MajorFormat.EndOfStream)
-        {
-            metadata.Add(reader.Read());
-        }
+        var metadata = MediaFileFormatTests.ReadAll(reader);
 
         Assert.Equal(2, store.MetadataFileCount);
         Assert.Equal(4, media.Count(f => f.MajorFormat == MajorFormat.Video));
@@ -147,14 +136,7 @@ public class MediaFileFormatRulesTests
         reader.IsAudioRequested = false;
         reader.Start();
 
-        var video = new List<MediaFrame>();
-        for (var frame = reader.Read(); frame.MajorFormat != MajorFormat.EndOfStream; frame = reader.Read())
-        {
-            if (frame.MajorFormat == MajorFormat.Video)
-            {
-                video.Add(frame);
-            }
-        }
+        var video = MediaFileFormatTests.ReadAll(reader).Where(f => f.MajorFormat == MajorFormat.Video).ToList();
 
         Assert.True(limiter.IsFrameRateLimited);
         Assert.InRange(video.Count, 5, 25);
@@ -230,14 +212,7 @@ public class MediaFileFormatRulesTests
         var reader = new FileFormatReader(new MediaFormatReader(handler, new BinaryReader(new MemoryStream(media.ToArray()))),
             new IndexFormatReader(new BinaryReader(new MemoryStream(index.ToArray()))), new AxisMediaTypeService(), handler);
         reader.Start();
-        var audio = new List<MediaFrame>();
-        for (var frame = reader.Read(); frame.MajorFormat != MajorFormat.EndOfStream; frame = reader.Read())
-        {
-            if (frame.MajorFormat == MajorFormat.Audio)
-            {
-                audio.Add(frame);
-            }
-        }
+        var audio = MediaFileFormatTests.ReadAll(reader).Where(f => f.MajorFormat == MajorFormat.Audio).ToList();
 
         Assert.Equal(3, audio.Count);
         Assert.All(audio, frame => Assert.Equal(60, frame.Data.Length));

@@ -32,7 +32,7 @@ public class MediaFileFormatTests
         new(MajorFormat.Audio, FrameType.KeyFrame, false, T0.AddMilliseconds(40 * i + 1), new byte[10]);
 
     /// <summary>The frames read, ending with the end-of-stream frame.</summary>
-    private static List<MediaFrame> ReadAll(IMediaFrameReadFilter reader)
+    internal static List<MediaFrame> ReadAll(IMediaFrameReadFilter reader)
     {
         var frames = new List<MediaFrame> { reader.Read() };
         while (frames[^1].MajorFormat != MajorFormat.EndOfStream)
