@@ -19,7 +19,8 @@ namespace CA.Core.Security.Cryptography
         public string GeneratePasswordWithMinimumLength(int minimumRequiredLength = 32, int minimumRequiredUniqueChars = 5, PasswordOptions options = null)
         {
             // The length is a minimum: it grows to the number of unique characters asked for.
-            if (Allowed(options ?? new PasswordOptions()).Distinct().Count() < minimumRequiredUniqueChars)
+            options ??= new PasswordOptions();
+            if (Allowed(options).Distinct().Count() < minimumRequiredUniqueChars)
             {
                 throw new ArgumentException("The allowed characters cannot give that many unique ones.", nameof(minimumRequiredUniqueChars));
             }

@@ -159,7 +159,7 @@ namespace Shared.VideoProcessing.MediaFileFormat.Index.Private.V1
                 {
                     // No frame of the asked kind lies at or after the time: land on the sync point
                     // found before it instead of reading past the end.
-                    if (startPosition == StartPosition.BeforeOrAtStartTime && foundHeader != null && reader.BaseStream.Position >= reader.BaseStream.Length)
+                    if (startPosition == StartPosition.BeforeOrAtStartTime && foundHeader != null && position >= reader.BaseStream.Length)
                     {
                         GoToFrame(foundHeader.PreviousFrameOffset);
                         break;
