@@ -51,6 +51,9 @@ public class NetworkTests
             service.Start();
             Assert.True(await service.GetIsConnectedToInternetAsync(CancellationToken.None));
             service.Stop();
+            service.Start();
+            Assert.True(await service.GetIsConnectedToInternetAsync(CancellationToken.None).WaitAsync(TimeSpan.FromSeconds(10)));
+            service.Stop();
         }
 
         service.Start();

@@ -1,5 +1,6 @@
 using System.ComponentModel;
 using System.Net;
+using System.Net.NetworkInformation;
 using System.Net.Sockets;
 using System.Reflection;
 using System.Text;
@@ -51,6 +52,25 @@ public class WebProxyTests
         message.AddHeader("Via", "acs");
 
         Assert.Equal("POST /x HTTP/1.1\r\nHost: proxy\r\nVia: acs\r\n\r\nbody", Encoding.ASCII.GetString(message.GetByteArray()));
+        Assert.Equal("404", new WebProxyMessage(Encoding.ASCII.GetBytes("HTTP/1.1 404 Not Found\r\nContent-Length: 0\r\n\r\n"), isRequest: false).ResponseStatus);
+    }
+
+    [Fact]
+    public async Task RemoteHostOnALinkLocalIpv6AddressIsReachedFromItsInterface()
+    {
+        var (nic, address) = NetworkInterface.GetAllNetworkInterfaces()
+            .SelectMany(n => n.GetIPProperties().UnicastAddresses.Select(a => (n, a.Address)))
+            .First(x => x.Address.IsIPv6LinkLocal);
+        var listener = new TcpListener(IPAddress.IPv6Any, 0);
+        listener.Start();
+        var remote = new RemoteHostConnection(null, new WebProxyConnectionId(Guid.NewGuid()));
+
+        remote.Open(new HostConnectionInfo { HostName = new IPAddress(address.GetAddressBytes()).ToString(), Port = ((IPEndPoint)listener.LocalEndpoint).Port, InterfaceId = nic.Id }, null);
+        using var accepted = await listener.AcceptTcpClientAsync();
+
+        Assert.Equal(address.GetAddressBytes(), ((IPEndPoint)accepted.Client.RemoteEndPoint).Address.GetAddressBytes());
+        remote.Close();
+        listener.Stop();
     }
 
     [Fact]

@@ -20,6 +20,9 @@ internal sealed class RecordingStore : IRecordingStreamProvider, IRecordingStrea
 
     public int MetadataFileCount => metadataFiles.Count;
 
+    /// <summary>Called before each metadata stream is handed out.</summary>
+    public Action BeforeMetadataStream { get; set; }
+
     public FileWriterId CurrentFileWriterId => new(files.Count);
 
     public Stream ProvideMediaStream(long preallocationSize = 0)
@@ -32,6 +35,7 @@ internal sealed class RecordingStore : IRecordingStreamProvider, IRecordingStrea
 
     public Stream ProvideMetadataStream()
     {
+        BeforeMetadataStream?.Invoke();
         metadataFiles.Add(new MemoryStream());
         return metadataFiles[^1];
     }

@@ -101,7 +101,20 @@ public class ExportTests : IDisposable
         early.Write(MediaType());
         early.Write(Video(5));
         Assert.Throws<AsfWriteMediaException>(() => early.Write(Video(0)));
-        Assert.Throws<AsfWriteMediaException>(() => early.Write(Frame(MajorFormat.Binary, 6)));
+    }
+
+    [Fact]
+    public void AsfWriterStartedAgainWritesOnlyTheNewStreamAndStoresNoBinaryFrames()
+    {
+        var writer = StartedWriter();
+        writer.Write(MediaType());
+        writer.Stop();
+        writer.Start();
+        new[] { MediaType(withAudio: false), Frame(MajorFormat.Binary, 0), Video(5), Video(6) }.ToList().ForEach(writer.Write);
+        writer.Stop();
+
+        Assert.Equal(new[] { Convert.ToBase64String(MediaType(withAudio: false).GetData()) }, Lines("MediaType"));
+        Assert.Equal(new[] { "1 2000000 0", "1 2400000 0" }, Lines("Sample").Select(l => l[..l.LastIndexOf(' ')]));
     }
 
     [Fact]

@@ -112,6 +112,57 @@ public class MediaFileFormatRulesTests
         Assert.Equal(EndOfStreamDescription.EndOfTimeInterval, (EndOfStreamDescription)metadata[^1].Data[0]);
     }
 
+    private static readonly MediaFrame StartOfStream = new(MajorFormat.StartOfStream, FrameType.Unknown, false, T0, Array.Empty<byte>());
+
+    [Fact]
+    public void MetadataFileWriterOpensFilesOnlyWithinAStreamAndNoneOnceDisposed()
+    {
+        var store = new RecordingStore();
+        var writer = new MetadataFileWriter(store);
+        var data = new MediaFrame(MajorFormat.ApplicationData, FrameType.KeyFrame, false, T0, new byte[] { 1 });
+        writer.Start();
+
+        writer.Write(data);
+        writer.Write(StartOfStream);
+        writer.Write(MediaFrame.CreateEndOfStreamFrame(EndOfStreamDescription.EndOfStream));
+        store.RequestRenewal();
+        writer.Write(data);
+        writer.Write(StartOfStream);
+        writer.Dispose();
+        store.RequestRenewal();
+
+        Assert.Equal(2, store.MetadataFileCount);
+    }
+
+    [Fact]
+    public async Task MetadataFileRenewalFromAnotherThreadWaitsForTheWriteInProgress()
+    {
+        var store = new RecordingStore();
+        var providing = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+        using var release = new ManualResetEventSlim();
+        int calls = 0;
+        store.BeforeMetadataStream = () =>
+        {
+            if (Interlocked.Increment(ref calls) == 1)
+            {
+                providing.SetResult();
+                release.Wait();
+            }
+        };
+        var writer = new MetadataFileWriter(store);
+        writer.Start();
+
+        var starting = Task.Factory.StartNew(() => writer.Write(StartOfStream), TaskCreationOptions.LongRunning);
+        await providing.Task;
+        var renewal = Task.Factory.StartNew(store.RequestRenewal, TaskCreationOptions.LongRunning);
+        bool renewedDuringTheWrite = await Task.WhenAny(renewal, Task.Delay(200)) == renewal;
+        release.Set();
+        await Task.WhenAll(starting, renewal);
+
+        Assert.False(renewedDuringTheWrite);
+        Assert.Equal(2, store.MetadataFileCount);
+    }
+
     [Fact]
     public void FilesShouldBeSplitAtTheDesiredSizeAndMustBeAtTheRequiredSize()
     {
@@ -141,6 +192,8 @@ public class MediaFileFormatRulesTests
         Assert.True(limiter.IsFrameRateLimited);
         Assert.InRange(video.Count, 5, 25);
         Assert.True(video[0].IsSyncPoint);
+        limiter.Reset();
+        Assert.False(limiter.IsFrameRateLimited);
     }
 
     [Fact]
@@ -168,7 +221,7 @@ public class MediaFileFormatRulesTests
         calculator.Append(T0.AddSeconds(1), 1000);
         calculator.Append(T0.AddSeconds(4), 3000);
 
-        Assert.Equal(875.0, calculator.CurrentDataRate);
+        Assert.Equal(1000.0, calculator.CurrentDataRate);
     }
 
     [Fact]

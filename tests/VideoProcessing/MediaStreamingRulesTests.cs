@@ -115,7 +115,7 @@ public class MediaStreamingRulesTests
 
         var failure = Assert.Throws<GeneralMediaException>(() =>
         {
-            for (int i = 0; i < 100; i++)
+            for (int i = 0; i < 1000; i++)
             {
                 buffer.Write(Video(i));
                 Thread.Sleep(10);
@@ -149,12 +149,32 @@ public class MediaStreamingRulesTests
     }
 
     [Fact]
-    public void StreamingTaskSchedulerRunsNothingOnceDisposed()
+    public void StreamingTaskSchedulerRunsWhatWasQueuedBeforeDisposeAndNothingAfter()
     {
         var pool = new StreamingTaskScheduler();
         pool.Dispose();
         var task = Task.Factory.StartNew(() => { }, CancellationToken.None, TaskCreationOptions.None, pool);
         Assert.False(task.Wait(200));
+
+        var disposedSoon = new StreamingTaskScheduler();
+        var syncRoot = typeof(StreamingTaskScheduler).GetField("syncRoot", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(disposedSoon);
+        Task queued;
+        lock (syncRoot)
+        {
+            // Its worker thread waits for this lock, so Dispose comes after the task is queued and before it runs.
+            queued = Task.Factory.StartNew(() => { }, CancellationToken.None, TaskCreationOptions.None, disposedSoon);
+            disposedSoon.Dispose();
+        }
+        Assert.True(queued.Wait(5000));
+    }
+
+    [Fact]
+    public void UriTimesHaveTheDocumentedSixDigitFraction()
+    {
+        var time = new DateTime(2012, 10, 28, 14, 1, 16, DateTimeKind.Utc).AddTicks(6169920);
+
+        Assert.Equal("2012-10-28-140116-616992Z", time.ToString(MediaStreamingUriConstants.DateFormat, System.Globalization.CultureInfo.InvariantCulture));
+        Assert.Equal(time, DateTime.ParseExact("2012-10-28-140116-616992Z", MediaStreamingUriConstants.DateFormat, System.Globalization.CultureInfo.InvariantCulture));
     }
 
     [Fact]

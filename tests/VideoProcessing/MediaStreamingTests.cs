@@ -57,16 +57,21 @@ public class MediaStreamingTests
         encryption.Write(new DataSpan(Encoding.UTF8.GetBytes("first block, ")));
         encryption.Write(new DataSpan(Encoding.UTF8.GetBytes("second block")));
 
-        var decryption = new ByteArrayDecryptionFilter(aes, key) { Input = new StreamReadFilter(new MemoryStream(stream.ToArray())) };
-        decryption.Start();
-        var result = new MemoryStream();
-        var buffer = new byte[5];
-        for (int read; (read = decryption.Read(buffer, 0, buffer.Length)) > 0;)
+        string Decrypt(uint upstreamChunk)
         {
-            result.Write(buffer, 0, read);
+            var decryption = new ByteArrayDecryptionFilter(aes, key) { Input = new StreamReadFilter(new MemoryStream(stream.ToArray()), upstreamChunk) };
+            decryption.Start();
+            var result = new MemoryStream();
+            var buffer = new byte[5];
+            for (int read; (read = decryption.Read(buffer, 0, buffer.Length)) > 0;)
+            {
+                result.Write(buffer, 0, read);
+            }
+            return Encoding.UTF8.GetString(result.ToArray());
         }
 
-        Assert.Equal("first block, second block", Encoding.UTF8.GetString(result.ToArray()));
+        Assert.Equal("first block, second block", Decrypt(uint.MaxValue));
+        Assert.Equal("first block, second block", Decrypt(3));
     }
 
     [Fact]
@@ -302,11 +307,12 @@ public class MediaStreamingTests
     }
 
     /// <summary>Reads spans of a stream.</summary>
-    internal sealed class StreamReadFilter(Stream stream) : IDataSpanReadFilter
+    /// <summary>Reads a stream, at most upstreamChunk bytes a call, as a network source may.</summary>
+    internal sealed class StreamReadFilter(Stream stream, uint upstreamChunk = uint.MaxValue) : IDataSpanReadFilter
     {
         public DataSpan Read(uint length)
         {
-            var data = new byte[length];
+            var data = new byte[Math.Min(length, upstreamChunk)];
             return data.AsSpan(0, stream.Read(data, 0, data.Length)).ToArray();
         }
 

@@ -62,6 +62,16 @@ public class TranscodingTests
     }
 
     [Fact]
+    public void VideoAfterAFailedSetupIsDroppedWithoutAnError()
+    {
+        var audioOnly = Types.CreateMediaTypeFrame(new AxisMediaType(MajorFormat.Audio, AudioEncoding: AudioEncoding.Aac));
+
+        var output = Transcode(new TranscodingConfiguration { VideoEncodingFormat = TranscodingVideoEncodingFormat.H264, VideoRedactionConfiguration = new() }, audioOnly, Video(0), Video(2));
+
+        Assert.Empty(output);
+    }
+
+    [Fact]
     public void TranscodingConfigurationFromJsonChoosesMjpegWithTheSourcePictureShape()
     {
         var configuration = JsonConvert.DeserializeObject<TranscodingConfiguration>("{\"VideoEncodingFormat\":\"Mjpeg\",\"VideoRedactionConfiguration\":{\"BackgroundMaskingEffect\":1}}");

@@ -23,7 +23,7 @@ public class VapixMediaStreamingTests
     private static List<MediaFrame> Stream(IFilterThread thread, FrameList sink, MajorFormat awaited = MajorFormat.Video)
     {
         thread.Start();
-        for (int i = 0; i < 100 && sink.Count(f => f.MajorFormat == awaited) < 3; i++)
+        for (int i = 0; i < 100 && sink.CountOf(awaited) < 3; i++)
         {
             Thread.Sleep(20);
         }
@@ -39,7 +39,9 @@ public class VapixMediaStreamingTests
 
         Assert.Equal("rtsp://camera.local/axis-media/media.amp?streamprofile=quality&camera=2&videocodec=h264&fps=13&videokeyframeinterval=32&resolution=640x360&compression=30&clock=1&text=0&audio=1&audiochannel=2&analytics=box&failoverrecordinglength=0",
             VapixRtspUrlBuilder.GetLiveUrl(live, Camera()).OriginalString);
-        Assert.Equal("rtsp://camera.local/mpeg4/2/media.amp", VapixRtspUrlBuilder.GetLiveUrl(new VapixMediaStreamConfiguration(Video(VideoEncoding.Mpeg4), AudioRequest.NoAudio, false), Camera(4)).OriginalString);
+        Assert.Equal("rtsp://camera.local/mpeg4/2/media.amp", VapixRtspUrlBuilder.GetLiveUrl(new VapixMediaStreamConfiguration(Video(VideoEncoding.Mpeg4), AudioRequest.NoAudio, false), Camera(2)).OriginalString);
+        Assert.Equal("rtsp://camera.local/axis-media/media.amp?camera=2&videocodec=h264&resolution=640x360&compression=30&audio=0",
+            VapixRtspUrlBuilder.GetLiveUrl(new VapixMediaStreamConfiguration(Video(VideoEncoding.H264), AudioRequest.NoAudio, false), Camera(4)).OriginalString);
         Assert.Equal("rtsp://camera.local/axis-media/media.amp?recordingid=rec-1&pull=1", VapixRtspUrlBuilder.GetPlaybackUrl("rec-1", Camera()).OriginalString);
         Assert.Equal("rtsp://camera.local/axis-media/media.amp?video=0&audio=0&metadata=1&event=on&eventtopic=onvif:Device",
             VapixRtspUrlBuilder.GetMetadataUrl(new ApplicationDataConfiguration { SubscriptionFilters = "eventtopic=onvif:Device" }, Camera()).OriginalString);
@@ -107,7 +109,7 @@ public class VapixMediaStreamingTests
         Assert.Throws<GeneralMediaException>(() => new VapixMediaStreamConfiguration("two words"));
         Assert.Throws<GeneralMediaException>(() => VapixRtspUrlBuilder.GetLiveUrl(new VapixMediaStreamConfiguration(Video(VideoEncoding.H264, -1), AudioRequest.NoAudio, false), Camera()));
         Assert.Throws<GeneralMediaException>(() => VapixRtspUrlBuilder.GetLiveUrl(new VapixMediaStreamConfiguration(Video(VideoEncoding.MJpeg, keyFrameInterval: 10), AudioRequest.NoAudio, false), Camera()));
-        Assert.Throws<GeneralMediaException>(() => VapixRtspUrlBuilder.GetLiveUrl(new VapixMediaStreamConfiguration(Video(VideoEncoding.H264), AudioRequest.NoAudio, false), Camera(4)));
+        Assert.Throws<GeneralMediaException>(() => VapixRtspUrlBuilder.GetLiveUrl(new VapixMediaStreamConfiguration(Video(VideoEncoding.H264), AudioRequest.NoAudio, false), Camera(2)));
         Assert.Throws<GeneralMediaException>(() => VapixMjpegUrlBuilder.GetUrl(Camera(), Video(VideoEncoding.H264)));
         Assert.Throws<ArgumentException>(() => VapixRtspUrlBuilder.GetMetadataUrl(new ApplicationDataConfiguration { ApplicationDataFormat = ApplicationDataFormat.EventFormat }, Camera()));
         Assert.Throws<ArgumentException>(() => new VideoEncodingConfiguration(VideoEncoding.H264, compression: 101));

@@ -69,19 +69,21 @@ namespace CA.Core.Net
 
         /// <summary>
         /// Two overloads bind the same native entry point, so the marshaller can send either the
-        /// 16-byte IPv4 layout or the 28-byte IPv6 layout.
+        /// 16-byte IPv4 layout or the 28-byte IPv6 layout. The native call takes a pointer to the
+        /// address, so both pass it by reference.
         /// </summary>
         [DllImport("Iphlpapi.dll", EntryPoint = "GetBestInterfaceEx")]
-        private static extern int GetBestInterfaceExNative(SockAddrInIpv4 pDestAddr, out UInt32 pdwBestIfIndex);
+        private static extern int GetBestInterfaceExNative(ref SockAddrInIpv4 pDestAddr, out UInt32 pdwBestIfIndex);
 
         [DllImport("Iphlpapi.dll", EntryPoint = "GetBestInterfaceEx")]
-        private static extern int GetBestInterfaceExNative(SockAddrInIpv6 pDestAddr, out UInt32 pdwBestIfIndex);
+        private static extern int GetBestInterfaceExNative(ref SockAddrInIpv6 pDestAddr, out UInt32 pdwBestIfIndex);
 
         private static NetworkInterface GetBestInterfaceIpv4(IPAddress destinationAddress)
         {
             // A nonzero return is a Win32 error code; Win32Exception turns it into the system's
             // message for that code.
-            int didntWork = GetBestInterfaceExNative(new SockAddrInIpv4(destinationAddress), out uint index);
+            var address = new SockAddrInIpv4(destinationAddress);
+            int didntWork = GetBestInterfaceExNative(ref address, out uint index);
             if (didntWork != 0)
             {
                 throw new Win32Exception(didntWork);
@@ -92,7 +94,8 @@ namespace CA.Core.Net
 
         private static NetworkInterface GetBestInterfaceIpv6(IPAddress destinationAddress)
         {
-            int didntWork = GetBestInterfaceExNative(new SockAddrInIpv6(destinationAddress), out uint index);
+            var address = new SockAddrInIpv6(destinationAddress);
+            int didntWork = GetBestInterfaceExNative(ref address, out uint index);
             if (didntWork != 0)
             {
                 throw new Win32Exception(didntWork);

@@ -35,7 +35,7 @@ public class WebErrorPageService : IWebErrorPageService
         // The status code string follows "HTTP/1.1 " unchanged, so whatever the caller passes,
         // such as "404 Not Found", becomes the whole status line.
         string response = $"HTTP/1.1 {statusCode}\r\n" +
-                          $"Date: {DateTime.UtcNow}\r\n" +
+                          $"Date: {DateTime.UtcNow:R}\r\n" +
                           $"Content-Length: {encodedBodyBuffer.Length}\r\n" +
                           $"Content-Type: {contentType}\r\n\r\n";
         // The final "\r\n\r\n" ends the header block, and the body bytes follow straight after it.

@@ -254,9 +254,9 @@ public class WebProxyMessage : IWebProxyMessage
             {
                 Method = null;
                 RelativePath = null;
-                // Takes the last space-separated token of the status line, e.g. "RTSP/1.0 200 OK"
-                // yields "OK".
-                ResponseStatus = firstRow.Split(' ').LastOrDefault();
+                // Takes the status code, the second space-separated token of the status line, e.g.
+                // "HTTP/1.1 404 Not Found" yields "404".
+                ResponseStatus = firstRow.Split(' ').Skip(1).FirstOrDefault();
             }
 
             result.Remove(firstRow);

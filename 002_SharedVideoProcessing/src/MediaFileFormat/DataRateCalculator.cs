@@ -50,9 +50,7 @@ internal class DataRateCalculator
         {
             // The first interval seeds the average directly, with no blending against zero.
             currentSecondsPerSample = GetSecondsSinceLastSample(timestamp);
-            // The size blends with the zero set at the first sample, so with factor 0.5 a
-            // 1000-byte sample yields 500.
-            currentDataPerSample = CalculateCurrentDataPerSample(size);
+            currentDataPerSample = size;
         }
         else
         {
@@ -79,7 +77,7 @@ internal class DataRateCalculator
             var secondsSinceLastSample = GetSecondsSinceLastSample(timestamp);
             // This uses the raw interval, and a repeated timestamp makes it zero, which produces
             // Infinity or NaN.
-            result = CalculateCurrentDataPerSample(size) / secondsSinceLastSample;
+            result = size / secondsSinceLastSample;
         }
         else
         {

@@ -184,6 +184,7 @@ namespace Shared.VideoProcessing.MediaFileFormat
 
             isWaitingForSyncPoint = true;
             latestTimestamp = DateTime.MinValue;
+            IsFrameRateLimited = false;
         }
 
         private void LogIncludingFrame(DateTime timestamp, bool isSyncPoint)

@@ -504,12 +504,13 @@ namespace Shared.VideoProcessing.MediaFileFormat
                 MediaFrame nextFrame = fileFormatReader.Read();
                 // One MetadataRtp frame right after the media type frame is skipped. Only a single
                 // frame is skipped.
-                if (nextFrame.MajorFormat == MajorFormat.MetadataRtp)
+                if (nextFrame?.MajorFormat == MajorFormat.MetadataRtp)
                 {
                     nextFrame = fileFormatReader.Read();
                 }
 
-                return nextFrame;
+                // A file that yields no frame after its media type ends the stream.
+                return nextFrame ?? MediaFrame.CreateEndOfStreamFrame(EndOfStreamDescription.Finalized);
             }
             catch (EndOfStreamException e)
             {

@@ -144,7 +144,6 @@ namespace Shared.VideoProcessing.MediaFileFormat
         {
             ThrowIfDisposed();
             log.Debug("Start");
-            recordingStreamProvider.RenewalRequested += OnRecordingStreamProviderOnRenewalRequested;
             lock(syncRoot)
             {
                 if(state != State.Stopped)
@@ -153,6 +152,7 @@ namespace Shared.VideoProcessing.MediaFileFormat
                 }
                 mediaTypeFrame = null;
                 state = State.Started;
+                recordingStreamProvider.RenewalRequested += OnRecordingStreamProviderOnRenewalRequested;
             }
             log.Debug("Started");
         }
@@ -189,6 +189,8 @@ namespace Shared.VideoProcessing.MediaFileFormat
             }
 
             log.Debug("Disposing");
+            // Stops a started writer: detaches the renewal handler and stops the file writer.
+            Stop();
             if(mediaBinaryWriter != null)
             {
                 try

@@ -188,8 +188,8 @@ namespace Shared.VideoProcessing.MediaStreaming
 		private int ReadWhenEmptyDataArray(byte[] buffer, int offset, int count)
 		{
 			// Retrieve length of block, independent of possible obfuscation
-			var encryptedHeader = input.Read(IntSize);
-			// A short or empty header is treated as end of stream and returns 0.
+			var encryptedHeader = ReadFully(IntSize);
+			// A header cut short by the end of the stream is treated as end of stream and returns 0.
 			if (encryptedHeader.Length < IntSize)
 			{
 				return 0;
@@ -197,7 +197,7 @@ namespace Shared.VideoProcessing.MediaStreaming
 
 			// Read with the platform byte order, so both ends must agree on endianness. The
 			// encryption filter writes it with BitConverter too.
-			var lengthOfBlock = BitConverter.ToUInt32(encryptedHeader.ToByteArray(), 0);
+			var lengthOfBlock = BitConverter.ToUInt32(encryptedHeader, 0);
 
 			// The block length is written as a non-negative int by the encryption filter
 			if (lengthOfBlock > int.MaxValue)
@@ -205,16 +205,16 @@ namespace Shared.VideoProcessing.MediaStreaming
 				throw new GeneralMediaException("Invalid block length in stream.");
 			}
 
-			// The upstream filter may return fewer bytes than lengthOfBlock. Only an empty result
-			// is treated as end of stream here.
-			var encryptedData = input.Read(lengthOfBlock);
+			// The upstream filter may return fewer bytes per read than lengthOfBlock, so reading goes
+			// on until the block is whole. Only an empty result is treated as end of stream here.
+			var encryptedData = ReadFully(lengthOfBlock);
 
 			if (encryptedData.Length == 0)
 			{
 				return 0;
 			}
 
-			var decrypted = aesEncryptionService.Decrypt(encryptedData.ToByteArray(), encryptionKey);
+			var decrypted = aesEncryptionService.Decrypt(encryptedData, encryptionKey);
 			log.Trace($"{decrypted.Length} bytes were decrypted");
 			
 			// Example: a 4096 byte decrypted block and count 1000 copy 1000 bytes now and keep the
@@ -236,6 +236,20 @@ namespace Shared.VideoProcessing.MediaStreaming
 				dataArrayIndex = 0;
 			}
 			return readLength;
+		}
+
+		/// <summary>
+		/// Reads from the upstream filter until length bytes have come or it gives no more.
+		/// </summary>
+		private byte[] ReadFully(uint length)
+		{
+			using var collected = new System.IO.MemoryStream();
+			DataSpan part;
+			while (collected.Length < length && (part = input.Read(length - (uint)collected.Length)).Length > 0)
+			{
+				collected.Write(part.ToByteArray());
+			}
+			return collected.ToArray();
 		}
 	}
 }

@@ -90,8 +90,8 @@ public class MediaFrameSplitter : IMediaFrameSplitter
             {
                 // Both checks run before the frame is buffered or broadcast, so a bad first video
                 // frame or missing metadata throws and reaches no output.
-                EnsureFirstVideoFrameIsSyncPoint(mediaItem);
                 EnsureInitializationFrameExists();
+                EnsureFirstVideoFrameIsSyncPoint(mediaItem);
 
                 preRollBuffer.AddFrame(mediaItem);
             }

@@ -105,10 +105,10 @@ public static class MediaStreamingUriConstants
     #endregion Parameters
 
     /// <summary>
-    /// Format for start and end parameters, for example 2012-10-28-140116-616992Z; the seven-digit
-    /// fraction keeps tick precision and Z is written as-is, so times should be UTC.
+    /// Format for start and end parameters, for example 2012-10-28-140116-616992Z; the six-digit
+    /// fraction keeps microsecond precision and Z is written as-is, so times should be UTC.
     /// </summary>
-    public const string DateFormat = "yyyy-MM-dd-HHmmss-fffffffZ";
+    public const string DateFormat = "yyyy-MM-dd-HHmmss-ffffffZ";
 
     /// <summary>
     /// Typical Quality Levels supported by LiveView / PlayBack used for controlling bandwidth used by

@@ -69,16 +69,12 @@ internal sealed class StreamingTaskScheduler : TaskScheduler, IDisposable
         streamWriterThread.Start();
     }
 
+    /// <summary>
+    /// Runs the task it was started for even when Dispose came in between, since that task was
+    /// queued before Dispose and would otherwise never complete.
+    /// </summary>
     private void WorkerThread()
     {
-        lock (syncRoot)
-        {
-            if (isDisposed)
-            {
-                return;
-            }
-        }
-
         // A thread is only started after an enqueue, so the queue is expected to hold at least one
         // task here.
         Asserter.Requires(queuedTasks.TryDequeue(out var task));

@@ -170,6 +170,10 @@ public class MediaFrameTranscodingFilter : IWriteFilter<MediaFrame>
                 throw new GeneralMediaException("This stream should have video.");
             }
 
+            // A later media type frame replaces the coders of the earlier one.
+            this.frameDecoder?.Dispose();
+            this.frameProcessor?.Dispose();
+            this.frameEncoder?.Dispose();
             this.frameDecoder = new FrameDecoder(this.axisMediaTypeService, this.obuService);
             this.frameDecoder.Initialize(videoType, MatrixCoefficient.Unspecified);
             this.frameDecoder.SetToLowCpuUsage();
@@ -198,6 +202,11 @@ public class MediaFrameTranscodingFilter : IWriteFilter<MediaFrame>
 
         try
         {
+            if (this.frameDecoder == null)
+            {
+                throw new GeneralMediaException("Transcoding is not set up.");
+            }
+
             this.frameDecoder.ProcessFrame(mediaFrame);
 
             // The decoder may hold frames back, so one input frame can yield no output; nothing is

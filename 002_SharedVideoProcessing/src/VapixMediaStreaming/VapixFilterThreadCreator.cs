@@ -372,7 +372,7 @@ public class VapixFilterThreadCreator : IVapixFilterThreadCreator {
                 this.userAgentName,
                 this.allowBasicAuthentication,
                 devInt: camera.InterfaceId,
-                proxy: null,
+                proxy: camera.ProxyAddress,
                 remoteCertificateValidationCallback: camera.RemoteCertificateValidationCallback));
         var multipartMjpegParser = new MjpegMultipartParser();
         // Reuses the keep-connection timeout and the clock drift tolerance for frame timing.

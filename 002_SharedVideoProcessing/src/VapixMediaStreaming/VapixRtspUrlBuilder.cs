@@ -20,7 +20,7 @@ namespace Shared.VideoProcessing.VapixMediaStreaming
 		/// Firmware generation that only understands the older "mpeg4" URL path, not the
 		/// "axis-media" query URL.
 		/// </summary>
-		private const short VapixTwoCameraGeneration = 4;
+		private const short VapixTwoCameraGeneration = 2;
 
 		private static readonly CompositeFormat Mpeg4UrlFormat = CompositeFormat.Parse("rtsp://{0}/mpeg4/{1}/media.amp");
 		private static readonly CompositeFormat AxisMediaUrlFormat = CompositeFormat.Parse("rtsp://{0}/axis-media/media.amp?{1}");

@@ -168,7 +168,8 @@ public class ServerCertificateFileSystemService : IServerCertificateFileSystemSe
                 KeyContainerName = System.Guid.NewGuid().ToString(),
                 Flags = System.Security.Cryptography.CspProviderFlags.UseMachineKeyStore
             };
-            var rsa = new System.Security.Cryptography.RSACryptoServiceProvider(container);
+            // The key is not kept in the container, so disposing the provider deletes it again.
+            using var rsa = new System.Security.Cryptography.RSACryptoServiceProvider(container) { PersistKeyInCsp = false };
             System.Security.Cryptography.RSAParameters csParams = ConvertFromBouncyCastleToDotNetParams(bouncyCastleParams);
             rsa.ImportParameters(csParams);
         }

@@ -37,6 +37,7 @@ namespace CA.Core.Net.Private
         /// </summary>
         private HttpClient client;
         private CancellationTokenSource cts;
+        private readonly object ctsLock = new object();
         /// <summary>
         /// Completes once, with the first result after Start, so early callers of
         /// GetIsConnectedToInternetAsync do not read the default false.
@@ -84,9 +85,12 @@ namespace CA.Core.Net.Private
             // down.
             NetworkChange.NetworkAvailabilityChanged -= OnNetworkAvailabilityChanged;
             NetworkChange.NetworkAddressChanged -= OnNetworkAddressChanged;
-            cts?.Cancel();
-            cts?.Dispose();
-            cts = null;
+            lock (ctsLock)
+            {
+                cts?.Cancel();
+                cts?.Dispose();
+                cts = null;
+            }
 
             client.CancelPendingRequests();
             client.Dispose();
@@ -111,12 +115,16 @@ namespace CA.Core.Net.Private
         private void CheckInternetConnection()
         {
             // Each call replaces the previous check: cancelling the old token ends its delay or
-            // pending requests early.
-            cts?.Cancel();
-            cts?.Dispose();
-            cts = new CancellationTokenSource();
+            // pending requests early. Network events arrive on pool threads, so the swap is locked.
+            CancellationToken ct;
+            lock (ctsLock)
+            {
+                cts?.Cancel();
+                cts?.Dispose();
+                cts = new CancellationTokenSource();
+                ct = cts.Token;
+            }
 
-            var ct = cts.Token;
             _ = Task.Run(() => CheckInternetConnectionAsync(ct), ct).CrashOnFaulted();
         }
 
@@ -219,7 +227,7 @@ namespace CA.Core.Net.Private
             {
                 // Any response, including an error status such as 404 or 500, counts as reachable,
                 // because GetAsync throws only for transport failures, timeouts and cancellation.
-                await client.GetAsync(new Uri(url), HttpCompletionOption.ResponseHeadersRead, ct);
+                using var response = await client.GetAsync(new Uri(url), HttpCompletionOption.ResponseHeadersRead, ct);
                 // Only a change from offline to online sets the field and raises the event; when
                 // both requests succeed, the second one falls through to return true.
                 if (!IsConnectedToInternet)
@@ -229,6 +237,10 @@ namespace CA.Core.Net.Private
                     IsConnectedToInternetChanged?.Invoke(this, new EventArgs<bool>(true));
                     return true;
                 }
+
+                // Already online (after a restart, or forced online): the first result after Start
+                // still completes the waiters.
+                tcs?.TrySetResult(true);
             }
             catch (Exception)
             {

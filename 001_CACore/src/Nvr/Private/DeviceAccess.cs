@@ -26,7 +26,7 @@ namespace CA.Core.Nvr.Private
             // collection is counted or enumerated, not only when the query is issued.
             try
             {
-                var managementObjectCollection = QueryWmi();
+                using var managementObjectCollection = QueryWmi();
                 return ParseResult(managementObjectCollection);
             }
             catch (FileNotFoundException fex)
@@ -74,7 +74,7 @@ namespace CA.Core.Nvr.Private
             }
 
             // First cannot fail here because the count was just checked to be one.
-            var mo = managementObjectCollection.OfType<ManagementObject>().First();
+            using var mo = managementObjectCollection.OfType<ManagementObject>().First();
 
             // A property with no value comes back as null and stays null in the result, so
             // consumers may see null as well as empty strings.

@@ -149,7 +149,9 @@ internal class TcpConnection : ITcpConnection
             // is connected.
             if (IsLinkLocal(hostConnectionInfo.HostName))
             {
-                RebindLinkLocalSocket(hostConnectionInfo.InterfaceId);
+                // The source address must be of the target's family: IPv4 for "169.254.", else IPv6.
+                var family = hostConnectionInfo.HostName.StartsWith("169.254.", StringComparison.Ordinal) ? AddressFamily.InterNetwork : AddressFamily.InterNetworkV6;
+                RebindLinkLocalSocket(hostConnectionInfo.InterfaceId, family);
             }
 
             string hostName = hostConnectionInfo.HostName;
@@ -307,10 +309,10 @@ internal class TcpConnection : ITcpConnection
             .ToLower(CultureInfo.InvariantCulture).StartsWith("fe80:", StringComparison.Ordinal));
     }
 
-    // Try to bind socket to a local IPv4 address on the right network interface.
+    // Try to bind socket to a local address of the target's family on the right network interface.
     // This is needed because link local addresses are ambiguous and may exist
     // on different interfaces that are not connected to each other.
-    private void RebindLinkLocalSocket(string interfaceId)
+    private void RebindLinkLocalSocket(string interfaceId, AddressFamily family)
     {
         // Without an interface id the socket stays unbound and Connect picks the source address
         // itself.
@@ -322,14 +324,16 @@ internal class TcpConnection : ITcpConnection
 
         try
         {
-            // Finds the interface by exact Id, then takes its first IPv4 unicast address that is
-            // not loopback.
+            // Finds the interface by exact Id, then takes its first unicast address of the given
+            // family that is not loopback; for IPv6 its link-local one, which carries the interface
+            // as its scope.
             var networkInterface = NetworkInterface.GetAllNetworkInterfaces()
                 ?.FirstOrDefault(networkInterface => networkInterface != null && networkInterface
                     .Id != null && networkInterface.Id.Equals(interfaceId, StringComparison.Ordinal));
             var sourceAddress = networkInterface?.GetIPProperties()?.UnicastAddresses?.FirstOrDefault(source =>
                 source?.Address != null
-                && source.Address.AddressFamily == AddressFamily.InterNetwork
+                && source.Address.AddressFamily == family
+                && (family == AddressFamily.InterNetwork || source.Address.IsIPv6LinkLocal)
                 && !source.Address.Equals(IPAddress.Loopback));
             if (sourceAddress == null)
             {

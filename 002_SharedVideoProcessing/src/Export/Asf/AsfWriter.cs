@@ -134,7 +134,9 @@ public class AsfWriter : IWriteFilter<MediaFrame>
             }
         }
 
-        // Per-recording state is cleared so a writer can be started again after Stop.
+        // Per-recording state is cleared so a writer can be started again after Stop; frames
+        // queued by a run that stopped before its first content frame are dropped.
+        this.frameQueue.Clear();
         this.firstFrameTime = null;
         this.mediaTypeFrame = null;
         this.lastVideoTime = null;
@@ -243,8 +245,9 @@ public class AsfWriter : IWriteFilter<MediaFrame>
                 WriteAudio(mediaFrame);
                 break;
 
-            // These formats are accepted but not stored in the file. Binary frames fall to the
-            // default case and throw here, although they count as content frames.
+            // These formats are accepted but not stored in the file. Binary frames count as
+            // content frames for the start time.
+            case MajorFormat.Binary:
             case MajorFormat.String:
             case MajorFormat.Textstream:
             case MajorFormat.Xml:

@@ -36,10 +36,6 @@ namespace Shared.VideoProcessing.MediaFileFormat.Metadata
             ThrowIfDisposed();
             log.Debug("Start");
 
-            // The handler is attached before the state check, so a second Start attaches it again
-            // before throwing.
-            recordingStreamProvider.RenewalRequested += OnRecordingStreamProviderOnRenewalRequested;
-
             lock (syncRoot)
             {
                 if (state == State.Started)
@@ -48,6 +44,8 @@ namespace Shared.VideoProcessing.MediaFileFormat.Metadata
                 }
 
                 state = State.Started;
+                // Attached only after the state check, so a second Start does not attach it again.
+                recordingStreamProvider.RenewalRequested += OnRecordingStreamProviderOnRenewalRequested;
             }
         }
 
@@ -150,6 +148,8 @@ namespace Shared.VideoProcessing.MediaFileFormat.Metadata
 
         private void DisposeManagedResources()
         {
+            // A disposed writer must not open files on later renewals.
+            recordingStreamProvider.RenewalRequested -= OnRecordingStreamProviderOnRenewalRequested;
             if (metadataBinaryWriter != null)
             {
                 metadataBinaryWriter.Dispose();
@@ -159,8 +159,8 @@ namespace Shared.VideoProcessing.MediaFileFormat.Metadata
 
         private void WriteMediaItem(MediaFrame mediaItem)
         {
-            // Any other frame type is ignored. ApplicationData that arrives before StartOfStream
-            // finds no format writer.
+            // Any other frame type is ignored. ApplicationData that arrives outside StartOfStream
+            // and EndOfStream finds no format writer and is ignored too.
             switch (mediaItem.MajorFormat)
             {
                 case MajorFormat.StartOfStream:
@@ -250,15 +250,22 @@ namespace Shared.VideoProcessing.MediaFileFormat.Metadata
 
         private void WriteApplicationData(MediaFrame mediaItem)
         {
-            metadataFormatWriter.AddMetadataFrame(mediaItem);
+            metadataFormatWriter?.AddMetadataFrame(mediaItem);
         }
 
         /// <summary>
-        /// Raised by the stream provider; this swaps to a new file without taking syncRoot.
+        /// Raised by the stream provider, possibly on another thread; this swaps to a new file under
+        /// syncRoot. Outside a stream no file is open, and the next StartOfStream opens one.
         /// </summary>
         private void OnRecordingStreamProviderOnRenewalRequested(object sender, EventArgs e)
         {
-            BreakFiles();
+            lock (syncRoot)
+            {
+                if (metadataBinaryWriter != null)
+                {
+                    BreakFiles();
+                }
+            }
         }
 
         private void BreakFiles()
