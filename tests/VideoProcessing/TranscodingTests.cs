@@ -62,16 +62,6 @@ public class TranscodingTests
     }
 
     [Fact]
-    public void VideoAfterAFailedSetupIsDroppedWithoutAnError()
-    {
-        var audioOnly = Types.CreateMediaTypeFrame(new AxisMediaType(MajorFormat.Audio, AudioEncoding: AudioEncoding.Aac));
-
-        var output = Transcode(new TranscodingConfiguration { VideoEncodingFormat = TranscodingVideoEncodingFormat.H264, VideoRedactionConfiguration = new() }, audioOnly, Video(0), Video(2));
-
-        Assert.Empty(output);
-    }
-
-    [Fact]
     public void TranscodingConfigurationFromJsonChoosesMjpegWithTheSourcePictureShape()
     {
         var configuration = JsonConvert.DeserializeObject<TranscodingConfiguration>("{\"VideoEncodingFormat\":\"Mjpeg\",\"VideoRedactionConfiguration\":{\"BackgroundMaskingEffect\":1}}");
@@ -109,6 +99,9 @@ public class TranscodingTests
 
         var mpeg4 = Transcode(new TranscodingConfiguration(), Types.CreateMediaTypeFrame(new AxisMediaType(MajorFormat.Video, VideoEncoding.Mpeg4, Resolution: new Resolution(640, 480))), Video(0), Video(2));
         Assert.Empty(mpeg4);
+
+        var noVideo = Transcode(new TranscodingConfiguration(), Types.CreateMediaTypeFrame(new AxisMediaType(MajorFormat.Audio, AudioEncoding: AudioEncoding.Aac)), Video(0), Video(2));
+        Assert.Empty(noVideo);
     }
 
     [Fact]
