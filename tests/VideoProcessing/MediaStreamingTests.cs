@@ -306,8 +306,7 @@ public class MediaStreamingTests
         public FilterInfo GetFilterInfo() => new(nameof(StreamWriteFilter), GetHashCode());
     }
 
-    /// <summary>Reads spans of a stream.</summary>
-    /// <summary>Reads a stream, at most upstreamChunk bytes a call, as a network source may.</summary>
+    /// <summary>Reads spans of a stream, at most upstreamChunk bytes a call, as a network source may.</summary>
     internal sealed class StreamReadFilter(Stream stream, uint upstreamChunk = uint.MaxValue) : IDataSpanReadFilter
     {
         public DataSpan Read(uint length)

@@ -32,6 +32,7 @@ internal class TcpConnection : ITcpConnection
     /// Group under which failures of the Connected check are counted.
     /// </summary>
     private const string ExceptionStatisticsGroupId = "WebProxyTcpConnection";
+    private const string LinkLocalIpv4Prefix = "169.254.";
     private readonly IExceptionStatisticsService exceptionStatisticsService;
 
     private TcpClient tcpClient;
@@ -150,7 +151,7 @@ internal class TcpConnection : ITcpConnection
             if (IsLinkLocal(hostConnectionInfo.HostName))
             {
                 // The source address must be of the target's family: IPv4 for "169.254.", else IPv6.
-                var family = hostConnectionInfo.HostName.StartsWith("169.254.", StringComparison.Ordinal) ? AddressFamily.InterNetwork : AddressFamily.InterNetworkV6;
+                var family = hostConnectionInfo.HostName.StartsWith(LinkLocalIpv4Prefix, StringComparison.Ordinal) ? AddressFamily.InterNetwork : AddressFamily.InterNetworkV6;
                 RebindLinkLocalSocket(hostConnectionInfo.InterfaceId, family);
             }
 
@@ -305,7 +306,7 @@ internal class TcpConnection : ITcpConnection
     {
         // A textual prefix check: "169.254." for IPv4 and "fe80:" in any case for IPv6. Host names
         // that merely resolve to such addresses are not detected.
-        return hostname != null && (hostname.StartsWith("169.254.", StringComparison.Ordinal) || hostname
+        return hostname != null && (hostname.StartsWith(LinkLocalIpv4Prefix, StringComparison.Ordinal) || hostname
             .ToLower(CultureInfo.InvariantCulture).StartsWith("fe80:", StringComparison.Ordinal));
     }
 
