@@ -30,7 +30,7 @@ internal class CertificateStore : ICertificateStore
         this.certificateStoreProvider = certificateStoreProvider;
         // TryRemoveCertificateAuthorities removes only root-store certificates whose subject
         // matches this name.
-        subjectDistinguishedName = "CN=AXIS Camera Station root certificate";
+        subjectDistinguishedName = CertificateAuthorityConstants.SubjectName;
     }
 
     public bool TryAddCertificateAuthority(X509Certificate2 certificate, out string errorDetails)
@@ -216,9 +216,7 @@ internal class CertificateStore : ICertificateStore
 
         // Exporting as Cert keeps only the public certificate, so the returned copy carries no
         // private key even when the stored one has it.
-        var publicCertificate = new X509Certificate2(storeMatch.Export(X509ContentType.Cert));
-
-        return publicCertificate;
+        return new X509Certificate2(storeMatch.Export(X509ContentType.Cert));
     }
     
     public X509Certificate2 GetCertificateBySubjectNameOrDefault(StoreName storeName, string subjectName)
@@ -228,11 +226,9 @@ internal class CertificateStore : ICertificateStore
 
         // Compares the whole subject distinguished name string exactly, for example "CN=host,
         // O=Org", and not just the common name.
-        var storeMatch = store.Certificates
+        return store.Certificates
             .OfType<X509Certificate2>()
             .FirstOrDefault(storedCertificate => storedCertificate.SubjectName.Name == subjectName);
-
-        return storeMatch;
     }
 
     public void AddCertificates(CertificateChain certificateChain)

@@ -43,18 +43,14 @@ namespace CA.Core.Acap.Private
             new AcapFileInfo(AcapArchitecture.Any, null, AcapConstants.WatchdogAarch64BundleFileName)
         };
 
-        /// <summary>
-        /// The name text is the same as AcapNames.Vmd2ApplicationName, and the Vmd4 and Metadata
-        /// names below likewise match their AcapNames constants.
-        /// </summary>
         public static AcapInfo Vmd2AcapInfo =>
-            new AcapInfo("VideoMotionDetection", AcapConstants.Vmd2AppId, AcapVersions.MinEmbeddedVersionForAcap);
+            new AcapInfo(AcapNames.Vmd2ApplicationName, AcapConstants.Vmd2AppId, AcapVersions.MinEmbeddedVersionForAcap);
 
         public static AcapInfo Vmd4AcapInfo =>
-            new AcapInfo("vmd", AcapConstants.Vmd4AppId, AcapConstants.MinEmbeddedVersionForApplicationSdkVersion212);
+            new AcapInfo(AcapNames.Vmd4ApplicationName, AcapConstants.Vmd4AppId, AcapConstants.MinEmbeddedVersionForApplicationSdkVersion212);
 
         public static AcapInfo MetadataAcapInfo =>
-            new AcapInfo("Metadata", AcapConstants.MetadataAppId, AcapVersions.MinimumVersionToInstallVideoContentStream);
+            new AcapInfo(AcapNames.MetadataApplicationName, AcapConstants.MetadataAppId, AcapVersions.MinimumVersionToInstallVideoContentStream);
 
         /// <summary>
         /// Name and ID are null here, so only the minimum embedded version is set.

@@ -60,17 +60,17 @@ namespace CA.Core.Components.Private
             // executor lets these values replace settings variables of the same name.
             return new Dictionary<string, string>
             {
-                ["ACS_DEPLOYMENT_ENVIRONMENT"] = deploymentEnvironment.ToString(),
-                ["ACS_COMPONENT_DATA_PATH"] = sharedComponentPaths.GetComponentDataPath(componentContext),
-                ["ACS_COMPONENT_INSTALLATION_PATH"] = sharedComponentPaths.GetComponentInstallationPath(componentContext),
-                ["ACS_COMPONENT_INSTALLATION_PATH_UNVERSIONED"] = sharedComponentPaths.GetComponentInstallationPathUnversioned(componentContext),
-                ["ACS_FIREWALL_CONFIGURATION"] =  isFirewallConfigured.ToString(),
-                ["ACS_CERTIFICATE_AUTHORITY_PATH"] = certificateLocations.CertificateAuthorityFile,
-                ["ACS_REVERSE_PROXY"] = reverseProxyPort == null ? string.Empty : reverseProxyPort.Value.ToString(CultureInfo.InvariantCulture),
-                ["ACS_PORT_NUMBER_BASE"] = incomingPortsSettings.MainHttpPort.ToString(CultureInfo.InvariantCulture),
-                ["ACS_BACKUP_ARCHIVES_PATH"] = backupDirectory,
-                ["ACS_PRODUCT_VERSION"] = productInformation.ProductVersion,
-                ["ACS_CLIENT_INSTALLER_PATH"] = GetClientInstallerFilePath(),
+                [ComponentEnvironmentVariables.DeploymentEnvironment] = deploymentEnvironment.ToString(),
+                [ComponentEnvironmentVariables.ComponentDataPath] = sharedComponentPaths.GetComponentDataPath(componentContext),
+                [ComponentEnvironmentVariables.ComponentInstallationPath] = sharedComponentPaths.GetComponentInstallationPath(componentContext),
+                [ComponentEnvironmentVariables.ComponentInstallationPathUnversioned] = sharedComponentPaths.GetComponentInstallationPathUnversioned(componentContext),
+                [ComponentEnvironmentVariables.FirewallConfiguration] =  isFirewallConfigured.ToString(),
+                [ComponentEnvironmentVariables.CertificateAuthorityPath] = certificateLocations.CertificateAuthorityFile,
+                [ComponentEnvironmentVariables.ReverseProxy] = reverseProxyPort == null ? string.Empty : reverseProxyPort.Value.ToString(CultureInfo.InvariantCulture),
+                [ComponentEnvironmentVariables.PortNumberBase] = incomingPortsSettings.MainHttpPort.ToString(CultureInfo.InvariantCulture),
+                [ComponentEnvironmentVariables.BackupArchivesPath] = backupDirectory,
+                [ComponentEnvironmentVariables.ProductVersion] = productInformation.ProductVersion,
+                [ComponentEnvironmentVariables.ClientInstallerPath] = GetClientInstallerFilePath(),
             };
         }
 
