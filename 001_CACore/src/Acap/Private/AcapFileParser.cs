@@ -40,10 +40,10 @@ namespace CA.Core.Acap.Private
         {
             Parameter.RequiresNotNullOrWhiteSpace(filePath);
 
-            using (var fileStream1 = ReadFile(filePath))
-            using (var fileStream2 = ReadFile(filePath))
+            using (var plainTarStream = ReadFile(filePath))
+            using (var gzipTarStream = ReadFile(filePath))
             {
-                return GetApplicationFileInfo(fileStream1, fileStream2);
+                return GetApplicationFileInfo(plainTarStream, gzipTarStream);
             }
         }
 
@@ -55,10 +55,10 @@ namespace CA.Core.Acap.Private
         {
             Parameter.RequiresNotNull(acapFileRawContent);
 
-            using (var stream = new MemoryStream(acapFileRawContent))
-            using (var stream2 = new MemoryStream(acapFileRawContent))
+            using (var plainTarStream = new MemoryStream(acapFileRawContent))
+            using (var gzipTarStream = new MemoryStream(acapFileRawContent))
             {
-                return GetApplicationFileInfo(stream, stream2);
+                return GetApplicationFileInfo(plainTarStream, gzipTarStream);
             }
         }
 
@@ -77,10 +77,10 @@ namespace CA.Core.Acap.Private
 
             // The package is read from an embedded resource of that name, again as two independent
             // streams.
-            using (var fileStream1 = assemblyResourceLoader.GetResourceStreamFromName(acapFileName))
-            using (var fileStream2 = assemblyResourceLoader.GetResourceStreamFromName(acapFileName))
+            using (var plainTarStream = assemblyResourceLoader.GetResourceStreamFromName(acapFileName))
+            using (var gzipTarStream = assemblyResourceLoader.GetResourceStreamFromName(acapFileName))
             {
-                var systemInfo = GetApplicationFileInfo(fileStream1, fileStream2);
+                var systemInfo = GetApplicationFileInfo(plainTarStream, gzipTarStream);
 
                 result = systemInfo.ApplicationVersion;
 
@@ -121,10 +121,10 @@ namespace CA.Core.Acap.Private
 
         /// <summary>
         /// Tries plain tar first. Any AcapFileParseException from that attempt, including the shown
-        /// parser's missing-field error, triggers a second attempt that decompresses fileStream2 as
+        /// parser's missing-field error, triggers a second attempt that decompresses gzipTarStream as
         /// gzip. An exception from the second attempt reaches the caller.
         /// </summary>
-        private PackageConfFileInfo GetApplicationFileInfo(Stream fileStream1, Stream fileStream2)
+        private PackageConfFileInfo GetApplicationFileInfo(Stream plainTarStream, Stream gzipTarStream)
         {
             TarInputStream tarInputStream = null;
             GZipInputStream gZipInputStream = null;
@@ -133,13 +133,13 @@ namespace CA.Core.Acap.Private
 
             try
             {
-                tarInputStream = new TarInputStream(fileStream1, utf8Encoding);
+                tarInputStream = new TarInputStream(plainTarStream, utf8Encoding);
 
                 return GetApplicationInfoInternal(tarInputStream);
             }
             catch (AcapFileParseException)
             {
-                gZipInputStream = new GZipInputStream(fileStream2);
+                gZipInputStream = new GZipInputStream(gzipTarStream);
                 tarInputStream = new TarInputStream(gZipInputStream, utf8Encoding);
 
                 return GetApplicationInfoInternal(tarInputStream);
@@ -192,9 +192,7 @@ namespace CA.Core.Acap.Private
                 throw new AcapFileParseException(ex.Message, ex);
             }
 
-            var parse = this.packageConfFileParser.Parse(packageConfFileContents);
-
-            return parse;
+            return this.packageConfFileParser.Parse(packageConfFileContents);
         }
 
         /// <summary>
@@ -205,9 +203,7 @@ namespace CA.Core.Acap.Private
         {
             try
             {
-                var file = this.fileReader.ReadFile(filePath);
-
-                return file;
+                return this.fileReader.ReadFile(filePath);
             }
             catch (IOException ex)
             {

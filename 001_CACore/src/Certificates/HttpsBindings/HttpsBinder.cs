@@ -110,8 +110,7 @@ namespace CA.Core.Certificates.HttpsBindings
                 // it only after SendQuery keeps both pointers valid across both native calls.
                 using (SslQuery query = new SslQuery(ipEndPoint))
                 {
-                    string boundThumbprint = SendQuery(query);
-                    return boundThumbprint;
+                    return SendQuery(query);
                 }
             }
             finally
@@ -166,8 +165,7 @@ namespace CA.Core.Certificates.HttpsBindings
 
                         // BitConverter joins byte pairs with dashes; for example, bytes 0x1A and
                         // 0x2B become "1A-2B" and then "1A2B", with uppercase letters.
-                        string thumbprint = BitConverter.ToString(hashByteArray).Replace("-", "", StringComparison.Ordinal);
-                        return thumbprint;
+                        return BitConverter.ToString(hashByteArray).Replace("-", "", StringComparison.Ordinal);
                     }
                 }
                 finally

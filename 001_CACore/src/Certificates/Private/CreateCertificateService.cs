@@ -52,7 +52,7 @@ public class CreateCertificateService : ICreateCertificateService
             Log.Warn("Failed to create certificates: " + ex.Message.Trim());
 
             // Only CryptographicException is caught, so other exception types reach the caller.
-            if (ex.HResult.Equals(WrongPasswordCode) == true)
+            if (ex.HResult.Equals(WrongPasswordCode))
             {
                 return new PreInstallCertificate(file.CertFilePath, PreInstallCertificateStatus.WrongPassword, file.CertificateType, file.Password);
             }
@@ -73,7 +73,7 @@ public class CreateCertificateService : ICreateCertificateService
         {
             // The token is checked before each file instead of ending the loop, so once it fires
             // every remaining file still gets an entry with status Canceled.
-            if (ct.IsCancellationRequested == true)
+            if (ct.IsCancellationRequested)
             {
                 outputList.Add(new PreInstallCertificate(file.CertFilePath, PreInstallCertificateStatus.Canceled, file.CertificateType, file.Password));
                 continue;
@@ -91,7 +91,7 @@ public class CreateCertificateService : ICreateCertificateService
                 X509Certificate2 certificate = CreateX509Certificate(file);
                 // Inverse of the single-file check: a certificate that is a valid CA but was
                 // submitted as another type is reported as InvalidCS.
-                if (file.CertificateType != CertificateTypeDto.CertificateAuthority && CertificateCAService.IsValidCA(certificate) == true)
+                if (file.CertificateType != CertificateTypeDto.CertificateAuthority && CertificateCAService.IsValidCA(certificate))
                 {
                     Log.Info("CA certificate installed as CS.");
                     outputList.Add(new PreInstallCertificate(file.CertFilePath, PreInstallCertificateStatus.InvalidCS, file.CertificateType, file.Password));
@@ -101,7 +101,7 @@ public class CreateCertificateService : ICreateCertificateService
                 result = new PreInstallCertificate(file.CertFilePath, PreInstallCertificateStatus.Ok, file.CertificateType, file.Password, certificate);
                 // Compares against the results collected so far; a later file whose certificate
                 // equals an earlier one is skipped and adds no entry.
-                if (outputList.Any(r => CertificateCompareService.AreEqual(r.Certificate, result.Certificate)) == true)
+                if (outputList.Any(r => CertificateCompareService.AreEqual(r.Certificate, result.Certificate)))
                 {
                     continue;
                 }
@@ -110,7 +110,7 @@ public class CreateCertificateService : ICreateCertificateService
             {
                 Log.Warn("Failed to create certificates: " + ex.Message.Trim());
 
-                result = ex.HResult.Equals(WrongPasswordCode) == true
+                result = ex.HResult.Equals(WrongPasswordCode)
                     ? new PreInstallCertificate(file.CertFilePath, PreInstallCertificateStatus.WrongPassword, file.CertificateType, file.Password)
                     : new PreInstallCertificate(file.CertFilePath, PreInstallCertificateStatus.InvalidFileFormat, file.CertificateType, file.Password);
             }

@@ -29,7 +29,7 @@ namespace CA.Core.FileSystem.Private
             NETRESOURCE netResource = new NETRESOURCE { dwType = RESOURCETYPE_DISK, lpRemoteName = remoteUnc };
             // The native order is password before user name. A zero owner window and zero flags
             // give a plain, non-persistent connection with no access-name output.
-            int result = WNetUseConnection((IntPtr)0, netResource, password, username, 0, null, null, null);
+            int result = WNetUseConnection(IntPtr.Zero, netResource, password, username, 0, null, null, null);
 
             // 1219 is ERROR_SESSION_CREDENTIAL_CONFLICT
             // This can happen if we attempt to connect to the same computer
@@ -41,7 +41,7 @@ namespace CA.Core.FileSystem.Private
                 // The disconnect message is discarded; only the code from the second attempt is
                 // returned, even if it fails again.
                 DisconnectRemote(remoteUnc);
-                result = WNetUseConnection((IntPtr)0, netResource, password, username, 0, null, null, null);
+                result = WNetUseConnection(IntPtr.Zero, netResource, password, username, 0, null, null, null);
             }
 
             return result;

@@ -82,10 +82,7 @@ namespace CA.Core.Nvr.Private
             var identifyingNumber = (string)mo["IdentifyingNumber"];
             var name = (string)mo["Name"];
 
-            var computerSystemProductInfo = new ComputerSystemProductInfo(vendor,
-                                                                          identifyingNumber,
-                                                                          name);
-            return computerSystemProductInfo;
+            return new ComputerSystemProductInfo(vendor, identifyingNumber, name);
         }
     }
 }
