@@ -19,7 +19,7 @@ namespace CA.Core.Acap
     {
         private static readonly Version VersionZero = new Version(0, 0);
 
-        public static async Task<Version> GetLatestPublishedAcapVersionAsync(AcapType acapAcapTyp, int requestTimeOutInSeconds, CancellationToken ct)
+        public static async Task<Version> GetLatestPublishedAcapVersionAsync(AcapType acapType, int requestTimeOutInSeconds, CancellationToken ct)
         {
             // Starts empty so the warnings in the catch blocks have a value even when the failure
             // comes before an address is chosen.
@@ -28,7 +28,7 @@ namespace CA.Core.Acap
             {
                 ct.ThrowIfCancellationRequested();
 
-                switch (acapAcapTyp)
+                switch (acapType)
                 {
                     case AcapType.VideoMotionDetection4:
                         ftpUrl = string.Format(CultureInfo.InvariantCulture, "http://downloads.vendor.example/ftp/pub_soft/applications/acap/{0}/latest/ver.txt", "VMD4");
@@ -50,7 +50,7 @@ namespace CA.Core.Acap
                     // The body is parsed whatever the status code; text that is not a version
                     // gives 0.0.
                     var result = await (await client.GetAsync(ftpUrl, ct)).Content.ReadAsStringAsync(ct);
-                    Log.Debug("Latest published {0} ACAP Version is {1}", acapAcapTyp, result);
+                    Log.Debug("Latest published {0} ACAP Version is {1}", acapType, result);
                     return Version.TryParse(result, out var version) ? version : VersionZero;
                 }
             }

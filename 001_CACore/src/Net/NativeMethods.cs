@@ -83,10 +83,10 @@ namespace CA.Core.Net
             // A nonzero return is a Win32 error code; Win32Exception turns it into the system's
             // message for that code.
             var address = new SockAddrInIpv4(destinationAddress);
-            int didntWork = GetBestInterfaceExNative(ref address, out uint index);
-            if (didntWork != 0)
+            int errorCode = GetBestInterfaceExNative(ref address, out uint index);
+            if (errorCode != 0)
             {
-                throw new Win32Exception(didntWork);
+                throw new Win32Exception(errorCode);
             }
 
             return GetIpv4NetworkInterfaceByIndex(index);
@@ -95,10 +95,10 @@ namespace CA.Core.Net
         private static NetworkInterface GetBestInterfaceIpv6(IPAddress destinationAddress)
         {
             var address = new SockAddrInIpv6(destinationAddress);
-            int didntWork = GetBestInterfaceExNative(ref address, out uint index);
-            if (didntWork != 0)
+            int errorCode = GetBestInterfaceExNative(ref address, out uint index);
+            if (errorCode != 0)
             {
-                throw new Win32Exception(didntWork);
+                throw new Win32Exception(errorCode);
             }
 
             return GetIpv6NetworkInterfaceByIndex(index);

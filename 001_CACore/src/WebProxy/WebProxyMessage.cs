@@ -260,18 +260,18 @@ public class WebProxyMessage : IWebProxyMessage
             }
 
             result.Remove(firstRow);
-            foreach (var rows in result)
+            foreach (var row in result)
             {
                 // Splitting at the first colon keeps colons in values: "Host: cam:8080" gives key
                 // "Host" and value "cam:8080". A row without ": ", or with an empty key or value,
                 // ends parsing with parseOk false, though headers already added stay in the list.
-                if (rows.Contains(": ", StringComparison.InvariantCulture))
+                if (row.Contains(": ", StringComparison.InvariantCulture))
                 {
-                    var firstSemicolon = rows.IndexOf(':', StringComparison.InvariantCulture);
-                    if (firstSemicolon > 0)
+                    var firstColon = row.IndexOf(':', StringComparison.InvariantCulture);
+                    if (firstColon > 0)
                     {
-                        string key = rows[..firstSemicolon];
-                        string value = rows[(firstSemicolon + 1)..].TrimStart(' ');
+                        string key = row[..firstColon];
+                        string value = row[(firstColon + 1)..].TrimStart(' ');
                         if (string.IsNullOrEmpty(key) || string.IsNullOrEmpty(value))
                         {
                             return;

@@ -43,8 +43,8 @@ namespace CA.Core.Acap.Private
 
         private static string ExtractStringByPattern(string fileContents, string pattern, bool isOptional)
         {
-            var rg = new Regex(pattern);
-            var results = rg.Matches(fileContents);
+            var regex = new Regex(pattern);
+            var results = regex.Matches(fileContents);
 
             // When a key appears more than once, only its first occurrence is used.
             if (results.Count > 0)

@@ -19,7 +19,7 @@ public class RemotingCertificateService : IRemotingCertificateService
     /// <summary>
     /// Validity in days, added to the current UTC time: 3650 days is roughly ten years.
     /// </summary>
-    private const int EndTime = 3650;
+    private const int ValidityInDays = 3650;
 
     private readonly string remotingCertificateName;
     private readonly ICertificateStore certificateStore;
@@ -87,20 +87,20 @@ public class RemotingCertificateService : IRemotingCertificateService
 
         var flags = X509KeyStorageFlags.MachineKeySet | X509KeyStorageFlags.Exportable | X509KeyStorageFlags.PersistKeySet;
         // This method returns the new certificate and does not add it to the store itself.
-        var newCertificate = CreateSelfSignCertificate(remotingCertificateName, DateTime.UtcNow, DateTime.UtcNow.AddDays(EndTime), flags);
+        var newCertificate = CreateSelfSignCertificate(remotingCertificateName, DateTime.UtcNow, DateTime.UtcNow.AddDays(ValidityInDays), flags);
 
         Log.Info($"Created new remoting certificate with thumbprint '{newCertificate.Thumbprint}'");
         return newCertificate;
     }
 
-    private X509Certificate2 CreateSelfSignCertificate(string x500Name, DateTime startDateUtf, DateTime endTimeUtf, X509KeyStorageFlags storageFlags)
+    private X509Certificate2 CreateSelfSignCertificate(string x500Name, DateTime startTimeUtc, DateTime endTimeUtc, X509KeyStorageFlags storageFlags)
     {
         var serverAddresses = GetServerAddresses();
 
         var certificate = WinCryptCertificate.CreateSelfSignCertificatePfx(
             x500Name,
-            startDateUtf,
-            endTimeUtf,
+            startTimeUtc,
+            endTimeUtc,
             null,
             serverAddresses);
 

@@ -184,17 +184,17 @@ public class ServerCertificateFileSystemService : IServerCertificateFileSystemSe
             // The bundle is written to memory and loaded back as a .NET certificate with machine
             // key set, exportable and persisted key flags.
             pkcs12Store.Save(ms, Array.Empty<char>(), new Org.BouncyCastle.Security.SecureRandom());
-            var preInsalledCertificate = new X509Certificate2(ms.ToArray(), string.Empty, X509KeyStorageFlags.MachineKeySet | X509KeyStorageFlags.Exportable | X509KeyStorageFlags.PersistKeySet);
+            var preInstalledCertificate = new X509Certificate2(ms.ToArray(), string.Empty, X509KeyStorageFlags.MachineKeySet | X509KeyStorageFlags.Exportable | X509KeyStorageFlags.PersistKeySet);
 
             if (privateKey is Org.BouncyCastle.Crypto.Parameters.RsaPrivateCrtKeyParameters rsaBouncyCastleParams)
             {
                 var rsa = Org.BouncyCastle.Security.DotNetUtilities.ToRSA(rsaBouncyCastleParams);
                 // CopyWithPrivateKey returns a new certificate that carries the RSA key, and that
                 // copy becomes the result.
-                preInsalledCertificate = RSACertificateExtensions.CopyWithPrivateKey(preInsalledCertificate, rsa);
+                preInstalledCertificate = RSACertificateExtensions.CopyWithPrivateKey(preInstalledCertificate, rsa);
             }
 
-            return preInsalledCertificate;
+            return preInstalledCertificate;
         }
     }
 

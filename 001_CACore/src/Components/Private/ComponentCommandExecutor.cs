@@ -247,8 +247,8 @@ namespace CA.Core.Components.Private
         /// </summary>
         private static async Task WaitForCancellationOrProcessExitAsync(TimeSpan cancellationCheckInterval, IProcessWrapper process, int processId)
         {
-            bool results = await WaitForExitAsync(process, cancellationCheckInterval);
-            string message = results ? $"Process with id {processId} terminated during wait for cancellation timeout ({cancellationCheckInterval})."
+            bool exited = await WaitForExitAsync(process, cancellationCheckInterval);
+            string message = exited ? $"Process with id {processId} terminated during wait for cancellation timeout ({cancellationCheckInterval})."
                 : $"Process with id {processId} did not terminate during wait for cancellation timeout ({cancellationCheckInterval}).";
 
             Log.Debug(message);
@@ -346,12 +346,12 @@ namespace CA.Core.Components.Private
         /// Called for each line of standard error, and once more with null at its end; it forwards
         /// to the shared handler with this stream's handle and builder.
         /// </summary>
-        private void ErrorDataReceivedEventHandler(object obj, DataReceivedEventArgs e)
+        private void ErrorDataReceivedEventHandler(object sender, DataReceivedEventArgs e)
         {
             HandleReceivedData(e.Data, standardErrorWaitHandle, standardErrorBuilder, "error");
         }
 
-        private void OutputDataReceivedEventHandler(object obj, DataReceivedEventArgs e)
+        private void OutputDataReceivedEventHandler(object sender, DataReceivedEventArgs e)
         {
             HandleReceivedData(e.Data, standardOutputWaitHandle, standardOutputBuilder, "output");
         }

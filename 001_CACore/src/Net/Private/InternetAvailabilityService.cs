@@ -194,17 +194,17 @@ namespace CA.Core.Net.Private
             {
                 var interfaces = NetworkInterface.GetAllNetworkInterfaces();
 
-                foreach (var c in interfaces)
+                foreach (var networkInterface in interfaces)
                 {
                     // An adapter counts only if it is up and is not loopback, not a tunnel, and
                     // not named or described as virtual; one such adapter is enough to return
                     // true.
-                    if (c.OperationalStatus == OperationalStatus.Up &&
-                        c.NetworkInterfaceType != NetworkInterfaceType.Loopback &&
-                        c.NetworkInterfaceType != NetworkInterfaceType.Tunnel &&
-                        !c.Description.Contains("virtual", StringComparison.OrdinalIgnoreCase) &&
-                        !c.Name.Contains("virtual", StringComparison.OrdinalIgnoreCase) &&
-                        !c.Description.Equals("Microsoft Loopback Adapter", StringComparison.OrdinalIgnoreCase))
+                    if (networkInterface.OperationalStatus == OperationalStatus.Up &&
+                        networkInterface.NetworkInterfaceType != NetworkInterfaceType.Loopback &&
+                        networkInterface.NetworkInterfaceType != NetworkInterfaceType.Tunnel &&
+                        !networkInterface.Description.Contains("virtual", StringComparison.OrdinalIgnoreCase) &&
+                        !networkInterface.Name.Contains("virtual", StringComparison.OrdinalIgnoreCase) &&
+                        !networkInterface.Description.Equals("Microsoft Loopback Adapter", StringComparison.OrdinalIgnoreCase))
                     {
                         return true;
                     }

@@ -39,7 +39,7 @@ namespace CA.Core.Security.Cryptography
         {
             options ??= new PasswordOptions();
             string allowed = Allowed(options);
-            var required = Kinds(options).Where(k => k.Item2 == CharacterOption.Require).Select(k => k.Item1).ToList();
+            var required = Kinds(options).Where(k => k.Option == CharacterOption.Require).Select(k => k.Characters).ToList();
             if (allowed.Length == 0 || required.Count > length)
             {
                 throw new ArgumentException("No password can be made with these options and length.", nameof(options));
@@ -62,10 +62,10 @@ namespace CA.Core.Security.Cryptography
             return new string(chars);
         }
 
-        private static (string, CharacterOption)[] Kinds(PasswordOptions options) =>
+        private static (string Characters, CharacterOption Option)[] Kinds(PasswordOptions options) =>
             new[] { (UpperCase, options.UpperCase), (LowerCase, options.LowerCase), (Digits, options.Digits), (Symbols, options.Symbols) };
 
         private static string Allowed(PasswordOptions options) =>
-            string.Concat(Kinds(options).Where(k => k.Item2 != CharacterOption.Prohibit).Select(k => k.Item1));
+            string.Concat(Kinds(options).Where(k => k.Option != CharacterOption.Prohibit).Select(k => k.Characters));
     }
 }
