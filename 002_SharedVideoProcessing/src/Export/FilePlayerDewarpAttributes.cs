@@ -21,10 +21,10 @@ public readonly struct FilePlayerDewarpAttributes
     {
         get
         {
-            // For example, 972 / 1944.0 gives 0.5.
-            double normalizedX = distortionX / 1944.0;
-            double normalizedY = distortionY / 1944.0;
-            double normalizedZ = distortionZ / 1944.0;
+            // For example, 972 / ImageHeight (1944) gives 0.5.
+            double normalizedX = distortionX / ImageHeight;
+            double normalizedY = distortionY / ImageHeight;
+            double normalizedZ = distortionZ / ImageHeight;
             // Invariant culture keeps '.' as the decimal mark, so commas only separate entries.
             return string.Format(CultureInfo.InvariantCulture, "[{0},{1},{2}]", normalizedX, normalizedY, normalizedZ);
         }

@@ -316,9 +316,7 @@ namespace Shared.VideoProcessing.MediaFileFormat
 			// frame must be a sync point to be decodable.
 			if (mediaFrame.MajorFormat == MajorFormat.Video && !lastVideoTime.HasValue && !mediaFrame.IsSyncPoint)
 			{
-				string format = "First video frame must be sync point.";
-				string message = string.Format(CultureInfo.InvariantCulture, format);
-				throw new ArgumentException(message, nameof(mediaFrame));
+				throw new ArgumentException("First video frame must be sync point.", nameof(mediaFrame));
 			}
 
 			// DateTime.MinValue is allowed with any Kind. Every other timestamp must be UTC.

@@ -77,7 +77,7 @@ namespace Shared.VideoProcessing.MediaStreaming
                 // Every accepted format must appear in the description. Extra formats are allowed,
                 // but their frames are dropped below. An empty accepted list always passes here
                 // but forwards nothing.
-                if (acceptedFormats.Any(x => axisMediaTypes.Any(m => m.MajorFormat == x) == false))
+                if (acceptedFormats.Any(x => !axisMediaTypes.Any(m => m.MajorFormat == x)))
                 {
                     throw new GeneralMediaException(
                         "This stream should have " + string.Join(", ", acceptedFormats) + ".");
@@ -105,7 +105,7 @@ namespace Shared.VideoProcessing.MediaStreaming
                 GetHashCode(),
                 new Dictionary<string, string>
                 {
-                    { "acceptedFormats", string.Join(", ", acceptedFormats) ?? "" }
+                    { "acceptedFormats", string.Join(", ", acceptedFormats) }
                 },
                 new[] { Output.GetFilterInfo() });
         }

@@ -23,11 +23,11 @@ public class MediaFrameSplitter : IMediaFrameSplitter
         ulong dataSize
         );
 
-    private readonly Axis.MediaStreaming.IAxisMediaTypeService axisMediaTypeService;
+    private readonly IAxisMediaTypeService axisMediaTypeService;
     private readonly ILog log = Log.Create();
     private readonly List<MediaFrameSplitterOutput> outputs = new ();
     private readonly IPreRollBuffer preRollBuffer;
-    private readonly List<Axis.MediaStreaming.MediaFrame> initializationFrames = new ();
+    private readonly List<MediaFrame> initializationFrames = new ();
     private readonly object syncObject = new ();
 
     private bool isVideoReceived;
@@ -37,7 +37,7 @@ public class MediaFrameSplitter : IMediaFrameSplitter
     private bool disposed;
 
     public MediaFrameSplitter(
-        Axis.MediaStreaming.IAxisMediaTypeService axisMediaTypeService,
+        IAxisMediaTypeService axisMediaTypeService,
         IPreRollBuffer preRollBuffer)
     {
         this.axisMediaTypeService = axisMediaTypeService;
@@ -73,7 +73,7 @@ public class MediaFrameSplitter : IMediaFrameSplitter
         }
     }
 
-    public void Write(Axis.MediaStreaming.MediaFrame mediaItem)
+    public void Write(MediaFrame mediaItem)
     {
         // Writing is only allowed between Start and Stop.
         Asserter.Requires(started);
@@ -180,9 +180,9 @@ public class MediaFrameSplitter : IMediaFrameSplitter
     /// Initialization frames always come first, so a reader sees the metadata before any pre-roll
     /// video.
     /// </summary>
-    private List<Axis.MediaStreaming.MediaFrame> GetInitialFrames(bool doIncludePreRollFrames)
+    private List<MediaFrame> GetInitialFrames(bool doIncludePreRollFrames)
     {
-        var preRollFrames = new List<Axis.MediaStreaming.MediaFrame>(initializationFrames);
+        var preRollFrames = new List<MediaFrame>(initializationFrames);
         if (doIncludePreRollFrames)
         {
             preRollFrames.AddRange(preRollBuffer.GetPreRollFrames());
@@ -207,7 +207,7 @@ public class MediaFrameSplitter : IMediaFrameSplitter
     /// Each major format may be given only once; a second metadata frame throws instead of
     /// replacing the first.
     /// </summary>
-    private void AddInitializationFrame(Axis.MediaStreaming.MediaFrame mediaItem)
+    private void AddInitializationFrame(MediaFrame mediaItem)
     {
         if (initializationFrames.Exists(frame => frame.MajorFormat == mediaItem.MajorFormat))
         {
@@ -219,7 +219,7 @@ public class MediaFrameSplitter : IMediaFrameSplitter
         initializationFrames.Add(mediaItem);
     }
 
-    private void BroadcastFrame(Axis.MediaStreaming.MediaFrame mediaItem)
+    private void BroadcastFrame(MediaFrame mediaItem)
     {
         int removedOutputs = 0;
         // Walks backwards so RemoveAt does not shift outputs that have not been visited yet.
@@ -243,7 +243,7 @@ public class MediaFrameSplitter : IMediaFrameSplitter
 
     #region | Private members |
 
-    private void EnsureFirstVideoFrameIsSyncPoint(Axis.MediaStreaming.MediaFrame mediaFrame)
+    private void EnsureFirstVideoFrameIsSyncPoint(MediaFrame mediaFrame)
     {
         if (mediaFrame.MajorFormat != MajorFormat.Video || isVideoReceived)
         {
@@ -261,7 +261,7 @@ public class MediaFrameSplitter : IMediaFrameSplitter
         }
     }
 
-    private static bool IsInitializationFrame(Axis.MediaStreaming.MediaFrame mediaFrame)
+    private static bool IsInitializationFrame(MediaFrame mediaFrame)
     {
         return
             mediaFrame.MajorFormat == MajorFormat.Metadata ||

@@ -9,11 +9,11 @@ namespace Shared.VideoProcessing.MediaStreaming;
 /// <summary>
 /// Holds back each frame until its StartTime, so frames are passed on at their real pace.
 /// </summary>
-public class MediaFrameStartTimeWaitFilter : IWriteFilter<Axis.MediaStreaming.MediaFrame>
+public class MediaFrameStartTimeWaitFilter : IWriteFilter<MediaFrame>
 {
-    private IWriteFilter<Axis.MediaStreaming.MediaFrame> output;
+    private IWriteFilter<MediaFrame> output;
 
-    public IWriteFilter<Axis.MediaStreaming.MediaFrame> Output
+    public IWriteFilter<MediaFrame> Output
     {
         get => output;
         set
@@ -35,7 +35,7 @@ public class MediaFrameStartTimeWaitFilter : IWriteFilter<Axis.MediaStreaming.Me
         output.Stop();
     }
 
-    public void Write(Axis.MediaStreaming.MediaFrame mediaItem)
+    public void Write(MediaFrame mediaItem)
     {
         WaitUntilFrameStartTime(mediaItem);
         output.Write(mediaItem);
@@ -46,7 +46,7 @@ public class MediaFrameStartTimeWaitFilter : IWriteFilter<Axis.MediaStreaming.Me
         return new FilterInfo(nameof(MediaFrameStartTimeWaitFilter), GetHashCode(), new[] { Output.GetFilterInfo() });
     }
 
-    private static void WaitUntilFrameStartTime(Axis.MediaStreaming.MediaFrame mediaItem)
+    private static void WaitUntilFrameStartTime(MediaFrame mediaItem)
     {
         // Frames whose start time has already passed are written at once without waiting.
         var timeToStart = mediaItem.StartTime - DateTime.UtcNow;

@@ -7,15 +7,15 @@ namespace Shared.VideoProcessing.MediaStreaming;
 /// <summary>
 /// Calls OnFirstVideoFrame once, for the first video frame only, before passing that frame on.
 /// </summary>
-public class OnFirstVideoFrameWriteFilter : IWriteFilter<Axis.MediaStreaming.MediaFrame>
+public class OnFirstVideoFrameWriteFilter : IWriteFilter<MediaFrame>
 {
     private bool hasSeenVideo;
 
-    public IWriteFilter<Axis.MediaStreaming.MediaFrame> Output { get; set; }
+    public IWriteFilter<MediaFrame> Output { get; set; }
 
-    public Action<Axis.MediaStreaming.MediaFrame> OnFirstVideoFrame { get; set; }
+    public Action<MediaFrame> OnFirstVideoFrame { get; set; }
 
-    public void Write(Axis.MediaStreaming.MediaFrame mediaItem)
+    public void Write(MediaFrame mediaItem)
     {
         if (mediaItem.MajorFormat == MajorFormat.Video && !hasSeenVideo)
         {

@@ -10,16 +10,16 @@ namespace Shared.VideoProcessing.MediaStreaming;
 /// </summary>
 internal class PreRollBuffer : IPreRollBuffer
 {
-    private readonly List<Axis.MediaStreaming.MediaFrame> mediaFrames;
+    private readonly List<MediaFrame> mediaFrames;
 
     public PreRollBuffer()
     {
-        mediaFrames = new List<Axis.MediaStreaming.MediaFrame>();
+        mediaFrames = new List<MediaFrame>();
     }
 
     public uint Count => (uint)mediaFrames.Count;
 
-    public void AddFrame(Axis.MediaStreaming.MediaFrame frame)
+    public void AddFrame(MediaFrame frame)
     {
         if (frame.MajorFormat == MajorFormat.Video)
         {
@@ -38,7 +38,7 @@ internal class PreRollBuffer : IPreRollBuffer
         }
     }
 
-    public IReadOnlyList<Axis.MediaStreaming.MediaFrame> GetPreRollFrames()
+    public IReadOnlyList<MediaFrame> GetPreRollFrames()
     {
         // Every frame except the newest is marked as pre-roll, so it is excluded from the output's
         // overflow accounting. Only the newest stays a normal frame, the point the reader starts
@@ -57,11 +57,11 @@ internal class PreRollBuffer : IPreRollBuffer
         return resultFrames;
     }
 
-    private static Axis.MediaStreaming.MediaFrame GetAsPreRollFrame(Axis.MediaStreaming.MediaFrame frame)
+    private static MediaFrame GetAsPreRollFrame(MediaFrame frame)
     {
         if (frame.MajorFormat == MajorFormat.Video)
         {
-            return new Axis.MediaStreaming.MediaFrame(
+            return new MediaFrame(
                 frame.MajorFormat, frame.FrameType, true, frame.StartTime, frame.Data);
         }
         return frame;

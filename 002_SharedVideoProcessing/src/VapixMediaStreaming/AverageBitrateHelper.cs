@@ -17,8 +17,7 @@ namespace Shared.VideoProcessing.VapixMediaStreaming {
             var averageBitrateFromStorageSpace = (int)(maxStorageSpaceGB * (1024d * 1024 * 8) / EnsureValidRetentionTime(retentionTime).TotalSeconds);
             // When no bitrate cap is given, the default of 100,000 kbit/s applies, so the result
             // never exceeds the cap or what the storage allows.
-            var averageBitrate = Math.Min(maxAverageBitrateKbit.GetValueOrDefault(DefaultMaxAverageBitrateKbit), averageBitrateFromStorageSpace);
-            return averageBitrate;
+            return Math.Min(maxAverageBitrateKbit.GetValueOrDefault(DefaultMaxAverageBitrateKbit), averageBitrateFromStorageSpace);
         }
 
         public static int CalculateMaxStorageSpace(int averageBitrateKbit, TimeSpan retentionTime) {

@@ -49,15 +49,13 @@ public static class VapixMjpegUrlBuilder {
         // Any schema other than Http uses https and the HTTPS port.
         var schemaValue = camera.Schema == SchemaMode.Http ? "http" : "https";
 
-        var uri = new Uri(string.Format(
+        return new Uri(string.Format(
                 CultureInfo.InvariantCulture,
                 "{0}://{1}:{2}/axis-cgi/mjpg/video.cgi?{3}", 
                 schemaValue,
                 camera.Address,
                 camera.Schema == SchemaMode.Http ? camera.HttpPort : camera.HttpsPort,
                 queryParts));
-        
-        return uri;
     }
 
     private static void SetFpsRequestText(UrlQueryParts queryParts, AxisCamera camera, double? targetFrameRate) {

@@ -411,7 +411,7 @@ public class AsfWriter : IWriteFilter<MediaFrame>
         {
             // Sample time is the offset from the first content frame in 100 ns ticks, the unit ASF
             // uses for sample times.
-            this.axisFileWriter.WriteStreamSample((ushort)1, GetSampleTime(mediaFrame), 0, mediaFrame.GetData());
+            this.axisFileWriter.WriteStreamSample(1, GetSampleTime(mediaFrame), 0, mediaFrame.GetData());
         }
         catch (COMException e)
         {
@@ -427,7 +427,7 @@ public class AsfWriter : IWriteFilter<MediaFrame>
         // For audio, stream number is 2
         try
         {
-            this.axisFileWriter.WriteStreamSample((ushort)2, GetSampleTime(mediaFrame), 0, mediaFrame.GetData());
+            this.axisFileWriter.WriteStreamSample(2, GetSampleTime(mediaFrame), 0, mediaFrame.GetData());
         }
         catch (COMException e)
         {

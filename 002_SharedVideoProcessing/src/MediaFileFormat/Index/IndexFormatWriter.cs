@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using System.Runtime.InteropServices;
 using Axis.Core.Logging;
 using Axis.MediaStreaming;
 using Axis.MediaStreaming.MediaExceptions;
@@ -77,7 +76,7 @@ namespace Shared.VideoProcessing.MediaFileFormat.Index
 
                 // Layout of a new file: version, then file header, then the first section.
                 // FirstSectionOffset points just past the file header.
-                offset += Marshal.SizeOf(IndexFileFormatHandler.CurrentVersion!.GetType());
+                offset += sizeof(uint);
                 IndexFileHeader indexFileHeader = new IndexFileHeader
                 {
                     FirstSectionOffset = offset + IndexFileHeader.Size
