@@ -156,7 +156,7 @@ namespace Shared.VideoProcessing.MediaStreaming
 			[CanBeNull] private VideoInformation videoInformation;
 			[CanBeNull] private AudioInformation audioInformation;
 			[CanBeNull] private ApplicationDataInformation applicationDataInformation;
-			private readonly object objLock = new object();
+			private readonly object syncRoot = new object();
 			private readonly Dictionary<MajorFormat, List<DateTime>> majorFormatTimestamps = new Dictionary<MajorFormat, List<DateTime>>();
 
 			public DiagnosticDataManager(TimeSpan interval)
@@ -173,7 +173,7 @@ namespace Shared.VideoProcessing.MediaStreaming
 
 			public void Log(DateTime now, MediaFrame mediaFrame)
 			{
-				lock (objLock)
+				lock (syncRoot)
 				{
 					AddNewTimestamp(mediaFrame.MajorFormat, now);
 				}
@@ -181,7 +181,7 @@ namespace Shared.VideoProcessing.MediaStreaming
 
 			public DiagnosticInfo GetDiagnosticInfo(DateTime now)
 			{
-				lock (objLock)
+				lock (syncRoot)
 				{
 					RemoveOldTimestamps(now);
 					// Rate equals the samples kept inside one interval divided by its length.

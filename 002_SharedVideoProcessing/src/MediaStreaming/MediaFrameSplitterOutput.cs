@@ -18,7 +18,7 @@ internal sealed class MediaFrameSplitterOutput : IMediaFrameSplitterOutput
     /// <summary>
     /// Empty initial frames for the constructor that takes none.
     /// </summary>
-    private static readonly IReadOnlyList<Axis.MediaStreaming.MediaFrame> InitialFrames = new Axis.MediaStreaming.MediaFrame[0];
+    private static readonly IReadOnlyList<MediaFrame> NoInitialFrames = new MediaFrame[0];
 
     private readonly ILog log = Log.Create();
     private readonly IMediaFrameSplitter owner;
@@ -26,7 +26,7 @@ internal sealed class MediaFrameSplitterOutput : IMediaFrameSplitterOutput
     private readonly object disposeLock = new ();
     private readonly TimeSpan? frameReadTimeout;
     private readonly MediaFrameSplitter.IsSplitterBufferOverflown isBufferOverflown;
-    private readonly ConcurrentQueue<Axis.MediaStreaming.MediaFrame> frameQueue;
+    private readonly ConcurrentQueue<MediaFrame> frameQueue;
 
     private CancellationTokenSource cts;
     private Semaphore frameSemaphore;
@@ -42,14 +42,14 @@ internal sealed class MediaFrameSplitterOutput : IMediaFrameSplitterOutput
         MediaFrameSplitter.IsSplitterBufferOverflown isBufferOverflown,
         IReadOnlyList<AxisMediaType> mediaTypes,
         TimeSpan? frameReadTimeout = null)
-        : this(owner, isBufferOverflown, InitialFrames, mediaTypes, frameReadTimeout)
+        : this(owner, isBufferOverflown, NoInitialFrames, mediaTypes, frameReadTimeout)
     {
     }
 
     public MediaFrameSplitterOutput(
         IMediaFrameSplitter owner,
         MediaFrameSplitter.IsSplitterBufferOverflown isBufferOverflown,
-        IReadOnlyList<Axis.MediaStreaming.MediaFrame> initialFrames,
+        IReadOnlyList<MediaFrame> initialFrames,
         IReadOnlyList<AxisMediaType> mediaTypes,
         TimeSpan? frameReadTimeout = null)
     {
@@ -63,7 +63,7 @@ internal sealed class MediaFrameSplitterOutput : IMediaFrameSplitterOutput
         // A pre-roll list that already starts at a keyframe needs no further waiting.
         hasSeenSyncFrame = initialFrames.Any(f => f.IsSyncPoint && f.MajorFormat == MajorFormat.Video);
 
-        frameQueue = new ConcurrentQueue<Axis.MediaStreaming.MediaFrame>(initialFrames);
+        frameQueue = new ConcurrentQueue<MediaFrame>(initialFrames);
         // Starts with one permit per initial frame so they can be read at once.
         frameSemaphore = new Semaphore(initialFrames.Count, int.MaxValue);
         cts = new CancellationTokenSource();
@@ -92,7 +92,7 @@ internal sealed class MediaFrameSplitterOutput : IMediaFrameSplitterOutput
         log.Debug("Start");
     }
 
-    public bool TryWrite(Axis.MediaStreaming.MediaFrame frame)
+    public bool TryWrite(MediaFrame frame)
     {
         // Pre-roll frames are not counted, so a large pre-roll alone does not trip the overflow
         // check.
@@ -138,7 +138,7 @@ internal sealed class MediaFrameSplitterOutput : IMediaFrameSplitterOutput
 
     #region Reading signal
 
-    public Axis.MediaStreaming.MediaFrame Read()
+    public MediaFrame Read()
     {
         // Overflow is reported before anything else, even if frames are still queued.
         ThrowOnBufferOverflown();
@@ -201,7 +201,7 @@ internal sealed class MediaFrameSplitterOutput : IMediaFrameSplitterOutput
             log.Debug("Stopping splitter output");
             disconnected = true;
             // The end-of-stream frame lets the reader tell a normal end from an abort.
-            frameQueue.Enqueue(Axis.MediaStreaming.MediaFrame.CreateEndOfStreamFrame(EndOfStreamDescription.EndOfStream));
+            frameQueue.Enqueue(MediaFrame.CreateEndOfStreamFrame(EndOfStreamDescription.EndOfStream));
             frameSemaphore?.Release();
         }
     }

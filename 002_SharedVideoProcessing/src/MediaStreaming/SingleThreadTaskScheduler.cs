@@ -56,9 +56,9 @@ public sealed class SingleThreadTaskScheduler : TaskScheduler, IAsyncDisposable
     {
         var taskScheduler = (SingleThreadTaskScheduler)parameter!;
 
-        foreach (var t in taskScheduler.tasks.GetConsumingEnumerable())
+        foreach (var task in taskScheduler.tasks.GetConsumingEnumerable())
         {
-            taskScheduler.TryExecuteTask(t);
+            taskScheduler.TryExecuteTask(task);
         }
         // Tasks cannot complete the source, since none run after the loop ends; the continuations
         // are asynchronous, so they do not run on this thread.

@@ -93,7 +93,6 @@ public class MediaFrameTranscodingFilter : IWriteFilter<MediaFrame>
 
         this.log.Trace(mediaItem);
 
-        var mediaFrame = mediaItem;
         switch (mediaItem.MajorFormat)
         {
             case MajorFormat.MediaType:
@@ -102,11 +101,11 @@ public class MediaFrameTranscodingFilter : IWriteFilter<MediaFrame>
                     // one describing the encoded output is written later.
                     if (this.transcodingConfiguration != null)
                     {
-                        this.InitializeVideoProcessing(mediaFrame);
+                        this.InitializeVideoProcessing(mediaItem);
                     }
                     else
                     {
-                        this.output.Write(mediaFrame);
+                        this.output.Write(mediaItem);
                         this.isMediaTypeSent = true;
                     }
 
@@ -117,30 +116,30 @@ public class MediaFrameTranscodingFilter : IWriteFilter<MediaFrame>
                 {
                     if (this.transcodingConfiguration != null)
                     {
-                        this.TranscodeAndWriteFrame(mediaFrame);
+                        this.TranscodeAndWriteFrame(mediaItem);
                     }
                     else
                     {
-                        this.output.Write(mediaFrame);
+                        this.output.Write(mediaItem);
                     }
                     break;
                 }
             case MajorFormat.Audio:
                 // Audio older than the start time is dropped silently, unlike the warning for
                 // audio that arrives before the header.
-                if(mediaFrame.StartTime >= this.startTime)
+                if(mediaItem.StartTime >= this.startTime)
                 {
                     if(!this.isMediaTypeSent)
                     {
                         this.log.Warn("Audio frame arrived before header and was dropped.");
                         break;
                     }
-                    this.output.Write(mediaFrame);
+                    this.output.Write(mediaItem);
                 }
                 break;
             default:
                 {
-                    this.output.Write(mediaFrame);
+                    this.output.Write(mediaItem);
                     break;
                 }
         }
@@ -261,18 +260,18 @@ public class MediaFrameTranscodingFilter : IWriteFilter<MediaFrame>
             return;
         }
 
-        MediaFrame navFrame;
+        MediaFrame mediaTypeFrame;
         if (this.audioType != null)
         {
             var mediaTypes = new[] { videoType, this.audioType };
-            navFrame = this.axisMediaTypeService.CreateMediaTypeFrame(mediaTypes);
+            mediaTypeFrame = this.axisMediaTypeService.CreateMediaTypeFrame(mediaTypes);
         }
         else
         {
-            navFrame = this.axisMediaTypeService.CreateMediaTypeFrame(videoType);
+            mediaTypeFrame = this.axisMediaTypeService.CreateMediaTypeFrame(videoType);
         }
 
-        this.output.Write(navFrame);
+        this.output.Write(mediaTypeFrame);
         this.isMediaTypeSent = true;
     }
 

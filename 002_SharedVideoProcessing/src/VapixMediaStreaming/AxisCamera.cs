@@ -42,7 +42,7 @@ namespace Shared.VideoProcessing.VapixMediaStreaming {
         public AxisCamera(
             string address,
             int videoSource,
-            int httpport,
+            int httpPort,
             int httpsPort,
             int? firmwareGeneration,
             string userName,
@@ -53,7 +53,7 @@ namespace Shared.VideoProcessing.VapixMediaStreaming {
             string proxyAddress = null) {
             this.Address = address;
             this.VideoSource = videoSource;
-            this.HttpPort = httpport;
+            this.HttpPort = httpPort;
             this.HttpsPort = httpsPort;
             this.FirmwareGeneration = firmwareGeneration;
             this.UserName = userName;

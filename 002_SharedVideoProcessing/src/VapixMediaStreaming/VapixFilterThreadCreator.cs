@@ -160,14 +160,14 @@ public class VapixFilterThreadCreator : IVapixFilterThreadCreator {
         Parameter.RequiresNotNull(mediaFrameWriteFilter, "mediaFrameWriteFilter");
         Parameter.RequiresNotNull(camera, "camera");
 
-        var connectionManager = new ByteFilterThread(ThreadPriority.AboveNormal, 8192);
-        connectionManager.ThreadName = camera.Address + "/" + camera.VideoSource;
+        var filterThread = new ByteFilterThread(ThreadPriority.AboveNormal, 8192);
+        filterThread.ThreadName = camera.Address + "/" + camera.VideoSource;
 
         var asynchronousFrameBuffer = new AsynchronousFrameBuffer(this.maxNumberBufferedFrames) { Output = mediaFrameWriteFilter };
 
-        this.BuildLocalStorageRtspFilters(connectionManager, camera, vapixRecordingId, mediaStartTime, asynchronousFrameBuffer);
+        this.BuildLocalStorageRtspFilters(filterThread, camera, vapixRecordingId, mediaStartTime, asynchronousFrameBuffer);
 
-        return connectionManager;
+        return filterThread;
     }
 
     /// <summary>
@@ -338,7 +338,7 @@ public class VapixFilterThreadCreator : IVapixFilterThreadCreator {
         }.Uri;
         var credentials = new NetworkCredential(camera.UserName, camera.Password);
 
-        var httpConnectionConfiguration = new HttpConnectionConfiguration(
+        return new HttpConnectionConfiguration(
             uri,
             credentials,
             this.connectTimeout,
@@ -348,8 +348,6 @@ public class VapixFilterThreadCreator : IVapixFilterThreadCreator {
             camera.RemoteCertificateValidationCallback,
             camera.InterfaceId,
             proxy: camera.ProxyAddress);
-
-        return httpConnectionConfiguration;
     }
 
     /// <summary>

@@ -40,8 +40,8 @@ namespace Shared.VideoProcessing.MediaFileFormat.Metadata
                 throw new ArgumentException("Position of base stream must be 0.", nameof(writer));
             }
 
-            var _ = MetadataFileFormatHandler.CurrentVersion;
-            Asserter.Requires(_ >= 0);
+            var currentVersion = MetadataFileFormatHandler.CurrentVersion;
+            Asserter.Requires(currentVersion >= 0);
         }
 
         /// <summary>

@@ -142,7 +142,7 @@ namespace Shared.VideoProcessing.MediaFileFormat.Private
         private static StoredMediaFrame ReadVersion2(BinaryReader reader)
         {
             MajorFormat majorFormat;
-            bool frameType;
+            bool isKeyFrame;
             DateTime startTime;
             uint checksum;
             uint dataLength;
@@ -151,7 +151,7 @@ namespace Shared.VideoProcessing.MediaFileFormat.Private
             {
                 majorFormat = (MajorFormat)reader.ReadUInt32();
                 CheckMajorFormatVersion3AndEarlier(majorFormat);
-                frameType = reader.ReadBoolean();
+                isKeyFrame = reader.ReadBoolean();
 
                 try
                 {
@@ -180,7 +180,7 @@ namespace Shared.VideoProcessing.MediaFileFormat.Private
                 throw new ParseMediaException("Could not read media frame from file format.", e);
             }
 
-            var mediaFrame = new StoredMediaFrame(MediaFileFormatVersion.Version2, majorFormat, FrameTypeConverter.GetFrameType(frameType), startTime, checksum, data);
+            var mediaFrame = new StoredMediaFrame(MediaFileFormatVersion.Version2, majorFormat, FrameTypeConverter.GetFrameType(isKeyFrame), startTime, checksum, data);
             ThrowIfIncorrectDataLength(data, dataLength);
 
             return mediaFrame;
@@ -189,7 +189,7 @@ namespace Shared.VideoProcessing.MediaFileFormat.Private
         private static StoredMediaFrame ReadVersion3(BinaryReader reader)
         {
             MajorFormat majorFormat;
-            bool frameType;
+            bool isKeyFrame;
             DateTime startTime;
             uint checksum;
             uint dataLength;
@@ -198,7 +198,7 @@ namespace Shared.VideoProcessing.MediaFileFormat.Private
             {
                 majorFormat = (MajorFormat)reader.ReadUInt32();
                 CheckMajorFormatVersion3AndEarlier(majorFormat);
-                frameType = reader.ReadBoolean();
+                isKeyFrame = reader.ReadBoolean();
 
                 try
                 {
@@ -223,7 +223,7 @@ namespace Shared.VideoProcessing.MediaFileFormat.Private
                 throw new ParseMediaException("Could not read media frame from file format.", e);
             }
 
-            var mediaFrame = new StoredMediaFrame(MediaFileFormatVersion.Version3, majorFormat, FrameTypeConverter.GetFrameType(frameType), startTime, checksum, data);
+            var mediaFrame = new StoredMediaFrame(MediaFileFormatVersion.Version3, majorFormat, FrameTypeConverter.GetFrameType(isKeyFrame), startTime, checksum, data);
             ThrowIfIncorrectDataLength(data, dataLength);
 
             return mediaFrame;
@@ -235,7 +235,7 @@ namespace Shared.VideoProcessing.MediaFileFormat.Private
         private static StoredMediaFrame ReadVersion4(BinaryReader reader)
         {
             MajorFormat majorFormat;
-            bool frameType;
+            bool isKeyFrame;
             DateTime startTime;
             uint checksum;
             uint dataLength;
@@ -244,7 +244,7 @@ namespace Shared.VideoProcessing.MediaFileFormat.Private
             {
                 majorFormat = (MajorFormat)reader.ReadUInt32();
                 CheckMajorFormat(majorFormat);
-                frameType = reader.ReadBoolean();
+                isKeyFrame = reader.ReadBoolean();
 
                 try
                 {
@@ -269,7 +269,7 @@ namespace Shared.VideoProcessing.MediaFileFormat.Private
                 throw new ParseMediaException("Could not read media frame from file format.", e);
             }
 
-            var mediaFrame = new StoredMediaFrame(MediaFileFormatVersion.Version4, majorFormat, FrameTypeConverter.GetFrameType(frameType), startTime, checksum, data);
+            var mediaFrame = new StoredMediaFrame(MediaFileFormatVersion.Version4, majorFormat, FrameTypeConverter.GetFrameType(isKeyFrame), startTime, checksum, data);
             ThrowIfIncorrectDataLength(mediaFrame.Data, dataLength);
 
             return mediaFrame;
@@ -383,8 +383,8 @@ namespace Shared.VideoProcessing.MediaFileFormat.Private
         {
             if (storedMediaFrame.Checksum.HasValue)
             {
-                var isValidChecksum = SimpleChecksumDigitalSignature.VerifyDigitalSignature(data, storedMediaFrame.Time, storedMediaFrame.Checksum.Value);
-                if (isValidChecksum == DigitalSignatureResult.Invalid)
+                var checksumResult = SimpleChecksumDigitalSignature.VerifyDigitalSignature(data, storedMediaFrame.Time, storedMediaFrame.Checksum.Value);
+                if (checksumResult == DigitalSignatureResult.Invalid)
                 {
                     throw new GeneralMediaException("Found invalid digital signature.");
                 }

@@ -111,9 +111,9 @@ public static class StreamingEventTypeExtensions
         var fieldInfo = typeof(StreamingEventType).GetFields().SingleOrDefault(fi =>
             fi.GetCustomAttribute<StreamingEventTypeExceptionAttribute>(false)?.ExceptionType == mediaExceptionType);
 
-        if (fieldInfo != null && Enum.TryParse(fieldInfo.Name, out StreamingEventType pickerValue))
+        if (fieldInfo != null && Enum.TryParse(fieldInfo.Name, out StreamingEventType eventType))
         {
-            return pickerValue;
+            return eventType;
         }
 
         // Every MediaException type passed in must have exactly one tagged enum field, otherwise

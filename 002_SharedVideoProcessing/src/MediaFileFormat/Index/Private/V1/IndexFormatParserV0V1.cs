@@ -141,7 +141,7 @@ namespace Shared.VideoProcessing.MediaFileFormat.Index.Private.V1
             // when no section matched above. The stream position is then left untouched.
             if (time < currentSectionHeader.StartTime || (time > currentSectionHeader.StopTime && !currentSectionHeader.IsDirty))
             {
-                Axis.Core.Logging.Log.Debug($"The search time {time:O} was outside the section interval (dirty = {currentSectionHeader.IsDirty}) {currentSectionHeader.StartTime:O} - {currentSectionHeader.StopTime:O}");
+                Log.Debug($"The search time {time:O} was outside the section interval (dirty = {currentSectionHeader.IsDirty}) {currentSectionHeader.StartTime:O} - {currentSectionHeader.StopTime:O}");
                 return false;
             }
 
@@ -228,7 +228,7 @@ namespace Shared.VideoProcessing.MediaFileFormat.Index.Private.V1
             }
             catch (Exception ex) when (ex.IsNotFatal())
             {
-                Axis.Core.Logging.Log.Debug($"Failed to seek for time {time:O} in section interval (dirty = {currentSectionHeader.IsDirty}) {currentSectionHeader.StartTime:O} - {currentSectionHeader.StopTime:O}");
+                Log.Debug($"Failed to seek for time {time:O} in section interval (dirty = {currentSectionHeader.IsDirty}) {currentSectionHeader.StartTime:O} - {currentSectionHeader.StopTime:O}");
                 throw;
             }
         }
@@ -242,7 +242,7 @@ namespace Shared.VideoProcessing.MediaFileFormat.Index.Private.V1
         /// Picks the GOP header with the latest Time among the given formats. On equal times the
         /// format earlier in the array wins. Returns false when none are recorded.
         /// </summary>
-        private bool TryGetLatestKnownGopFrameHeader(MajorFormat[] formats, out IndexFrameHeader latestKnownTime)
+        private bool TryGetLatestKnownGopFrameHeader(MajorFormat[] formats, out IndexFrameHeader latestKnownGopFrameHeader)
         {
             IndexFrameHeader latest = null;
             foreach (var format in formats)
@@ -260,7 +260,7 @@ namespace Shared.VideoProcessing.MediaFileFormat.Index.Private.V1
                 }
             }
 
-            latestKnownTime = latest;
+            latestKnownGopFrameHeader = latest;
             return latest is not null;
         }
 
