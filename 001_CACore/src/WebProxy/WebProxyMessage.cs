@@ -233,8 +233,8 @@ public class WebProxyMessage : IWebProxyMessage
             {
                 return;
             }
-            var result = headerText.Split(lineBreak, StringSplitOptions.RemoveEmptyEntries).ToList();
-            firstRow = result.First();
+            var rows = headerText.Split(lineBreak, StringSplitOptions.RemoveEmptyEntries).ToList();
+            firstRow = rows.First();
 
             // An unrecognised start line leaves parseOk false, so Method, RelativePath and
             // ResponseStatus stay null.
@@ -259,8 +259,8 @@ public class WebProxyMessage : IWebProxyMessage
                 ResponseStatus = firstRow.Split(' ').Skip(1).FirstOrDefault();
             }
 
-            result.Remove(firstRow);
-            foreach (var row in result)
+            rows.Remove(firstRow);
+            foreach (var row in rows)
             {
                 // Splitting at the first colon keeps colons in values: "Host: cam:8080" gives key
                 // "Host" and value "cam:8080". A row without ": ", or with an empty key or value,

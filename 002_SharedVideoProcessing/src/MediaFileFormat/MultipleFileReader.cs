@@ -488,11 +488,11 @@ namespace Shared.VideoProcessing.MediaFileFormat
                 // The next file starts with its own media type frame. It must equal the one kept
                 // from the first file, otherwise the stream ends, so the caller never gets a
                 // format change in the middle of a stream.
-                var metadata = fileFormatReader.Read();
+                var nextMediaType = fileFormatReader.Read();
                 // currentMediaType is the media type frame read first from the first file.
-                if (!currentMediaType.Equals(metadata))
+                if (!currentMediaType.Equals(nextMediaType))
                 {
-                    log.Debug("Ending stream because media type {0} has different content than {1}", metadata, currentMediaType);
+                    log.Debug("Ending stream because media type {0} has different content than {1}", nextMediaType, currentMediaType);
                     LoadFileReaders(null);
                     return MediaFrame.CreateEndOfStreamFrame(EndOfStreamDescription.Finalized);
                 }

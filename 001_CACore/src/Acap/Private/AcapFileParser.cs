@@ -80,9 +80,9 @@ namespace CA.Core.Acap.Private
             using (var plainTarStream = assemblyResourceLoader.GetResourceStreamFromName(acapFileName))
             using (var gzipTarStream = assemblyResourceLoader.GetResourceStreamFromName(acapFileName))
             {
-                var systemInfo = GetApplicationFileInfo(plainTarStream, gzipTarStream);
+                var packageConfFileInfo = GetApplicationFileInfo(plainTarStream, gzipTarStream);
 
-                result = systemInfo.ApplicationVersion;
+                result = packageConfFileInfo.ApplicationVersion;
 
                 return true;
             }
