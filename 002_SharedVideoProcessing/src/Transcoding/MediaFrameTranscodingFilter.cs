@@ -80,9 +80,7 @@ public class MediaFrameTranscodingFilter : IWriteFilter<MediaFrame>
 
         // Decoder, processor and encoder exist only after a media type frame was handled with a
         // configuration, so each may still be null here.
-        this.frameDecoder?.Dispose();
-        this.frameProcessor?.Dispose();
-        this.frameEncoder?.Dispose();
+        this.DisposeCoders();
     }
 
     /// <inheritdoc />  
@@ -170,9 +168,7 @@ public class MediaFrameTranscodingFilter : IWriteFilter<MediaFrame>
             }
 
             // A later media type frame replaces the coders of the earlier one.
-            this.frameDecoder?.Dispose();
-            this.frameProcessor?.Dispose();
-            this.frameEncoder?.Dispose();
+            this.DisposeCoders();
             this.frameDecoder = new FrameDecoder(this.axisMediaTypeService, this.obuService);
             this.frameDecoder.Initialize(videoType, MatrixCoefficient.Unspecified);
             this.frameDecoder.SetToLowCpuUsage();
@@ -193,6 +189,13 @@ public class MediaFrameTranscodingFilter : IWriteFilter<MediaFrame>
         {
             Log.Warn("Unable to setup transcoding. {0}", ex);
         }
+    }
+
+    private void DisposeCoders()
+    {
+        this.frameDecoder?.Dispose();
+        this.frameProcessor?.Dispose();
+        this.frameEncoder?.Dispose();
     }
 
     private void TranscodeAndWriteFrame(MediaFrame mediaFrame)
